@@ -1,0 +1,14 @@
+namespace JetBrains.Annotations
+{
+    using System;
+    using System.Diagnostics;
+
+    /// <summary>
+    /// Conditional means uses compile away unless JETBRAINS_ANNOTATIONS is defined.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All)]
+    [Conditional("JETBRAINS_ANNOTATIONS")]
+    public sealed class NoReorder : Attribute
+    {
+    }
+}

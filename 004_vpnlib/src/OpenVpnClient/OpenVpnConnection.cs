@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ComLib;
+using Calmedor.Common;
+using vpnlib.Network;
+using System.Globalization;
+using System.Text;
+using System.Reflection;
+using System.Net;
+using System.Net.NetworkInformation;
+using Microsoft.Win32.SafeHandles;
+using i4svC8YkswSoppAOpv;
+using Networking;
+using TapDriverInstaller;
+
+namespace OpenVpnClient
+{
+  internal partial class OpenVpnConnection : IVpnConnection, IDisposable
+  {
+    static readonly Logger Log;
+
+    static readonly string OpenVpnExecutable;
+
+    static readonly Random RandomGenerator;
+
+    TcpSession managementSession;
+
+    object adapter;
+
+    readonly object syncRoot = new object();
+
+    static readonly DriverInstaller Installer;
+
+    object connectionInfo = null;
+
+    string assignedAddress = null;
+
+    DisconnectReason disconnectReason = DisconnectReason.None;
+
+    OpenVPNProto protocol;
+
+    bool disconnecting = false;
+
+    static OpenVpnConnection()
+    {
+      Log = new Logger("PPtpVpn", "openvpn2");
+      RandomGenerator = new Random();
+      string baseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+      // Windows major version 6 and later take one platform folder and driver file; older versions
+      // take the other, so the executable and driver always come from the same platform and
+      // architecture folders.
+      string platformDirectory = Environment.OSVersion.Version.Major >= 6 ? LookupString(3364) : LookupString(3378);
+      string architectureDirectory = Environment.Is64BitOperatingSystem ? LookupString(3396) : LookupString(3386);
+      string driverFile = Environment.OSVersion.Version.Major >= 6 ? LookupString(3864) : LookupString(3896);
+      string driverPath = Path.Combine(new string[] { baseDirectory, LookupString(3406), platformDirectory, architectureDirectory, LookupString(3920), driverFile });
+      string driverName = Environment.OSVersion.Version.Major >= 6 ? LookupString(3936) : LookupString(3964);
+      OpenVpnExecutable = Path.Combine(new string[] { baseDirectory, LookupString(3406), platformDirectory, architectureDirectory, LookupString(3424), LookupString(3992) });
+      // The installer gets the client executable path as well as the driver path and name, so both
+      // must be resolved before it is built.
+      Installer = new DriverInstaller(OpenVpnExecutable, driverPath, driverName);
+    }
+
+    public event EventHandlerT<ConnectionStateChanged> StateChanged;
+
+    static string LookupString(int id)
+    {
+      return ResourceHost.ResourceStrings.GetString(id);
+    }
+
+    void SendLogin()
+    {
+      Log.Debug("Logging into VPN", new object[0]);
+      try
+      {
+        this.managementSession.SendCommand(LookupString(4558));
+      }
+      catch (Exception )
+      {
+      }
+    }
+
+    public VPNProtocol Protocol
+    {
+      get
+      {
+        return VPNProtocol.OpenVPN;
+      }
+    }
+
+    public void Dispose()
+    {
+      this.Dispose(true);
+    }
+
+    protected virtual void Dispose(bool disposing)
+    {
+      if (disposing)
+        try
+        {
+          this.DisconnectCore(false);
+        }
+        catch (Exception )
+        {
+        }
+    }
+
+    static bool IsPortInUse(int port)
+    {
+      OpenVpnConnection.PortMatcher matcher = new OpenVpnConnection.PortMatcher();
+      matcher.port = port;
+      return System.Linq.Enumerable.Any<System.Net.IPEndPoint>((System.Collections.Generic.IEnumerable<System.Net.IPEndPoint>) IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners(), new Func<System.Net.IPEndPoint, bool>(matcher.MatchesPort));
+    }
+
+    static void OnErrorDataReceived(object sender, DataReceivedEventArgs e)
+    {
+      if (!string.IsNullOrWhiteSpace(e.Data))
+        Log.Error(OpenVpnConnection.StripTimestamp(e.Data), new object[0]);
+    }
+
+    void OnOutputDataReceived(object sender, DataReceivedEventArgs e)
+    {
+      if (string.IsNullOrWhiteSpace(e.Data))
+        return;
+      string line = OpenVpnConnection.StripTimestamp(e.Data);
+      if (line.StartsWith("SUCCESS: "))
+        return;
+      // The failure text is matched against the raw line, timestamp included, and wins over the
+      // address and finished-connection checks below.
+      if (e.Data.Contains(LookupString(4616)))
+      {
+        this.CompleteConnect(DisconnectReason.Error);
+      }
+      else if (line.Contains(LookupString(4706)) && line.Contains(LookupString(4742)) && line.Contains(LookupString(4760)))
+      {
+        int start = line.IndexOf(LookupString(4774), StringComparison.Ordinal);
+        int end = line.IndexOf(LookupString(4760), StringComparison.Ordinal);
+        // Substring runs from the start marker through the first character of the end marker, so
+        // the end marker must appear after the start marker; otherwise no address is stored.
+        if (end > start)
+        {
+          this.assignedAddress = line.Substring(start, end - start + 1);
+          Log.Debug("VPN is connected", new object[1]
+          {
+            (object) this.assignedAddress
+          });
+        }
+      }
+      else if (line.Contains(LookupString(4834)))
+      {
+        // Completion runs on a pool task because FinishConnecting sleeps for several seconds while
+        // holding syncRoot, and the output reader must not block.
+        Task.Factory.StartNew(new Action(this.FinishConnecting));
+      }
+      Log.Debug(LookupString(4868), new object[1]
+      {
+        (object) line
+      });
+    }
+
+    void FinishConnecting()
+    {
+      lock (this.syncRoot)
+      {
+        // An unknown protocol gets no delay; UDP waits 4 s and TCP waits 7 s before the connection
+        // is reported complete.
+        int delay = 0;
+        OpenVPNProto currentProtocol = this.protocol;
+        if (currentProtocol == OpenVPNProto.UDP)
+          delay = 4000;
+        else if (currentProtocol == OpenVPNProto.TCP)
+          delay = 7000;
+        Log.Debug(LookupString(5426), new object[1]
+        {
+          (object) delay
+        });
+        Thread.Sleep(delay);
+        this.CompleteConnect(DisconnectReason.None);
+      }
+    }
+
+    /// <summary>
+    /// A line counts as timestamped only if its first five space-separated words parse exactly,
+    /// e.g. "Mon Jan 05 13:04:22 2015 msg" becomes "msg"; anything else comes back unchanged.
+    /// </summary>
+    static string StripTimestamp(string line)
+    {
+      string[] parts = line.Split(' ');
+      if (parts.Length < 5)
+        return line;
+      DateTime timestamp;
+      if (!DateTime.TryParseExact(string.Join(" ", Enumerable.Take<string>((IEnumerable<string>) parts, 5)), "ddd MMM dd HH:mm:ss yyyy", (IFormatProvider) CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp))
+        return line;
+      return string.Join(" ", Enumerable.Skip<string>((IEnumerable<string>) parts, 5));
+    }
+
+    static int? GetOpenVpnVersion()
+    {
+      // A launch exception, a nonzero exit code and unparsable output each raise a distinct
+      // exception carrying the detail needed to tell them apart.
+      ProcessRunOutput processRunOutput = ProcessUtils.Run(OpenVpnConnection.OpenVpnExecutable, "--config specstr=25");
+      if (processRunOutput.Exception != null)
+        throw new Exception(string.Format("OpenVPN Error: {0}", (object) processRunOutput.Exception));
+      if (processRunOutput.ExitCode != 0)
+        throw new Exception(string.Format("Could not read openvpn version: exit code {0}", (object) processRunOutput.ExitCode));
+      try
+      {
+        return OpenVpnConnection.ParseVersion(processRunOutput.Output);
+      }
+      catch (Exception )
+      {
+        throw new Exception(string.Format("Failed to parse output of --version: {0}", (object) processRunOutput.Output));
+      }
+    }
+
+    internal static int? ParseVersion(string output)
+    {
+      // The first whitespace-separated token starting with "Version 2." is taken, and the static
+      // delegate is created on first use and then reused.
+      string versionToken = ((IEnumerable<string>) output.Split(new char[1]
+      {
+        ' '
+      }, StringSplitOptions.RemoveEmptyEntries)).FirstOrDefault<string>(new Func<string, bool>(OpenVpnConnection.EndpointFilters.StartsWithDelegate ?? (OpenVpnConnection.EndpointFilters.StartsWithDelegate = new Func<string, bool>(OpenVpnConnection.EndpointFilters.Instance.HasPrefix))));
+      if (versionToken != null)
+        return new int?(Convert.ToInt32(versionToken.Replace("Version 2.", (string) null)));
+      return new int?();
+    }
+  }
+}

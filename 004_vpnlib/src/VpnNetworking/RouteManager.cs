@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Calmedor.Common;
+using IpForwardingInterop;
+using Newtonsoft.Json;
+using vpnlib;
+
+namespace VpnNetworking
+{
+	internal static class RouteManager
+	{
+		#region fields and consts
+		
+		private static readonly Logger logger;
+
+		private static object monitorForOpenVPNConfigFile;
+		private static object monitorForDeletingOVPNCAInMacStore;
+		private static readonly object InstalledChainedAddressesLock;
+
+		private static readonly List<IpHelperNative.IpForwardRow> installedChainedAddresses;
+
+		private static bool disableChainedAdresses;
+		#endregion fields and consts
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		public static bool GetCancelled()
+		{
+			return disableChainedAdresses;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		private static void SetCancelled(bool value)
+		{
+			disableChainedAdresses = value;
+		}
+
+        /// <summary>
+        /// The in-memory list is checked first. The saved file is read only when the list is empty,
+        /// so routes removed before a restart still count.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		public static bool HasRoutes()
+		{
+			bool ret;
+			lock (InstalledChainedAddressesLock)
+			{
+				if (installedChainedAddresses.Any())
+				{
+					ret = true;
+				}
+				else
+				{
+					ret = ReadRoutesFromFile(GetOpenVPNConfigFilePath()).Any();
+				}
+			}
+			return ret;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		private static void DisposeTimer(ref Timer timer)
+		{
+			Timer timer2 = timer;
+			if (timer2 != null)
+			{
+				timer2.Dispose();
+			}
+			timer = null;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		private static string GetOpenVPNConfigFilePath()
+		{
+			return Path.Combine(Configuration.AppDataFolder, "vpn.ovpn");
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		private static void UpdateInstalledChainedIPAddressesCollection(uint vpnAdapterIndex)
+		{
+			// This does nothing unless the flag set through SetCancelled is true.
+			if (!GetCancelled())
+			{
+				return;
+			}
+			int ipFwTableSize = 0;
+			IntPtr bufferOfIpFwTable = IntPtr.Zero;
+			bool routesChanged = false;
+			// A first call with a null buffer only reports the table size needed, which the next
+			// allocation uses.
+			IpHelperNative.GetIpForwardTable(IntPtr.Zero, ref ipFwTableSize, false);
+			bufferOfIpFwTable = Marshal.AllocHGlobal(ipFwTableSize);
+			try
+			{
+				int errorCode = IpHelperNative.GetIpForwardTable(bufferOfIpFwTable, ref ipFwTableSize, false);
+				if (errorCode != 0)
+				{
+					throw new Win32Exception(errorCode);
+				}
+				// The table starts with a 4-byte row count, and the rows follow it back to back.
+				int count = Marshal.ReadInt32(bufferOfIpFwTable);
+				var forwardRowIntPtr = new IntPtr(bufferOfIpFwTable.ToInt64() + 4);
+				for (int i = 0; i < count; i++)
+				{
+					var forwardRow = (IpHelperNative.IpForwardRow) Marshal.PtrToStructure(forwardRowIntPtr, typeof (IpHelperNative.IpForwardRow));
+					// Only default routes (destination and mask both zero) on adapters other than
+					// the VPN one are removed.
+					if (forwardRow.Destination == 0u && forwardRow.Mask == 0u && forwardRow.InterfaceIndex != vpnAdapterIndex)
+					{
+						errorCode = IpHelperNative.DeleteIpForwardEntry(ref forwardRow);
+						// Error 1168 means the route no longer exists; it still counts as removed
+						// and is recorded.
+						if (errorCode != 0 && errorCode != 1168)
+						{
+							throw new Win32Exception(errorCode);
+						}
+						logger.Debug("Win32 error code {0} (VPN adapter index {1})", forwardRow.InterfaceIndex, vpnAdapterIndex);
+						routesChanged = true;
+						installedChainedAddresses.Add(forwardRow);
+					}
+					forwardRowIntPtr = new IntPtr(forwardRowIntPtr.ToInt64() + Marshal.SizeOf(forwardRow));
+				}
+			}
+			finally
+			{
+				if (bufferOfIpFwTable != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(bufferOfIpFwTable);
+				}
+				// This runs in finally so routes already deleted stay on record even when a later
+				// row throws.
+				if (routesChanged)
+				{
+					JsonHelpers.SerializeToFile(installedChainedAddresses, GetOpenVPNConfigFilePath());
+				}
+			}
+		}
+
+        /// <summary>
+        /// Never throws: a missing, unreadable or null file gives an empty sequence.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		internal static IEnumerable<IpHelperNative.IpForwardRow> ReadRoutesFromFile(string path)
+		{
+			try
+			{
+				return JsonHelpers.DeserializeFromFile<IEnumerable<IpHelperNative.IpForwardRow>>(path, null) ?? Enumerable.Empty<IpHelperNative.IpForwardRow>();
+			}
+			catch (Exception)
+			{
+				return Enumerable.Empty<IpHelperNative.IpForwardRow>();
+			}
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		static RouteManager()
+		{
+			logger = new Logger("NativeVPNService", "Windows");
+			InstalledChainedAddressesLock = new object();
+			installedChainedAddresses = new List<IpHelperNative.IpForwardRow>();
+		}
+	}
+}

@@ -1,0 +1,15 @@
+#region Using Directives
+
+using System;
+
+#endregion Using Directives
+
+namespace vpnlib.Network
+{
+    /// <summary>
+    /// Represents the exception which is thrown when the adapter for a specific target can not be found.
+    /// </summary>
+    public class GetAdapterForTargetException : Exception
+    {
+    }
+}

@@ -1,0 +1,190 @@
+using System.Net;
+using CollectionExtensions;
+using ComLib;
+using DotRas;
+using vpnlib.Network;
+
+namespace vpnlib.VPN.RAS
+{
+	/// <summary>
+	/// Each setter changes the wrapped DotRas entry, and it is written to the phonebook only
+	/// through Update.
+	/// </summary>
+	public class RASEntry
+	{
+		// utils variable
+		private readonly RasEntry entry;
+
+		#region init
+
+		internal RASEntry(RasEntry e)
+		{
+			entry = e;
+		}
+
+		internal RASEntry(string name, string host, VPNProtocol protocol, out RasEntry new_entry)
+		{
+			entry = RasEntry.CreateVpnEntry(name, host, RASHelper.ToRasStrategy(protocol), RASHelper.FindDevice(protocol));
+			new_entry = entry;
+		}
+
+		#endregion
+
+		#region getters
+
+		internal IPAddress[] DnsAddresses => new[] {entry.DnsAddress, entry.DnsAddressAlt};
+
+		/// <summary> Vpn Name </summary>
+		public string EntryName => entry.Name;
+
+		/// <summary> Remote server </summary>
+		internal string PhoneNumber => entry.PhoneNumber;
+
+		/// <summary> VPN protocol used </summary>
+		internal VPNProtocol VpnProtocol => RASHelper.ToVpnProtocol(entry.VpnStrategy);
+
+		/// <summary> RAS Entry </summary>
+		internal RasEntry GetEntry => entry;
+
+		#endregion
+
+		#region bool
+
+		/// <param name="server">Where to connect</param>
+		public void UpdateServer(string server)
+		{
+			entry.PhoneNumber = server;
+			Update();
+		}
+
+		/// <param name="restart_vpn">Save the entry to apply changes</param>
+		public void UpdateDNS(IPAddress[] dnses, bool restart_vpn = true)
+		{
+			var x = new DnsSettings
+			{
+				DnsServers = dnses,
+				RegisterWithDns = true
+			};
+
+			// no settings
+			if (NullCheckExtensions.ContainsNullOrEmpty<IPAddress>(x.DnsServers))
+			{
+				entry.DnsAddress = null;
+				entry.DnsAddressAlt = null;
+			}
+			// use a static dns server
+			else
+			{
+				NetworkHelper.ValidateNoLocalAddresses(x.DnsServers);
+
+				entry.DnsAddress = x.DnsServers[0];
+				// With one server the alternate is cleared to null, so an old second server is
+				// never kept.
+				entry.DnsAddressAlt = x.DnsServers.Length >= 2 ? x.DnsServers[1] : null;
+			}
+
+			entry.Options.RegisterIPWithDns = x.RegisterWithDns;
+			// UseSuffix and DnsSuffix are never set on this DnsSettings, so every call writes
+			// false and a null suffix to the entry, clearing any earlier suffix.
+			entry.Options.UseDnsSuffixForRegistration = x.UseSuffix;
+			entry.DnsSuffix = x.DnsSuffix;
+
+			if (restart_vpn)
+				Update();
+		}
+
+		/// <summary>
+		/// Update credentials, authentication protocols and other
+		/// settings related to logging in
+		/// </summary>
+		internal void UpdateSecurity(FID1MuljMeQY66neUm.DialOptions auth, bool save_entry = true)
+		{
+			// auth setting
+			entry.Options.RequireChap = auth.RequireChap;
+			entry.Options.RequireMSEncryptedPassword = auth.RequireMSEncryptedPassword;
+			entry.Options.RequireMSChap = auth.RequireMSChap;
+			entry.Options.RequireMSChap2 = auth.RequireMSChap2;
+
+			// whether to use a pre-shared key
+			if (auth.VpnProtocolType != JCPhk1TQVRLQOZ9aYR.TunnelKind.None)
+			{
+				// Any kind other than DemandDial or Router uses the client key.
+				var key_type = RasPreSharedKey.Client;
+				switch (auth.VpnProtocolType)
+				{
+					case JCPhk1TQVRLQOZ9aYR.TunnelKind.DemandDial:
+						key_type = RasPreSharedKey.Demand;
+						break;
+
+					case JCPhk1TQVRLQOZ9aYR.TunnelKind.Router:
+						key_type = RasPreSharedKey.Ddm;
+						break;
+				}
+
+				// A kind of None leaves UsePreSharedKey as it was; it is never set back to false
+				// here.
+				entry.Options.UsePreSharedKey = true;
+
+				// save credentials
+				entry.UpdateCredentials(key_type, auth.PreSharedKey);
+			}
+
+			if (save_entry)
+				Update();
+		}
+
+		internal void UpdateAdvancedSettings(a3GWsZM2rSCXPpTARo.ProtocolSettings settings)
+		{
+			entry.RedialCount = settings.RedialCount;
+			entry.RedialPause = settings.RedialPause;
+			entry.VpnStrategy = RASHelper.ToRasStrategy(settings.Protocol);
+			entry.Options.RemoteDefaultGateway = settings.RemoteDefaultGateway;
+			// Redial on drop is always turned off here, whatever the settings hold.
+			entry.Options.ReconnectIfDropped = false;
+
+			if (settings.Credentials != null)
+				UpdateSecurity((FID1MuljMeQY66neUm.DialOptions) settings.Credentials, false);
+
+			UpdateCommonProperties(false);
+			Update();
+		}
+
+		public void UpdateCommonProperties(bool update_all = true)
+		{
+			entry.Options.SecureClientForMSNet = true;
+			entry.Options.SecureFileAndPrint = true;
+			entry.NetworkProtocols.IPv6 = false;
+			if (!update_all) return;
+
+			Update();
+		}
+
+		/// <summary>
+		/// Set commonly used properties and save the entry
+		/// </summary>
+		private void Update()
+		{
+			entry.EntryType = RasEntryType.Vpn;
+
+			// The device is looked up from the current strategy only when the entry has none, so
+			// changing the protocol later keeps the old device.
+			if (entry.Device == null || string.IsNullOrEmpty(entry.Device.Name))
+				entry.Device = RASHelper.FindDevice(VpnProtocol);
+
+			entry.FramingProtocol = RasFramingProtocol.Ppp;
+			entry.Update();
+		}
+		#endregion
+
+		private class DnsSettings
+		{
+			public IPAddress[] DnsServers { get; set; }
+
+			public string DnsSuffix { get; set; }
+
+			public bool RegisterWithDns { get; set; }
+
+			public bool UseSuffix { get; set; }
+		}
+	}
+}
