@@ -23,6 +23,11 @@ namespace ComLib
         /// <summary>
         /// Connection is being closed
         /// </summary>
-        Disconnecting
+        Disconnecting,
+
+        /// <summary>
+        /// The state could not be determined
+        /// </summary>
+        Invalid
     }
 }

@@ -28,6 +28,21 @@ namespace ComLib
         /// <summary>
         /// Authentication failed
         /// </summary>
-        AuthFailed = 3
+        AuthFailed = 3,
+
+        /// <summary>
+        /// The VPN adapter could not be found
+        /// </summary>
+        AdapterNotFound = 4,
+
+        /// <summary>
+        /// The reason is not known
+        /// </summary>
+        Unknown = 5,
+
+        /// <summary>
+        /// No reason has been set
+        /// </summary>
+        None = 6
     }
 }

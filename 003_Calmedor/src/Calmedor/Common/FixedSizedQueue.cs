@@ -14,6 +14,14 @@ namespace Calmedor.Common
         private readonly object syncRoot;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public FixedSizedQueue(int limit)
+        {
+            this.limit = limit;
+            this.queue = new ConcurrentQueue<T>();
+            this.syncRoot = new object();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Enqueue(T item)
         {
             this.queue.Enqueue(item);

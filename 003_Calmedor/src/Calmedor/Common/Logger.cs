@@ -48,7 +48,7 @@ namespace Calmedor.Common
 
         public void Warn(string message, params object[] args)
         {
-            LogMessage(LogLevel.Warn, message, args);
+            LogMessage(LogLevel.Warning, message, args);
         }
 
         public void Error(string message, params object[] args)

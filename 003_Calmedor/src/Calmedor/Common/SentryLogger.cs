@@ -49,6 +49,8 @@ namespace Calmedor.Common
 
         private readonly Timer requeueTimer;
 
+        private readonly SentryClient sentryClient;
+
         /// <summary>
         /// Occurs when an exception is thrown during sending the data.
         /// </summary>
