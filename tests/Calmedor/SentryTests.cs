@@ -21,7 +21,7 @@ namespace Tests.Calmedor
         {
             Environment.SetEnvironmentVariable("SENTRY_DSN", null);
             receivers.ForEach(r => r.Close());
-            IOTools.SafeDelete(folder);
+            // The folder stays: SentryLogger.Me keeps writing its backups there for the rest of the run.
         }
 
         private static int FreePort()
