@@ -75,7 +75,7 @@ namespace PRBoLtbUCrXBMmNwmn
 
         public Updater()
         {
-            if (o2O5BPA86ZDmtO613N.aMIgSUfv9Fjp1IriaF.IsNotMainApplication())
+            if (o2O5BPA86ZDmtO613N.ApplicationCheck.IsNotMainApplication())
                 return;
 
             CommandLineArgs args = (CommandLineArgs)CommandLineArgs.VASMVSqRk(Environment.GetCommandLineArgs().Skip(1).ToArray());

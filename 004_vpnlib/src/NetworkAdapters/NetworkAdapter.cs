@@ -20,7 +20,7 @@ namespace NetworkAdapters
 	{
 		private static readonly Logger _logger;
 		private static readonly string[] _expectedNames;
-		private readonly NetworkInterface _adapter;
+		private NetworkInterface _adapter;
 		private readonly Func<ManagementObject> _adapterfinder;
 		private string[] _DNS;
 
@@ -106,7 +106,7 @@ namespace NetworkAdapters
 		/// Gets the bytes received.
 		/// </summary>
 		/// <returns>The bytes received.</returns>
-		public long GetBytesReceived()
+		public override long GetBytesReceived()
 		{
 			return _adapter.GetIPv4Statistics().BytesReceived;
 		}
@@ -115,7 +115,7 @@ namespace NetworkAdapters
 		/// Gets the bytes sent.
 		/// </summary>
 		/// <returns>The bytes sent.</returns>
-		public long GetBytesSent()
+		public override long GetBytesSent()
 		{
 			return _adapter.GetIPv4Statistics().BytesSent;
 		}
@@ -127,6 +127,17 @@ namespace NetworkAdapters
 		public string GetIdString()
 		{
 			return _adapter.Id;
+		}
+
+		/// <summary>
+		/// Reads the interface again, so its state, addresses and counters are current; the
+		/// interface keeps its id while the adapter exists.
+		/// </summary>
+		public void Refresh()
+		{
+			var current = GetNetworkInterfaces().FirstOrDefault(n => n.Id.Equals(_adapter.Id));
+			if (current != null)
+				_adapter = current;
 		}
 
 		public string[] GetSavedNames()

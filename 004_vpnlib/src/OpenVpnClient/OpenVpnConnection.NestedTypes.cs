@@ -12,7 +12,7 @@ using vpnlib;
 using vpnlib.Network;
 using Networking;
 using Diagnostics.Runner;
-using i4svC8YkswSoppAOpv;
+using VpnConnections;
 
 namespace OpenVpnClient
 {

@@ -14,9 +14,12 @@ using System.Reflection;
 using System.Net;
 using System.Net.NetworkInformation;
 using Microsoft.Win32.SafeHandles;
-using i4svC8YkswSoppAOpv;
+using VpnConnections;
 using Networking;
 using TapDriverInstaller;
+using TapDriverInstallation;
+using NetworkAdapters;
+using System.Net.Sockets;
 
 namespace OpenVpnClient
 {
@@ -88,7 +91,7 @@ namespace OpenVpnClient
     {
       get
       {
-        return VPNProtocol.OpenVPN;
+        return VPNProtocol.OPENVPN;
       }
     }
 
@@ -107,6 +110,198 @@ namespace OpenVpnClient
         catch (Exception )
         {
         }
+    }
+
+    /// <summary>
+    /// Starts OpenVPN with the given configuration and returns once its management session has
+    /// released the hold; Connected follows when the output reports the tunnel complete, and
+    /// Disconnected when the process ends. A missing virtual adapter that cannot be registered
+    /// throws InstallationException with the driver's install arguments.
+    /// </summary>
+    public void Connect(OpenVPNConfiguration configuration, string server, NetworkCredential credential, IPAddress[] dnsAddresses)
+    {
+      OpenVpnConnection.ProcessLauncher launcher = new OpenVpnConnection.ProcessLauncher();
+      launcher.Owner = this;
+      launcher.credential = credential;
+      launcher.dnsAddresses = dnsAddresses;
+      lock (this.syncRoot)
+      {
+        this.disconnectReason = DisconnectReason.None;
+        this.disconnecting = false;
+        this.assignedAddress = null;
+        this.protocol = configuration.Protocol;
+      }
+      try
+      {
+        OpenVpnConnection.Installer.Install();
+      }
+      catch (Exception ex)
+      {
+        Log.Exception(ex, "Virtual network adapter is missing", false);
+        throw new InstallationException(OpenVpnConnection.Installer.CreateInstallArgs());
+      }
+      launcher.odic = configuration.Configuration.Split('\n').Select<string, string>(OpenVpnConnection.EndpointFilters.TrimDelegate ?? (OpenVpnConnection.EndpointFilters.TrimDelegate = new Func<string, string>(OpenVpnConnection.EndpointFilters.Instance.TrimValue))).Where<string>(OpenVpnConnection.EndpointFilters.NotBlankDelegate ?? (OpenVpnConnection.EndpointFilters.NotBlankDelegate = new Func<string, bool>(OpenVpnConnection.EndpointFilters.Instance.IsNotBlank))).ToList<string>();
+      // show-net-up prints the routing table into the output that is parsed below.
+      launcher.odic.RemoveAll(OpenVpnConnection.EndpointFilters.MatchPredicate ?? (OpenVpnConnection.EndpointFilters.MatchPredicate = new Predicate<string>(OpenVpnConnection.EndpointFilters.Instance.StartsWithIgnoreCase)));
+      // A random port from the range, when asked for, picks one of the ports the server listens on.
+      if (configuration.ChooseRandomPort && configuration.PortRange != null)
+        launcher.AddConfigLine("remote", server + " " + OpenVpnConnection.RandomGenerator.Next(configuration.PortRange.Item1, configuration.PortRange.Item2 + 1).ToString((IFormatProvider) CultureInfo.InvariantCulture));
+      else
+        launcher.AddConfigLine("remote", server);
+      if (dnsAddresses != null && dnsAddresses.Length != 0)
+      {
+        launcher.odic.RemoveAll(new Predicate<string>(new OpenVpnConnection.ConfigLineFilter() { key = "dhcp-option DNS" }.MatchesKey));
+        foreach (string address in dnsAddresses.Where<IPAddress>(OpenVpnConnection.EndpointFilters.NotAnyDelegate ?? (OpenVpnConnection.EndpointFilters.NotAnyDelegate = new Func<IPAddress, bool>(OpenVpnConnection.EndpointFilters.Instance.IsNotAny))).Select<IPAddress, string>(OpenVpnConnection.EndpointFilters.AddressToStringDelegate ?? (OpenVpnConnection.EndpointFilters.AddressToStringDelegate = new Func<IPAddress, string>(OpenVpnConnection.EndpointFilters.Instance.AddressToString))))
+          launcher.odic.Add("dhcp-option DNS " + address);
+      }
+      // The credentials go inline into the config file, which is deleted when the process ends.
+      if (credential != null && !string.IsNullOrEmpty(credential.UserName))
+        launcher.odic.Add("<auth-user-pass>\n" + credential.UserName + "\n" + credential.Password + "\n</auth-user-pass>");
+      do
+      {
+        launcher.managmentPort = OpenVpnConnection.RandomGenerator.Next(10000, 60000);
+      }
+      while (OpenVpnConnection.IsPortInUse(launcher.managmentPort));
+      // "management" is set first: as a prefix it would also remove the management-hold line.
+      launcher.AddConfigLine("management", "127.0.0.1 " + launcher.managmentPort.ToString((IFormatProvider) CultureInfo.InvariantCulture));
+      launcher.AddConfigLine("management-hold", string.Empty);
+      launcher.configFile = Path.GetTempFileName();
+      File.WriteAllLines(launcher.configFile, (IEnumerable<string>) launcher.odic);
+      launcher.proc = new Process();
+      launcher.proc.StartInfo = new ProcessStartInfo(OpenVpnConnection.OpenVpnExecutable, "--config \"" + launcher.configFile + "\"");
+      launcher.proc.StartInfo.WorkingDirectory = Path.GetDirectoryName(OpenVpnConnection.OpenVpnExecutable);
+      launcher.proc.StartInfo.UseShellExecute = false;
+      launcher.proc.StartInfo.CreateNoWindow = true;
+      launcher.proc.StartInfo.RedirectStandardOutput = true;
+      launcher.proc.StartInfo.RedirectStandardError = true;
+      launcher.proc.OutputDataReceived += new DataReceivedEventHandler(this.OnOutputDataReceived);
+      launcher.proc.ErrorDataReceived += new DataReceivedEventHandler(OpenVpnConnection.OnErrorDataReceived);
+      launcher.proc.Exited += new EventHandler(launcher.OnStarted);
+      try
+      {
+        launcher.proc.Start();
+      }
+      catch (Exception)
+      {
+        IOTools.SafeDelete(launcher.configFile);
+        throw;
+      }
+      this.connectionInfo = (object) launcher;
+      launcher.proc.BeginOutputReadLine();
+      launcher.proc.BeginErrorReadLine();
+      // OpenVPN opens its management port early and waits there for the hold release.
+      while (this.managementSession == null || !this.managementSession.IsConnected)
+      {
+        if (launcher.proc.HasExited)
+        {
+          // It ended before the session could be opened, e.g. on a configuration it refuses.
+          if (this.disconnectReason == DisconnectReason.None)
+            this.disconnectReason = DisconnectReason.Error;
+          launcher.OnStarted((object) launcher.proc, EventArgs.Empty);
+          return;
+        }
+        try
+        {
+          this.managementSession = new TcpSession("127.0.0.1", launcher.managmentPort);
+        }
+        catch (SocketException)
+        {
+          Thread.Sleep(100);
+        }
+      }
+      Log.Debug("Management: {0}", new object[1]
+      {
+        (object) this.managementSession.ReadResponse()
+      });
+      this.SendLogin();
+      // From here on the exit handler reports the end; it runs at once if the process has ended.
+      launcher.proc.EnableRaisingEvents = true;
+    }
+
+    public void Disconnect(bool manually)
+    {
+      if (this.disconnectReason == DisconnectReason.None)
+        this.disconnectReason = manually ? DisconnectReason.User : DisconnectReason.Unknown;
+      this.DisconnectCore(true);
+    }
+
+    /// <summary>
+    /// Ends the OpenVPN process: asked through the management session first when graceful, so
+    /// it can undo its changes, and killed when that fails or takes too long. The exit handler
+    /// reports Disconnected.
+    /// </summary>
+    void DisconnectCore(bool graceful)
+    {
+      this.disconnecting = true;
+      OpenVpnConnection.ProcessLauncher launcher = Interlocked.Exchange<object>(ref this.connectionInfo, (object) null) as OpenVpnConnection.ProcessLauncher;
+      if (launcher == null)
+        return;
+      try
+      {
+        TcpSession session = this.managementSession;
+        if (graceful && session != null && session.IsConnected)
+        {
+          session.SendCommand("signal SIGTERM");
+          if (launcher.proc.WaitForExit(5000))
+            return;
+        }
+        launcher.proc.Kill();
+      }
+      catch (Exception ex)
+      {
+        // The process has ended already.
+        Log.Debug("Stopping OpenVPN: {0}", new object[1]
+        {
+          (object) ex.Message
+        });
+      }
+    }
+
+    /// <summary>
+    /// None: the tunnel is up; the adapter that the output named becomes the VPN adapter and
+    /// Connected is raised, unless a disconnect has begun. Any other reason ends the process
+    /// with that reason, the first one set being kept.
+    /// </summary>
+    void CompleteConnect(DisconnectReason reason)
+    {
+      if (reason != DisconnectReason.None)
+      {
+        if (this.disconnectReason == DisconnectReason.None)
+          this.disconnectReason = reason;
+        this.DisconnectCore(false);
+        return;
+      }
+      if (this.disconnecting)
+        return;
+      if (this.assignedAddress != null)
+      {
+        NetworkAdapter vpnAdapter;
+        try
+        {
+          vpnAdapter = new NetworkAdapter(this.assignedAddress);
+        }
+        catch (ArgumentException ex)
+        {
+          Log.Error("VPN adapter {0} not found: {1}", new object[2]
+          {
+            (object) this.assignedAddress,
+            (object) ex.Message
+          });
+          this.CompleteConnect(DisconnectReason.AdapterNotFound);
+          return;
+        }
+        this.adapter = (object) vpnAdapter;
+        AdapterList.SetVpnAdapter(vpnAdapter);
+        Task.Factory.StartNew(new Action(new OpenVpnConnection.AdapterHandler() { adapter = vpnAdapter }.ApplyAdapter));
+      }
+      this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Connected));
+    }
+
+    void RaiseStateChanged(ConnectionStateChanged change)
+    {
+      EventHandlerT<ConnectionStateChanged> handler = this.StateChanged;
+      if (handler != null)
+        handler((object) this, new EventArgs<ConnectionStateChanged>(change));
     }
 
     static bool IsPortInUse(int port)

@@ -49,7 +49,7 @@ namespace ProcessCommands
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object ResolveString(int id)
 		{
-			return ResourceHost.ResourceStrings.dYKl4tHOG5(id);
+			return ResourceHost.ResourceStrings.GetString(id);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -228,7 +228,7 @@ namespace RegistryTools {
             return Calmedor.Common.OSVersionHelper.IsWindowsVistaOrGreater;
         }
         internal static object GetResourceString(int id) {
-            return ResourceHost.ResourceStrings.dYKl4tHOG5(id);
+            return ResourceHost.ResourceStrings.GetString(id);
         }
         internal static object OpenSubKeyWritable(object key, object name, bool writable) {
             return ((Microsoft.Win32.RegistryKey)key).OpenSubKey((string)name, writable);

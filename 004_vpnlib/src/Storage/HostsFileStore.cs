@@ -24,7 +24,7 @@ namespace Storage
             {
                 // The newline goes first so the new entry never joins the file's last line when
                 // that line has no trailing newline.
-                streamWriter.Write("{0}{1}{2}{3}", new object[]
+                streamWriter.Write("{0}{1} {2}{3}", new object[]
                 {
                     Environment.NewLine,
                     address,
@@ -123,7 +123,7 @@ namespace Storage
 
         private static string GetResourceString(int id)
         {
-            return ResourceStrings.dYKl4tHOG5(id);
+            return ResourceStrings.GetString(id);
         }
 
         private readonly string hostsFilePath;

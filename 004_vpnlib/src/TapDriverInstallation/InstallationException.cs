@@ -6,6 +6,12 @@ namespace TapDriverInstallation
     /// </summary>
     internal class InstallationException : System.Exception
     {
+        public InstallationException(ComLib.TAPDriverInstallationArgs installationArgs)
+            : base("The virtual network adapter driver must be installed.")
+        {
+            this.InstallationArgs = installationArgs;
+        }
+
         private ComLib.TAPDriverInstallationArgs installationArgs;
 
         public ComLib.TAPDriverInstallationArgs InstallationArgs

@@ -135,7 +135,7 @@ namespace TapDriverInstaller
 
             // Each id is the last space-separated token of a line after the first. For example,
             // "Adapter added {ABC}" yields "{ABC}". The comparison is exact and case-sensitive.
-            if (global::Diagnostics.NetworkProbe.xDfBYeTukY().Any(ni => ids.Contains(ni.Id)))
+            if (global::Diagnostics.NetworkProbe.GetAllNetworkInterfaces().Any(ni => ids.Contains(ni.Id)))
             {
                 return;
             }

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using ComLib;
-using dVeyD9cmvEpOCuVw2B;
+using NetworkAdapters;
 using Calmedor.Common;
 
 namespace TrafficMonitoring
@@ -109,8 +109,8 @@ namespace TrafficMonitoring
                 try
                 {
                     var value = default(TrafficSample);
-                    value.SetIn((ulong)adapter.z9oXDZBZDb());
-                    value.SetOut((ulong)adapter.zV1XxO0ri0());
+                    value.SetIn((ulong)adapter.GetBytesReceived());
+                    value.SetOut((ulong)adapter.GetBytesSent());
                     sample = value;
                     return true;
                 }

@@ -75,7 +75,7 @@ namespace TunnelStates
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object ResolveString(int id)
 		{
-			return ResourceHost.ResourceStrings.dYKl4tHOG5(id);
+			return ResourceHost.ResourceStrings.GetString(id);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -90,6 +90,14 @@ namespace TunnelStates
 		internal static void InitializeRuntime()
 		{
 			Bootstrap.BootstrapRunner.A9aIJmrzASucf();
+		}
+
+		/// <summary>
+		/// The code protector's per-instance hook: nothing to do outside the protected build.
+		/// </summary>
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void do6JTLG1Ps8cpB6y1Gn(object instance)
+		{
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -41,6 +41,48 @@ namespace VpnNetworking
 		}
 
         /// <summary>
+        /// Removes the default routes of every adapter but the given one, so traffic can only
+        /// leave through the VPN adapter; index 0 removes them all and blocks the network. Connect
+        /// is refused until ClearRoutes puts them back.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		public static void BindToInterface(uint vpnAdapterIndex)
+		{
+			lock (InstalledChainedAddressesLock)
+			{
+				SetCancelled(true);
+				UpdateInstalledChainedIPAddressesCollection(vpnAdapterIndex);
+			}
+		}
+
+        /// <summary>
+        /// Puts back the routes that BindToInterface removed, from memory or, after a restart,
+        /// from the saved file, then deletes the file and allows connecting again.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+		public static void ClearRoutes()
+		{
+			lock (InstalledChainedAddressesLock)
+			{
+				string path = GetOpenVPNConfigFilePath();
+				List<IpHelperNative.IpForwardRow> routes = installedChainedAddresses.Any() ? installedChainedAddresses.ToList() : ReadRoutesFromFile(path).ToList();
+				foreach (IpHelperNative.IpForwardRow route in routes)
+				{
+					IpHelperNative.IpForwardRow row = route;
+					int errorCode = IpHelperNative.CreateIpForwardEntry(ref row);
+					// Error 5010 means the route exists already.
+					if (errorCode != 0 && errorCode != 5010)
+					{
+						logger.Warn("Could not restore route on interface {0}: Win32 error code {1}", row.InterfaceIndex, errorCode);
+					}
+				}
+				installedChainedAddresses.Clear();
+				IOTools.SafeDelete(path);
+				SetCancelled(false);
+			}
+		}
+
+        /// <summary>
         /// The in-memory list is checked first. The saved file is read only when the list is empty,
         /// so routes removed before a restart still count.
         /// </summary>

@@ -17,7 +17,7 @@ using vpnlib.Network;
 
 namespace Vpn.Client
 {
-    partial class RasVpnConnection : i4svC8YkswSoppAOpv.IVpnConnection, IDisposable
+    partial class RasVpnConnection : VpnConnections.IVpnConnection, IDisposable
     {
         static readonly object Log;
         object connectionHandle;
@@ -116,7 +116,7 @@ namespace Vpn.Client
             LogWarning(Log, LookupString(2676), new object[] { GetErrorMessage(args), GetErrorCode(args) });
             ConnectionStateChanged change = new ConnectionStateChanged(ConnectionState.Disconnected);
             SetReason(
-                change, GetErrorCode(args) == 691 ? DisconnectReason.AuthenticationFailed : DisconnectReason.Unknown);
+                change, GetErrorCode(args) == 691 ? DisconnectReason.AuthFailed : DisconnectReason.Unknown);
             SetMessage(
                 change, GetErrorMessage(args));
             RaiseStateChanged(change);
@@ -220,6 +220,100 @@ namespace Vpn.Client
             return null;
         }
 
+        /// <summary>
+        /// Dials the phonebook entry of this connection's protocol through the adapter that reaches
+        /// its server; Connected or Disconnected follows from OnDialCompleted.
+        /// </summary>
+        public void Connect(NetworkCredential credential)
+        {
+            Phonebook phonebook = new Phonebook((string)phoneBookPath);
+            try
+            {
+                entry = GetEntryForProtocol(phonebook, protocol);
+            }
+            finally
+            {
+                DisposeObject(phonebook);
+            }
+            LogInfo(Log, "Dialling {0} as {1}", new object[] { GetEntryName(entry), GetUserName(credential) });
+            // The adapter that reaches the server carries the dial and becomes the DNS adapter.
+            object adapter = WrapDialer(GetServerAddress(entry));
+            RemoveAdapterEntry(adapter);
+            RasDialer rasDialer = new RasDialer();
+            SetPhoneBookPath(rasDialer, phoneBookPath);
+            SetEntryName(rasDialer, GetEntryName(entry));
+            SetCredentials(rasDialer, credential);
+            SetInterfaceIndex(rasDialer, (int)GetInterfaceIndex(adapter));
+            rasDialer.StateChanged += new EventHandler<StateChangedEventArgs>(OnDialerStateChanged);
+            rasDialer.DialCompleted += new EventHandler<DialCompletedEventArgs>(OnDialCompleted);
+            dialer = rasDialer;
+            connectionHandle = DialAsync2(rasDialer);
+        }
+
+        void OnDialCompleted(object sender, DialCompletedEventArgs args)
+        {
+            RasDialer rasDialer = (RasDialer)dialer;
+            dialer = null;
+            ReleaseDialer(ref rasDialer);
+            ConnectionStateChanged change = new ConnectionStateChanged(ConnectionState.Disconnected);
+            if (IsConnected(args))
+            {
+                // Found by entry name: the dial may complete before DialAsync2 has returned the handle.
+                RasConnection connection = RasConnection.GetActiveConnections().FirstOrDefault(MatchesEntryName);
+                try
+                {
+                    connectionHandle = GetHandle(connection);
+                    AttachConnection(true, connection);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    // The tunnel is up but its adapter can't be set up: it is hung up again.
+                    LogWarning(Log, ConcatStrings("Dial-up connection not attached: ", GetExceptionMessage(ex)), new object[0]);
+                    if (connection != null)
+                        HangUp2(connection);
+                    SetReason(change, DisconnectReason.AdapterNotFound);
+                    SetMessage(change, GetExceptionMessage(ex));
+                }
+            }
+            else if (IsTimedOut(args))
+                SetReason(change, DisconnectReason.TimeOut);
+            else if (GetAsyncError(args) != null)
+            {
+                SetReason(change, DisconnectReason.Error);
+                SetMessage(change, GetExceptionMessage(GetAsyncError(args)));
+            }
+            else
+                SetReason(change, DisconnectReason.User);
+            RaiseStateChanged(change);
+        }
+
+        /// <summary>
+        /// Stops a dial in progress and hangs up this instance's connection.
+        /// </summary>
+        public void Disconnect(bool manually)
+        {
+            SetRaisingEvents(watcher, false);
+            RasDialer rasDialer = (RasDialer)dialer;
+            dialer = null;
+            ReleaseDialer(ref rasDialer);
+            foreach (RasConnection connection in RasConnection.GetActiveConnections().Where(MatchesHandle))
+                HangUp2(connection);
+            ConnectionStateChanged change = new ConnectionStateChanged(ConnectionState.Disconnected);
+            SetReason(change, manually ? DisconnectReason.User : DisconnectReason.Unknown);
+            RaiseStateChanged(change);
+        }
+
+        public void Dispose()
+        {
+            SetRaisingEvents(watcher, false);
+            ((RasConnectionWatcher)watcher).Disconnected -= new EventHandler<RasConnectionEventArgs>(OnWatcherDisconnected);
+            DisposeComponent(watcher);
+            RasDialer rasDialer = (RasDialer)dialer;
+            dialer = null;
+            ReleaseDialer(ref rasDialer);
+        }
+
         void ReleaseDialer(ref RasDialer rasDialer)
         {
             RasDialer current = rasDialer;
@@ -269,7 +363,7 @@ namespace Vpn.Client
         internal static void DisposeObject(object value)
         { ((global::System.IDisposable)value).Dispose(); }
         internal static VPNProtocol GetProtocol(object rasEntry)
-        { return ((RASEntry)rasEntry).VpnProtocol(); }
+        { return ((RASEntry)rasEntry).VpnProtocol; }
         internal static object GetHandle(object connection)
         { return ((RasConnection)connection).Handle; }
         internal static void SetRaisingEvents(object connectionWatcher, bool enabled)
@@ -277,7 +371,7 @@ namespace Vpn.Client
         internal static object GetEntryForProtocol(object phonebook, VPNProtocol vpnProtocol)
         { return ((Phonebook)phonebook).FindEntry(vpnProtocol); }
         internal static object GetEntryValue(object rasEntry)
-        { return ((RASEntry)rasEntry).GetEntry(); }
+        { return ((RASEntry)rasEntry).GetEntry; }
         internal static object CloneEntry(object rasEntry)
         { return ((RasEntry)rasEntry).Clone(); }
         internal static bool RemoveEntry(object rasEntry)
@@ -297,7 +391,7 @@ namespace Vpn.Client
         internal static void HangUp2(object connection)
         { ((RasConnection)connection).HangUp(); }
         internal static object GetServerAddress(object rasEntry)
-        { return ((RASEntry)rasEntry).PhoneNumber(); }
+        { return ((RASEntry)rasEntry).PhoneNumber; }
         /// <summary>
         /// This looks up the network adapter for the given value, retrying as FindAdapterWithRetry
         /// does. It does not wrap a dialer.
@@ -363,7 +457,7 @@ namespace Vpn.Client
         internal static void CloseDialer(object adapter)
         { ((NetworkAdapters.NetworkAdapter)adapter).Refresh(); }
         internal static object GetEntryAddresses(object rasEntry)
-        { return ((RASEntry)rasEntry).DnsAddresses(); }
+        { return ((RASEntry)rasEntry).DnsAddresses; }
         internal static void SetServers(object adapter, object names)
         { ((NetworkAdapters.NetworkAdapter)adapter).ApplyNames((string[])names); }
         internal static object GetConnection(object args)

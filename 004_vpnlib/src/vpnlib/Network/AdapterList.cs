@@ -184,7 +184,7 @@ namespace vpnlib.Network
 		///</summary>
 		private static void CollectAdapters()
 		{
-			NetworkInterface[] allNetworkInterfaces = NetworkProbe.GetNetworkInterfaces();
+			NetworkInterface[] allNetworkInterfaces = NetworkProbe.GetAllNetworkInterfaces();
 			for (int i = 0; i < allNetworkInterfaces.Length; i++)
 			{
 				NetworkInterface networkInterface = allNetworkInterfaces[i];

@@ -11,5 +11,9 @@ namespace vpnlib.Network
     /// </summary>
     public class GetAdapterForTargetException : Exception
     {
+        public GetAdapterForTargetException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
     }
 }

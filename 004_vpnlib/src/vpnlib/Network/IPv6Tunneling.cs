@@ -28,7 +28,7 @@ namespace vpnlib.Network
 
 			config_base = new TunnelStateInfo();
 			config_base.TeredoType = GetResourceString(8140);
-			config_base.SixToFourState = GetResourceString(8140);
+			config_base.SixToFourServiceState = GetResourceString(8140);
 			config_base.IsatapState = GetResourceString(8140);
 
 			teredo_values = new[] { GetResourceString(8140), GetResourceString(8160), GetResourceString(8176), GetResourceString(8212), GetResourceString(8244), GetResourceString(8260) };
@@ -130,8 +130,8 @@ namespace vpnlib.Network
 
 			Task _6to4 = Task.Factory.StartNew(() =>
 			{
-				if (six_to_four_values.Contains(config.SixToFourState))
-					CommandRunner.RunAndCollectOutput(string.Format(GetResourceString(14108), config.SixToFourState));
+				if (six_to_four_values.Contains(config.SixToFourServiceState))
+					CommandRunner.RunAndCollectOutput(string.Format(GetResourceString(14108), config.SixToFourServiceState));
 			});
 
 			Task isatap = Task.Factory.StartNew(() =>
@@ -186,9 +186,9 @@ namespace vpnlib.Network
 				var _6to4 = Task.Factory.StartNew(() =>
 				{
 					var commandm3 = (string)CommandRunner.RunAndCollectOutput(GetResourceString(14378));
-					output.SixToFourState = ParseConfigLines(commandm3, six_to_four_values);
+					output.SixToFourServiceState = ParseConfigLines(commandm3, six_to_four_values);
 
-					if (output.SixToFourState == null)
+					if (output.SixToFourServiceState == null)
 					{
 						issues = true;
 						if (!string.IsNullOrWhiteSpace(commandm3))

@@ -42,7 +42,7 @@ namespace vpnlib.Network
         /// <summary>
         /// Enables the internet connection.
         /// </summary>
-        public static void EnableInternet() => RouteManager.ThjVt5TC9D();
+        public static void EnableInternet() => RouteManager.ClearRoutes();
 
         /// <summary>
         /// Ensures that the specified IPAddresses are no local IPs.
@@ -82,7 +82,7 @@ namespace vpnlib.Network
         public static void AddHostsEntry(string hostname, string ip)
         {
             var store = new HostsFileStore();
-            store.AppendEntry(hostname, ip);
+            store.AppendEntry(ip, hostname);
             // The resolver cache is flushed after every hosts-file change so the new mapping takes
             // effect right away rather than after cached lookups expire.
             IpHelperNative.DnsFlushResolverCache();
@@ -168,7 +168,7 @@ namespace vpnlib.Network
 
         private static string GetResourceString(int id)
         {
-            return (string)ResourceStrings.dYKl4tHOG5(id);
+            return (string)ResourceStrings.GetString(id);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace vpnlib.VPN
             }
             NetworkCredential credential = new NetworkCredential(connectOptions.Username, connectOptions.Password);
             IVpnConnection newConnection;
-            if (connectOptions.Protocol == VPNProtocol.OpenVPN)
+            if (connectOptions.Protocol == VPNProtocol.OPENVPN)
             {
                 OpenVpnConnection connection = new OpenVpnConnection();
                 // The action is stored so the same attempt can be run again through

@@ -263,7 +263,7 @@ namespace vpnlib.VPN
         /// </summary>
         private bool IsDnsLeakAvoidanceRequired
         {
-            get { return VPNConnection.Protocol != VPNProtocol.OpenVPN || !OSVersionHelper.IsWindowsVistaOrGreater; }
+            get { return VPNConnection.Protocol != VPNProtocol.OPENVPN || !OSVersionHelper.IsWindowsVistaOrGreater; }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -330,7 +330,7 @@ namespace vpnlib.VPN
 
             // Binding applies only to a connect started here and not to OpenVPN.
             if (Configuration.BindVPN && Configuration.LimitConnectionToVpn && !wasUpdatedExternally &&
-                VPNConnection.Protocol != VPNProtocol.OpenVPN)
+                VPNConnection.Protocol != VPNProtocol.OPENVPN)
             {
                 Log.Debug("Binding routes to the VPN adapter.");
                 RouteManager.BindToInterface(adapter.GetIndex());

@@ -73,7 +73,7 @@ namespace vpnlib.VPN.RAS
 				{
 					continue;
 				}
-				AddEntry(connectionName, (ProtocolSettings)GetProtocolKey(protocol), false);
+				AddEntry(connectionName, (EntryOption)GetProtocolKey(protocol), false);
 			}
 		}
 
@@ -88,7 +88,7 @@ namespace vpnlib.VPN.RAS
 		/// built again.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private void AddEntry(string entryName, ProtocolSettings settings, bool replace)
+		private void AddEntry(string entryName, EntryOption settings, bool replace)
 		{
 			// Matching ignores case under the current culture, so an entry differing only in case
 			// counts as present and is not added again.
@@ -185,7 +185,7 @@ namespace vpnlib.VPN.RAS
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object ResolveString(int id)
 		{
-			return ResourceHost.ResourceStrings.dYKl4tHOG5(id);
+			return ResourceHost.ResourceStrings.GetString(id);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -239,19 +239,19 @@ namespace vpnlib.VPN.RAS
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object GetEntryName(object b)
 		{
-			return ((global::ProtocolSettings)b).WHhr5g7Dal();
+			return ((global::ComLib.EntryOption)b).Server;
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static global::ComLib.VPNProtocol GetProtocol(object b)
 		{
-			return ((global::ProtocolSettings)b).jXSraY1iqY();
+			return ((global::ComLib.EntryOption)b).Protocol;
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void ApplyProtocol(object b, object c)
 		{
-			((RASEntry)b).UpdateAdvancedSettings((global::ProtocolSettings)c);
+			((RASEntry)b).UpdateAdvancedSettings((global::ComLib.EntryOption)c);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

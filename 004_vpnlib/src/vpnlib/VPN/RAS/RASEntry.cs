@@ -97,26 +97,26 @@ namespace vpnlib.VPN.RAS
 		/// Update credentials, authentication protocols and other
 		/// settings related to logging in
 		/// </summary>
-		internal void UpdateSecurity(FID1MuljMeQY66neUm.DialOptions auth, bool save_entry = true)
+		internal void UpdateSecurity(CredentialOptions auth, bool save_entry = true)
 		{
 			// auth setting
 			entry.Options.RequireChap = auth.RequireChap;
-			entry.Options.RequireMSEncryptedPassword = auth.RequireMSEncryptedPassword;
+			entry.Options.RequireMSEncryptedPassword = auth.RequireMSEncryptedPasswd;
 			entry.Options.RequireMSChap = auth.RequireMSChap;
 			entry.Options.RequireMSChap2 = auth.RequireMSChap2;
 
 			// whether to use a pre-shared key
-			if (auth.VpnProtocolType != JCPhk1TQVRLQOZ9aYR.TunnelKind.None)
+			if (auth.PreSharedKeyType != PreSharedKeyType.None)
 			{
-				// Any kind other than DemandDial or Router uses the client key.
+				// Any type other than DDM (demand dial) or Server (router) uses the client key.
 				var key_type = RasPreSharedKey.Client;
-				switch (auth.VpnProtocolType)
+				switch (auth.PreSharedKeyType)
 				{
-					case JCPhk1TQVRLQOZ9aYR.TunnelKind.DemandDial:
+					case PreSharedKeyType.DDM:
 						key_type = RasPreSharedKey.Demand;
 						break;
 
-					case JCPhk1TQVRLQOZ9aYR.TunnelKind.Router:
+					case PreSharedKeyType.Server:
 						key_type = RasPreSharedKey.Ddm;
 						break;
 				}
@@ -133,17 +133,17 @@ namespace vpnlib.VPN.RAS
 				Update();
 		}
 
-		internal void UpdateAdvancedSettings(a3GWsZM2rSCXPpTARo.ProtocolSettings settings)
+		internal void UpdateAdvancedSettings(EntryOption settings)
 		{
 			entry.RedialCount = settings.RedialCount;
 			entry.RedialPause = settings.RedialPause;
 			entry.VpnStrategy = RASHelper.ToRasStrategy(settings.Protocol);
-			entry.Options.RemoteDefaultGateway = settings.RemoteDefaultGateway;
+			entry.Options.RemoteDefaultGateway = settings.UseRemoteDefaultGateway;
 			// Redial on drop is always turned off here, whatever the settings hold.
 			entry.Options.ReconnectIfDropped = false;
 
-			if (settings.Credentials != null)
-				UpdateSecurity((FID1MuljMeQY66neUm.DialOptions) settings.Credentials, false);
+			if (settings.LoginCredentials != null)
+				UpdateSecurity(settings.LoginCredentials, false);
 
 			UpdateCommonProperties(false);
 			Update();

@@ -21,7 +21,7 @@ namespace vpnlib.VPN.RAS
             // IKEv2 replaces L2TP here: a Windows 7 or later system is never offered L2TP, and an
             // older one never IKEv2.
             if (OSVersionHelper.IsWindows7OrGreater)
-                yield return ComLib.VPNProtocol.IKEv2;
+                yield return ComLib.VPNProtocol.IKEV2;
             else
                 yield return ComLib.VPNProtocol.L2TP;
 
@@ -39,7 +39,7 @@ namespace vpnlib.VPN.RAS
             // exactly; any other value throws.
             switch (protocol)
             {
-                case ComLib.VPNProtocol.IKEv2:
+                case ComLib.VPNProtocol.IKEV2:
                     return RasVpnStrategy.IkeV2Only;
                 case ComLib.VPNProtocol.PPTP:
                     return RasVpnStrategy.PptpOnly;
@@ -65,7 +65,7 @@ namespace vpnlib.VPN.RAS
                 case RasVpnStrategy.SstpOnly:
                     return ComLib.VPNProtocol.SSTP;
                 case RasVpnStrategy.IkeV2Only:
-                    return ComLib.VPNProtocol.IKEv2;
+                    return ComLib.VPNProtocol.IKEV2;
 
                 default:
                     throw new NotSupportedException();
@@ -77,7 +77,7 @@ namespace vpnlib.VPN.RAS
             string vpnDeviceName;
             switch (protocol)
             {
-                case ComLib.VPNProtocol.IKEv2:
+                case ComLib.VPNProtocol.IKEV2:
                     // The looked-up text is matched as a substring, so a partial adapter name is
                     // enough.
                     vpnDeviceName = GetResourceValue(3098).ToLower();
@@ -112,7 +112,7 @@ namespace vpnlib.VPN.RAS
                     return GetResourceValue(3164);
                 case ComLib.VPNProtocol.L2TP:
                     return GetResourceValue(3192);
-                case ComLib.VPNProtocol.IKEv2:
+                case ComLib.VPNProtocol.IKEV2:
                     return GetResourceValue(3220);
                 case ComLib.VPNProtocol.SSTP:
                     return GetResourceValue(3250);
@@ -126,44 +126,44 @@ namespace vpnlib.VPN.RAS
         /// Builds the settings applied to every entry, then the dial options for the chosen
         /// protocol.
         /// </summary>
-        internal static ProtocolSettings BuildEntry(ComLib.VPNProtocol protocol)
+        internal static ComLib.EntryOption BuildEntry(ComLib.VPNProtocol protocol)
         {
-            var config = new ProtocolSettings();
-            config.BDwrZSqvtq(0);
-            config.JLRr3l1PaH(0);
-            config.scorKhTspD(true);
-            config.tB2r44KMqQ(GetResourceValue(3278));
+            var config = new ComLib.EntryOption();
+            config.RedialCount = 0;
+            config.RedialPause = 0;
+            config.UseRemoteDefaultGateway = true;
+            config.Server = GetResourceValue(3278);
 
             switch (protocol)
             {
-                case ComLib.VPNProtocol.IKEv2:
-                    config.RKkrFLZS94(ComLib.VPNProtocol.IKEv2);
+                case ComLib.VPNProtocol.IKEV2:
+                    config.Protocol = ComLib.VPNProtocol.IKEV2;
                     // IKEv2 gets default dial options; only L2TP sets the extra string and tunnel
                     // kind.
-                    config.AvwrIyg3W8(new DialOptions());
+                    config.LoginCredentials = new ComLib.CredentialOptions();
                     break;
                 case ComLib.VPNProtocol.PPTP:
-                    config.RKkrFLZS94(ComLib.VPNProtocol.PPTP);
-                    var pptpOptions = new DialOptions();
-                    pptpOptions.vjBrrkuS82(false);
-                    pptpOptions.DmWmsXbno(true);
-                    config.AvwrIyg3W8(pptpOptions);
+                    config.Protocol = ComLib.VPNProtocol.PPTP;
+                    var pptpOptions = new ComLib.CredentialOptions();
+                    pptpOptions.RequireMSChap = false;
+                    pptpOptions.RequireMSChap2 = true;
+                    config.LoginCredentials = pptpOptions;
                     break;
                 case ComLib.VPNProtocol.L2TP:
-                    config.RKkrFLZS94(ComLib.VPNProtocol.L2TP);
-                    var l2tpOptions = new DialOptions();
-                    l2tpOptions.vjBrrkuS82(false);
-                    l2tpOptions.DmWmsXbno(true);
-                    l2tpOptions.lIQ9v2Ygn(GetResourceValue(3312));
-                    l2tpOptions.ymvLHfeJr(TunnelKind.Vpn);
-                    config.AvwrIyg3W8(l2tpOptions);
+                    config.Protocol = ComLib.VPNProtocol.L2TP;
+                    var l2tpOptions = new ComLib.CredentialOptions();
+                    l2tpOptions.RequireMSChap = false;
+                    l2tpOptions.RequireMSChap2 = true;
+                    l2tpOptions.PreSharedKey = GetResourceValue(3312);
+                    l2tpOptions.PreSharedKeyType = ComLib.PreSharedKeyType.Client;
+                    config.LoginCredentials = l2tpOptions;
                     break;
                 case ComLib.VPNProtocol.SSTP:
-                    config.RKkrFLZS94(ComLib.VPNProtocol.SSTP);
-                    var sstpOptions = new DialOptions();
-                    sstpOptions.vjBrrkuS82(false);
-                    sstpOptions.DmWmsXbno(true);
-                    config.AvwrIyg3W8(sstpOptions);
+                    config.Protocol = ComLib.VPNProtocol.SSTP;
+                    var sstpOptions = new ComLib.CredentialOptions();
+                    sstpOptions.RequireMSChap = false;
+                    sstpOptions.RequireMSChap2 = true;
+                    config.LoginCredentials = sstpOptions;
                     break;
                 // An unmapped protocol returns null rather than throwing, so callers must check
                 // the result.
@@ -178,7 +178,7 @@ namespace vpnlib.VPN.RAS
         /// </summary>
         internal static string GetResourceValue(int id)
         {
-            return (string)ResourceHost.ResourceStrings.dYKl4tHOG5(id);
+            return (string)ResourceHost.ResourceStrings.GetString(id);
         }
     }
 }

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using Calmedor.Common;
+using ComLib;
+using Microsoft.Win32;
+using Models;
+using Storage;
+using TunnelStates;
+using vpnlib;
+using vpnlib.Network;
+using vpnlib.VPN.RAS;
+using Xunit;
+
+namespace Tests.Vpnlib
+{
+    /// <summary>vpnlib's jobs that run on this machine; hidden strings come from the tests' own ResourceStrings.txt.</summary>
+    public class VpnlibTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose()
+        {
+            IOTools.SafeDelete(folder);
+        }
+
+        [Fact]
+        public void AppDataFolderIsCreatedAndHoldsTheErrorReportBackup()
+        {
+            string app = Path.Combine(folder, "app");
+            Configuration.AppDataFolder = app;
+            Configuration.UserSettings = "settings";
+
+            Assert.True(Directory.Exists(Path.Combine(app, "BackupedExceptions")));
+            Assert.Equal("settings", SentryLogger.Me.OnGetUserSettings());
+            Assert.Throws<ArgumentNullException>(() => Configuration.AppDataFolder = null);
+        }
+
+        [Fact]
+        public void AdapterMtuIsWrittenToTheRegistryAndRemovedWhenNull()
+        {
+            Configuration.VPNAdapaterMTU = 1400;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VpnlibTests\Mtu\Adapter"))
+            {
+                Assert.Equal(1400, key.GetValue("MTU"));
+                Assert.Equal(0, key.GetValue("MTUBackup"));
+                Assert.Equal(2048, key.GetValue("WindowSize"));
+            }
+
+            Configuration.VPNAdapaterMTU = null;
+            Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VpnlibTests\Mtu\Adapter"));
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\VpnlibTests", false);
+        }
+
+        [Fact]
+        public void HostsFileStoreAppendsTaggedLinesAndRemovesOnlyTaggedOnes()
+        {
+            string hosts = Path.Combine(folder, "hosts");
+            File.WriteAllText(hosts, "127.0.0.1 localhost\n# vpn.test comment");
+            var store = new HostsFileStore(hosts);
+
+            store.AppendEntry("127.0.0.5", "vpn.test");
+            store.AppendEntry("127.0.0.6", "other.test");
+            Assert.Equal(new[] { "127.0.0.1 localhost", "# vpn.test comment", "127.0.0.5 vpn.test #vpnlib-test", "127.0.0.6 other.test #vpnlib-test" }, store.ReadLines());
+
+            Assert.Equal(1, store.RemoveEntriesContaining("vpn.test"));
+            Assert.Equal(new[] { "127.0.0.1 localhost", "# vpn.test comment", "127.0.0.6 other.test #vpnlib-test" }, store.ReadLines());
+            Assert.Equal(1, store.RemoveEntriesEndingWith());
+            Assert.Equal(new[] { "127.0.0.1 localhost", "# vpn.test comment" }, store.ReadLines());
+        }
+
+        [Fact]
+        public void PhonebookPreparesOneEntryAProtocolAndKeepsUpdates()
+        {
+            string path = Path.Combine(folder, "rasphone.pbk");
+            using (var phonebook = new Phonebook(path))
+            {
+                phonebook.Prepare();
+                phonebook.Prepare();
+            }
+
+            using (var phonebook = new Phonebook(path))
+            {
+                List<RASEntry> entries = phonebook.GetEntries().ToList();
+                Assert.Equal(new[] { "Test L2TP", "Test PPTP" }, entries.Select(e => e.EntryName));
+                Assert.Equal(new[] { VPNProtocol.L2TP, VPNProtocol.PPTP }, entries.Select(e => e.VpnProtocol).ToArray());
+                DotRas.RasEntry l2tp = entries[0].GetEntry;
+                Assert.Equal("127.0.0.1", l2tp.PhoneNumber);
+                Assert.Equal("WAN Miniport (L2TP)", l2tp.Device.Name);
+                Assert.True(l2tp.Options.RequireMSChap2 && l2tp.Options.UsePreSharedKey && l2tp.Options.RemoteDefaultGateway);
+                Assert.False(l2tp.Options.ReconnectIfDropped || l2tp.NetworkProtocols.IPv6);
+                Assert.False(entries[1].GetEntry.Options.UsePreSharedKey);
+
+                entries[1].UpdateServer("localhost");
+                entries[1].UpdateDNS(new[] { IPAddress.Parse("127.0.0.2") });
+                Assert.Throws<ArgumentException>(() => entries[1].UpdateDNS(new[] { IPAddress.Parse("fe80::1") }));
+            }
+
+            using (var phonebook = new Phonebook(path))
+            {
+                RASEntry pptp = phonebook.GetEntries().Single(e => e.VpnProtocol == VPNProtocol.PPTP);
+                Assert.Equal("localhost", pptp.PhoneNumber);
+                Assert.Equal(new[] { IPAddress.Parse("127.0.0.2"), null }, pptp.DnsAddresses);
+            }
+        }
+
+        [Fact]
+        public void PhonebookRefusesARelativePathAndAMissingFolder()
+        {
+            Assert.Throws<ArgumentException>(() => new Phonebook("rasphone.pbk"));
+            Assert.Throws<DirectoryNotFoundException>(() => new Phonebook(Path.Combine(folder, "missing", "rasphone.pbk")));
+            Assert.Throws<ArgumentNullException>(() => new Phonebook(null));
+        }
+
+        [Fact]
+        public void RestoreSavedDnsReadsTheSavedFileAndDeletesIt()
+        {
+            Configuration.AppDataFolder = folder;
+            string saved = Path.Combine(folder, "dnsserv.dat");
+            JsonHelpers.SerializeToFile(new List<HostEntry> { new HostEntry { Id = "{no-such-adapter}", Name = "eth", DnsServers = new[] { "127.0.0.4" } } }, saved);
+            AdapterList.RestoreSavedDNS();
+            Assert.False(File.Exists(saved));
+
+            File.WriteAllText(saved, "{ not json");
+            AdapterList.RestoreSavedDNS();
+            Assert.False(File.Exists(saved));
+        }
+
+        [Fact]
+        public void ParseConfigLinesPicksTheAllowedValue()
+        {
+            string[] allowed = { "default", "enabled", "disabled" };
+            Assert.Equal("enabled", IPv6Tunneling.ParseConfigLines("Querying\nGroup Policy : n/a\n6to4 Service State : enabled extra\n", allowed));
+            Assert.Null(IPv6Tunneling.ParseConfigLines("Type : other\nTime : 10:00 disabled\n", allowed));
+        }
+
+        [Fact]
+        public void TunnelStateInfoRoundTripsUnderItsJsonNames()
+        {
+            var state = new TunnelStateInfo { TeredoType = "client", SixToFourServiceState = "enabled", IsatapState = "disabled" };
+            string json = JsonHelpers.SerializeToString(state);
+            Assert.Equal("{\"TeredoType\":\"client\",\"SixToFourServiceState\":\"enabled\",\"ISATAPState\":\"disabled\"}", json);
+            TunnelStateInfo back = JsonHelpers.DeserializeFromStream<TunnelStateInfo>(new MemoryStream(JsonHelpers.SerializeToBytes(state)));
+            Assert.Equal(new[] { "client", "enabled", "disabled" }, new[] { back.TeredoType, back.SixToFourServiceState, back.IsatapState });
+        }
+
+        [Fact]
+        public void CommandRunnerReturnsOutputLogsFailuresAndRethrowsStartErrors()
+        {
+            const string runner = "/tmp/vpnlib-tests/run";
+            IOTools.SafeDelete(runner);
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => ProcessCommands.CommandRunner.RunAndCollectOutput("-c \"echo never\""));
+
+            Directory.CreateDirectory(Path.GetDirectoryName(runner));
+            File.Copy("/bin/sh", runner);
+            string log = Path.Combine(folder, "vpnlib.log");
+            LoggerWorker.Init(log, LogLevel.Debug);
+            try
+            {
+                Assert.Equal("out", ProcessCommands.CommandRunner.RunAndCollectOutput("-c \"echo out\""));
+                Assert.Equal("failed", ProcessCommands.CommandRunner.RunAndCollectOutput("-c \"echo failed; exit 3\""));
+                string[] lines = Tests.Calmedor.LoggingTests.WaitForLines(log, l => l.Length > 0);
+                Assert.Contains(lines, l => l.EndsWith("[Warning] [Vpnlib] [CommandRunner] exit code 3 for -c \"echo failed; exit 3\": failed"));
+            }
+            finally
+            {
+                LoggerWorker.Dispose();
+                IOTools.SafeDelete(Path.GetDirectoryName(runner));
+            }
+        }
+
+        [Fact]
+        public void CheckForExistingRasConnectionWithNoActiveConnectionIsFalse()
+        {
+            string path = Path.Combine(folder, "rasphone.pbk");
+            using (var phonebook = new Phonebook(path))
+            {
+                phonebook.Prepare();
+            }
+            using (var connection = new vpnlib.VPN.Connection())
+            {
+                Assert.False(connection.CheckforExistingRASConnection(path));
+                Assert.Equal(ConnectionState.Disconnected, connection.State);
+            }
+        }
+    }
+}
