@@ -23,6 +23,8 @@ namespace Tests.Vpnlib
 
         public void Dispose()
         {
+            // The error reporter keeps writing its backups to the app data folder: point it at one that stays.
+            Configuration.AppDataFolder = Path.Combine(Path.GetTempPath(), "vpnlib-tests");
             IOTools.SafeDelete(folder);
         }
 
