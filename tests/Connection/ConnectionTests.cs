@@ -140,13 +140,19 @@ namespace Tests.ConnectionJobs
             Assert.Contains("management-hold", File.ReadAllText(client.Item2));
             Assert.Contains("remote 127.0.0.1 " + peer.Port, File.ReadAllText(client.Item2));
 
+            ExpectUserDisconnect();
+            Assert.False(File.Exists(client.Item2));
+        }
+
+        private void ExpectUserDisconnect()
+        {
             connection.Disconnect(true);
 
+            Assert.Equal(ConnectionState.Disconnecting, Next().NewState);
             ConnectionStateChanged change = Next();
             Assert.Equal(ConnectionState.Disconnected, change.NewState);
             Assert.Equal(DisconnectReason.User, change.Reason);
             Assert.Null(Client());
-            Assert.False(File.Exists(client.Item2));
         }
 
         [Fact]
@@ -223,6 +229,34 @@ namespace Tests.ConnectionJobs
             ConnectionStateChanged change;
             Assert.False(changes.TryTake(out change, 3500));
             Assert.Null(Client());
+        }
+
+        [Fact]
+        public void WithTheReconnectSwitchOnDisconnectEndsInDisconnectedWhenConnectedAndBetweenAttempts()
+        {
+            Configuration.ReconnectIfConnectionDrops = true;
+            ConnectAndExpectConnected(peer.Config("null"));
+
+            ExpectUserDisconnect();
+            ConnectionStateChanged change;
+            Assert.False(changes.TryTake(out change, 3500), "reconnected after the user's disconnect");
+
+            // With the peer gone, the first attempt times out and the watcher pauses before the next.
+            ConnectAndExpectConnected(peer.Config("null"));
+            peer.Stop();
+            try
+            {
+                Assert.Equal(ConnectionState.Disconnected, Next().NewState);
+                Assert.Equal(ConnectionState.Connecting, Next().NewState);
+                Assert.Equal(ConnectionState.Connecting, Next().NewState);
+                Assert.Null(Client());
+                ExpectUserDisconnect();
+            }
+            finally
+            {
+                peer.Start();
+            }
+            ConnectAndExpectConnected(peer.Config("null"));
         }
 
         [Fact]

@@ -222,6 +222,9 @@ namespace OpenVpnClient
     {
       if (this.disconnectReason == DisconnectReason.None)
         this.disconnectReason = manually ? DisconnectReason.User : DisconnectReason.Unknown;
+      // With no process, as between reconnect attempts, no exit handler will report the end.
+      if (this.connectionInfo == null)
+        this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected) { Reason = manually ? DisconnectReason.User : DisconnectReason.Unknown });
       this.DisconnectCore(true);
     }
 

@@ -197,8 +197,9 @@ namespace vpnlib.VPN
             StopNetworkWatcher(networkWatcher);
             switch (State)
             {
-                // A failed attempt restores the registry entry that was disabled when Connecting
-                // began.
+                // A failed or closed attempt restores the registry entry that was disabled when
+                // Connecting began.
+                case ConnectionState.Disconnecting:
                 case ConnectionState.Connecting:
                     SetRegistryEntry(true);
                     break;
@@ -371,12 +372,14 @@ namespace vpnlib.VPN
         {
             _listenerWatcher.Stop();
             // With no tunnel object, State is set directly and StateChanged is not raised. Invalid
-            // and Disconnected are left untouched.
+            // and Disconnected are left untouched. Disconnecting keeps the tunnel's Disconnected
+            // from being taken for a drop.
             if (State != ConnectionState.Invalid && State != ConnectionState.Disconnected)
             {
                 IVpnConnection vpnConnection = VPNConnection;
                 if (vpnConnection != null)
                 {
+                    OnStateChanged(new ConnectionStateChanged(ConnectionState.Disconnecting));
                     vpnConnection.Disconnect(manually);
                 }
                 else
