@@ -1,19 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 
 namespace Calmedor.Localization
 {
     /// <summary>
-    /// The texts of the user interface in one language, for code (<c>Dynamic[key]</c>) and for XAML bindings to
-    /// <c>Dynamic</c>. A language's table is the file Lang.&lt;language&gt;.txt beside the program, one entry a line:
-    /// the key, '=', the text. A language without a table falls back to English; a key without a text reads as the key.
+    /// The texts of the user interface in one language, read as <c>Dynamic[key]</c>. A language's table is the
+    /// file Lang.&lt;language&gt;.txt beside the program, one entry a line: the key, '=', the text. A language without a table falls back to English; a key without a text reads as the key.
     /// </summary>
     public static class XamlLocalization
     {
-        public const string FallbackLanguage = "en";
-
         public static LocalizedTexts Dynamic { get; } = new LocalizedTexts();
 
         public static void Set(string language)
@@ -21,7 +17,7 @@ namespace Calmedor.Localization
             string folder = Path.GetDirectoryName(typeof(XamlLocalization).Assembly.Location);
             string file = Path.Combine(folder, "Lang." + language + ".txt");
             if (!File.Exists(file))
-                file = Path.Combine(folder, "Lang." + FallbackLanguage + ".txt");
+                file = Path.Combine(folder, "Lang.en.txt");
             var texts = new Dictionary<string, string>(StringComparer.Ordinal);
             if (File.Exists(file))
             {
@@ -36,11 +32,9 @@ namespace Calmedor.Localization
         }
     }
 
-    public class LocalizedTexts : INotifyPropertyChanged
+    public class LocalizedTexts
     {
-        private volatile Dictionary<string, string> texts = new Dictionary<string, string>();
-
-        public event PropertyChangedEventHandler PropertyChanged;
+        private Dictionary<string, string> texts = new Dictionary<string, string>();
 
         public object this[string key]
         {
@@ -54,9 +48,6 @@ namespace Calmedor.Localization
         internal void Replace(Dictionary<string, string> newTexts)
         {
             texts = newTexts;
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-                handler(this, new PropertyChangedEventArgs("Item[]"));
         }
     }
 }

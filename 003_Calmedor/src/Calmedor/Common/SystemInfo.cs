@@ -5,7 +5,7 @@ namespace Calmedor.Common
     public static class SystemInfo
     {
         /// <summary>
-        /// The operating system's name and version with the process bitness, e.g. "Microsoft Windows NT 6.1.7601 Service Pack 1 (x64)".
+        /// The operating system's name, version and bitness, e.g. "Microsoft Windows NT 6.1.7601 Service Pack 1 (x64)".
         /// </summary>
         public static string GetOSVersion()
         {
