@@ -220,11 +220,12 @@ namespace OpenVpnClient
 
     public void Disconnect(bool manually)
     {
+      DisconnectReason reason = manually ? DisconnectReason.User : DisconnectReason.Unknown;
       if (this.disconnectReason == DisconnectReason.None)
-        this.disconnectReason = manually ? DisconnectReason.User : DisconnectReason.Unknown;
+        this.disconnectReason = reason;
       // With no process, as between reconnect attempts, no exit handler will report the end.
       if (this.connectionInfo == null)
-        this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected) { Reason = manually ? DisconnectReason.User : DisconnectReason.Unknown });
+        this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected) { Reason = reason });
       this.DisconnectCore(true);
     }
 
