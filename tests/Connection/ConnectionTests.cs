@@ -149,9 +149,15 @@ namespace Tests.ConnectionJobs
             connection.Disconnect(true);
 
             Assert.Equal(ConnectionState.Disconnecting, Next().NewState);
+            ExpectDisconnected(DisconnectReason.User);
+        }
+
+        /// <summary>The next change is Disconnected with the reason, and no openvpn process is left.</summary>
+        private void ExpectDisconnected(DisconnectReason reason)
+        {
             ConnectionStateChanged change = Next();
             Assert.Equal(ConnectionState.Disconnected, change.NewState);
-            Assert.Equal(DisconnectReason.User, change.Reason);
+            Assert.Equal(reason, change.Reason);
             Assert.Null(Client());
         }
 
@@ -162,10 +168,7 @@ namespace Tests.ConnectionJobs
             peer.Stop();
             try
             {
-                ConnectionStateChanged change = Next();
-                Assert.Equal(ConnectionState.Disconnected, change.NewState);
-                Assert.Equal(DisconnectReason.Error, change.Reason);
-                Assert.Null(Client());
+                ExpectDisconnected(DisconnectReason.Error);
             }
             finally
             {
@@ -282,9 +285,7 @@ namespace Tests.ConnectionJobs
             Assert.Equal(expected.Filename, args.Filename);
             Assert.Equal(expected.Args, args.Args);
             Assert.Equal(ConnectionState.Connecting, Next().NewState);
-            ConnectionStateChanged change = Next();
-            Assert.Equal(ConnectionState.Disconnected, change.NewState);
-            Assert.Equal(DisconnectReason.Error, change.Reason);
+            ExpectDisconnected(DisconnectReason.Error);
         }
 
         [Fact]
@@ -293,10 +294,7 @@ namespace Tests.ConnectionJobs
             Connect(peer.Config("null", "no-such-option 1"));
 
             Assert.Equal(ConnectionState.Connecting, Next().NewState);
-            ConnectionStateChanged change = Next();
-            Assert.Equal(ConnectionState.Disconnected, change.NewState);
-            Assert.Equal(DisconnectReason.Error, change.Reason);
-            Assert.Null(Client());
+            ExpectDisconnected(DisconnectReason.Error);
         }
 
         [Fact]
@@ -309,9 +307,7 @@ namespace Tests.ConnectionJobs
             Assert.Throws<GetAdapterForTargetException>(() => Connect(null, VPNProtocol.PPTP, path));
 
             Assert.Equal(ConnectionState.Connecting, Next().NewState);
-            ConnectionStateChanged change = Next();
-            Assert.Equal(ConnectionState.Disconnected, change.NewState);
-            Assert.Equal(DisconnectReason.AdapterNotFound, change.Reason);
+            ExpectDisconnected(DisconnectReason.AdapterNotFound);
         }
     }
 }
