@@ -19,6 +19,7 @@ using System.Globalization;
 using System.ServiceProcess;
 using System.Text;
 using System.Runtime.Serialization.Json;
+using System.Security.Cryptography.X509Certificates;
 using App.Security;
 using M6rGMZXBNmvuQqZ649;
 using FhQevcVrwhdl8WYfsG;
@@ -153,6 +154,11 @@ namespace PRBoLtbUCrXBMmNwmn
                     if (error)
                         throw new Exception(LookupString(3174));
 
+                    // The installer is started only when it is signed with this updater's own certificate.
+                    X509Certificate2 signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(Assembly.GetExecutingAssembly().Location));
+                    if (!CodeSignatureChecker.VerifyCertificate(savePath, signer.Subject, signer.Thumbprint))
+                        throw new Exception(LookupString(3174));
+
                     Process.Start(savePath);
                 }
                 catch (Exception)
@@ -246,6 +252,9 @@ namespace PRBoLtbUCrXBMmNwmn
             }
             string expectedSigner = root.XPathSelectElement(string.Format(LookupString(1104), platform)).Value;
             string expectedThumbprint = root.XPathSelectElement(string.Format(LookupString(1138), platform)).Value;
+            // The manifest names the signer, but only the one that signed this updater is accepted.
+            if (!CodeSignatureChecker.VerifyCertificate(Assembly.GetExecutingAssembly().Location, expectedSigner, expectedThumbprint))
+                throw new UpdateException(LookupString(1832));
 
             string savePath = Path.Combine(Path.GetTempPath(), LookupString(1172));
             string path = Path.GetFullPath(Path.GetDirectoryName(savePath) + LookupString(1198));
@@ -331,7 +340,10 @@ namespace PRBoLtbUCrXBMmNwmn
                 string relativePath = ReplaceFirst(Path.GetFullPath(newFile), path, null).Trim('\\');
                 string targetFile = Path.Combine(clientDirectory, relativePath);
 
-                if (filesToVerify.Contains(relativePath) && !CodeSignatureChecker.VerifyCertificate(newFile, expectedSigner, expectedThumbprint))
+                // Every program file and library is checked, not only the main programs.
+                string extension = Path.GetExtension(relativePath).ToLowerInvariant();
+                bool isProgramFile = filesToVerify.Contains(relativePath) || extension == ".exe" || extension == ".dll";
+                if (isProgramFile && !CodeSignatureChecker.VerifyCertificate(newFile, expectedSigner, expectedThumbprint))
                     throw new UpdateException(LookupString(1832));
 
                 bool locked = false;
@@ -409,8 +421,10 @@ namespace PRBoLtbUCrXBMmNwmn
                 }
             }
 
-            foreach (string backupFile in backupFiles)
-                IOTools.SafeDelete(backupFile);
+            // After a failed update a backup that could not be moved back is kept.
+            if (!failed)
+                foreach (string backupFile in backupFiles)
+                    IOTools.SafeDelete(backupFile);
 
             if (failed)
                 throw new UpdateException(LookupString(2340));
