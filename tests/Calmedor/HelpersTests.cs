@@ -47,6 +47,13 @@ namespace Tests.Calmedor
             Assert.Equal(3, run.ExitCode);
             Assert.Equal("out" + Environment.NewLine + Environment.NewLine + "err", run.Output);
 
+            // More on stderr than a pipe holds, written before stdout closes.
+            ProcessRunOutput noisy = null;
+            var runner = new System.Threading.Thread(() => noisy = ProcessUtils.Run("sh", "-c \"yes err | head -n 50000 >&2; echo out\"")) { IsBackground = true };
+            runner.Start();
+            Assert.True(runner.Join(10000), "the run hangs");
+            Assert.StartsWith("out" + Environment.NewLine + Environment.NewLine + "err", noisy.Output);
+
             ProcessRunOutput missing = ProcessUtils.Run("no-such-program-" + Guid.NewGuid().ToString("N"), "");
             Assert.NotNull(missing.Exception);
             Assert.Equal(string.Empty, missing.Output);

@@ -51,6 +51,12 @@ namespace Tests.Calmedor
             Assert.EndsWith(" [Warning] [Svc] [Worker] literal {braces}", lines[1]);
             Assert.EndsWith(" [Error] [Svc] [Worker] last", lines[2]);
             Assert.True(DateTime.TryParse(lines[0].Substring(0, lines[0].IndexOf(" [")), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _));
+
+            // Dispose writes out what is still queued before it closes the file.
+            for (int i = 0; i < 200; i++)
+                log.Info("burst {0}", i);
+            LoggerWorker.Dispose();
+            Assert.Equal(203, File.ReadAllLines(path).Length);
             Assert.Throws<ArgumentException>(() => LoggerWorker.Init("relative.log", LogLevel.Info));
         }
 

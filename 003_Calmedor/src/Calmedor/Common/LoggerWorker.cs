@@ -72,7 +72,8 @@ namespace Calmedor.Common
             WorkerQueue = new ConcurrentQueue<LogEntry>();
             WorkerCancellationTokenSource = new CancellationTokenSource();
 
-            Task.Factory.StartNew(WorkerRoutine, WorkerCancellationTokenSource.Token);
+            // Started without the token, so a logger disposed at once still writes what was queued.
+            WorkerTask = Task.Factory.StartNew(WorkerRoutine);
         }
 
 
@@ -112,11 +113,12 @@ namespace Calmedor.Common
                 }
                 catch (Exception ex)
                 {
-                    // Cancellation or disposal of the event during shutdown ends the worker
-                    // quietly; any other failure is rethrown.
-                    if (ex is ObjectDisposedException || ex is OperationCanceledException)
+                    // Cancellation during shutdown ends the worker quietly once the queue is
+                    // written out; any other failure is rethrown.
+                    if (!(ex is ObjectDisposedException || ex is OperationCanceledException))
+                        throw;
+                    if (WorkerQueue.IsEmpty)
                         return;
-                    throw;
                 }
 
                 LogEntry entry;
@@ -173,26 +175,33 @@ namespace Calmedor.Common
 
         public static void LogMessage(LogEntry entry)
         {
-            if (globalLogger == null)
-                return;
+            // The lock keeps Dispose from running between the checks and the queueing.
+            lock (SyncRoot)
+            {
+                if (globalLogger == null)
+                    return;
 
-            // Entries whose level is below the configured minimum are dropped before queueing.
-            if (globalLogger.isDisposed || (int)globalLogger.finalLogLevel > (int)entry.Level)
-                return;
-            
-            globalLogger.InternalWriteLog(entry);
+                // Entries whose level is below the configured minimum are dropped before queueing.
+                if (globalLogger.isDisposed || (int)globalLogger.finalLogLevel > (int)entry.Level)
+                    return;
+
+                globalLogger.InternalWriteLog(entry);
+            }
         }
         #endregion
 
         #region Dispose
         public static void Dispose()
         {
-            if (globalLogger == null)
-                return;
-            if (globalLogger.isDisposed)
-                return;
-            ((IDisposable)globalLogger).Dispose();
-            globalLogger = null;
+            lock (SyncRoot)
+            {
+                if (globalLogger == null)
+                    return;
+                if (globalLogger.isDisposed)
+                    return;
+                ((IDisposable)globalLogger).Dispose();
+                globalLogger = null;
+            }
         }
 
         void IDisposable.Dispose()
@@ -207,8 +216,10 @@ namespace Calmedor.Common
                 // Set first so LogMessage stops queueing before the resources below are released.
                 isDisposed = true;
 
-                // Cancelling wakes the worker from its wait so it can exit.
+                // Cancelling wakes the worker from its wait so it can exit; the writer is released
+                // only once the worker has written out the queue and ended.
                 WorkerCancellationTokenSource.Cancel();
+                WorkerTask.Wait();
 
                 SourceWriter.Dispose();
 
@@ -221,12 +232,14 @@ namespace Calmedor.Common
 
         #region Fields
         static LoggerWorker globalLogger;
+        static readonly object SyncRoot = new object();
 
         readonly StreamWriter SourceWriter;
 
         readonly ConcurrentQueue<LogEntry> WorkerQueue;
         readonly ManualResetEventSlim WorkerStopEvent;
         readonly CancellationTokenSource WorkerCancellationTokenSource;
+        readonly Task WorkerTask;
 
         readonly LogLevel finalLogLevel;
         bool isDisposed;

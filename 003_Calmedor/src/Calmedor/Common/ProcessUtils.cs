@@ -41,8 +41,10 @@ namespace Calmedor.Common
                     ps.Start();
 
                     // Joins stdout, a newline, then stderr and trims the result, so two empty
-                    // streams give an empty string.
-                    pro.Output = (ps.StandardOutput.ReadToEnd() + Environment.NewLine + ps.StandardError.ReadToEnd()).Trim();
+                    // streams give an empty string. Stderr is read alongside, so neither pipe can
+                    // fill up while the other is read.
+                    var error = ps.StandardError.ReadToEndAsync();
+                    pro.Output = (ps.StandardOutput.ReadToEnd() + Environment.NewLine + error.Result).Trim();
 
                     // ExitCode can only be read after the process has exited.
                     ps.WaitForExit();

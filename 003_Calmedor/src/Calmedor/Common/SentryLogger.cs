@@ -40,6 +40,8 @@ namespace Calmedor.Common
 
         private static SentryLogger me;
 
+        private static readonly object meLock = new object();
+
         private static Dictionary<string, string> commonTags;
 
         /// <summary>
@@ -59,7 +61,15 @@ namespace Calmedor.Common
         /// <summary>
         /// Gets the instance of SentryLogger.
         /// </summary>
-        public static SentryLogger Me => me ?? (me = new SentryLogger());
+        public static SentryLogger Me
+        {
+            get
+            {
+                // Locked, so two first callers share one instance.
+                lock (meLock)
+                    return me ?? (me = new SentryLogger());
+            }
+        }
 
         private Func<string> onGetUserSettings;
 
@@ -241,7 +251,7 @@ namespace Calmedor.Common
             };
 
             addTag("AppVersion", () => Assembly.GetAssembly(typeof(SentryLogger)).GetName().Version.ToString());
-            addTag("DotNetVersion", () => Environment.OSVersion.Version.ToString());
+            addTag("DotNetVersion", () => Environment.Version.ToString());
             addTag("DotNetCommonLanguageRuntime", RuntimeEnvironment.GetSystemVersion);
             addTag("VpnEnv", () =>
             {
