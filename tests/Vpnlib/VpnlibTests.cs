@@ -3,11 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Threading;
 using Calmedor.Common;
 using ComLib;
 using Microsoft.Win32;
 using Models;
 using Storage;
+using TapDriverInstaller;
 using TunnelStates;
 using vpnlib;
 using vpnlib.Network;
@@ -171,6 +175,53 @@ namespace Tests.Vpnlib
                 LoggerWorker.Dispose();
                 IOTools.SafeDelete(Path.GetDirectoryName(runner));
             }
+        }
+
+        [Fact]
+        public void ManagementCommandIsSentWithOneLineBreak()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var session = new Networking.TcpSession("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (TcpClient management = listener.AcceptTcpClient())
+                {
+                    session.SendCommand("hold release");
+                    session.Disconnect();
+                    Assert.Equal("hold release\r\n", new StreamReader(management.GetStream()).ReadToEnd());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void DriverInstallerReadsAllTheHelpersOutput()
+        {
+            // Helpers that write more to stderr and stdout than a pipe holds, then a line ending in an adapter id.
+            Func<string, string, string> helper = (name, adapterId) =>
+            {
+                string path = Path.Combine(folder, name);
+                File.WriteAllText(path, "#!/bin/sh\nyes e | head -n 50000 >&2\nyes o | head -n 50000\necho \"added " + adapterId + "\"\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + path).WaitForExit();
+                return path;
+            };
+            string registering = helper("register", NetworkInterface.GetAllNetworkInterfaces()[0].Id);
+            string failing = helper("fail", "{none}");
+            Exception registered = new Exception("not run"), refused = null;
+            var installs = new Thread(() =>
+            {
+                registered = Record.Exception(() => new DriverInstaller(registering, failing, "tap.inf").Install());
+                refused = Record.Exception(() => new DriverInstaller(failing, failing, "tap.inf").Install());
+            }) { IsBackground = true };
+            installs.Start();
+
+            Assert.True(installs.Join(20000), "an install hangs");
+            Assert.Null(registered);
+            Assert.StartsWith("Driver installation failed. Exit code: 0", refused.Message);
         }
 
         [Fact]

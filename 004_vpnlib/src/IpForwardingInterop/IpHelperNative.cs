@@ -15,7 +15,7 @@ namespace IpForwardingInterop
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "GetIpForwardTable")]
 		public static extern int GetIpForwardTable(System.IntPtr table, ref int size, bool order);
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "GetBestInterface")]
-		public static extern int GetBestInterface(ref uint destination, out int interfaceIndex);
+		public static extern int GetBestInterface(uint destination, out int interfaceIndex);
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "FlushIpNetTable")]
 		public static extern uint FlushIpNetTable(uint interfaceIndex);
 		[System.Runtime.InteropServices.DllImport("dnsapi.dll", EntryPoint = "DnsFlushResolverCache")]

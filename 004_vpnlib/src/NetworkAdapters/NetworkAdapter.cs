@@ -197,13 +197,12 @@ namespace NetworkAdapters
 					ipAddress = p.AddressList[0];
 				}
 
-				// GetBestInterface takes the address as a UInt32 built from the reversed address
-				// bytes, so the byte order must match what the native call expects; changing the
-				// reversal changes which interface is chosen.
-				var addr = BitConverter.ToUInt32((from x in ipAddress.GetAddressBytes().Reverse() select x).ToArray(), 0);
+				// GetBestInterface takes the address by value in network byte order: the address
+				// bytes as they are, read as a UInt32.
+				var addr = BitConverter.ToUInt32(ipAddress.GetAddressBytes(), 0);
 
 				int index;
-				var i = IpHelperNative.GetBestInterface(ref addr, out index);
+				var i = IpHelperNative.GetBestInterface(addr, out index);
 				if (i != 0)
 				{
 					_logger.Error("Win32Error: {0}", i);
@@ -373,9 +372,18 @@ namespace NetworkAdapters
 
 		private static ManagementObject FindWin32Config(string className, Func<ManagementObject, bool> c)
 		{
-			var managementClass = new ManagementClass(className);
-			return managementClass.GetInstances()
-				.Cast<ManagementObject>().FirstOrDefault(c);
+			using (var managementClass = new ManagementClass(className))
+			using (var instances = managementClass.GetInstances())
+			{
+				// Only the match is handed on; every other instance is released here.
+				foreach (ManagementObject instance in instances)
+				{
+					if (c(instance))
+						return instance;
+					instance.Dispose();
+				}
+				return null;
+			}
 		}
 
 		/// <summary>
@@ -409,8 +417,9 @@ namespace NetworkAdapters
 			{
 				return _adapterfinder();
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				_logger.Warn("network adapter configuration lookup failed: {0}", e.Message);
 				return null;
 			}
 		}

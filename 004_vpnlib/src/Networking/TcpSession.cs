@@ -23,7 +23,7 @@ namespace Networking
 		{
 			if (_tcpClient.Connected)
 			{
-				byte[] data = Encoding.ASCII.GetBytes(message.Replace(Environment.NewLine, "\r\n\r\n"));
+				byte[] data = Encoding.ASCII.GetBytes(message.Replace(Environment.NewLine, "\r\n"));
 				_tcpClient.GetStream().Write(data, 0, data.Length);
 			}
 		}

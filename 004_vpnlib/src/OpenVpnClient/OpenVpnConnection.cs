@@ -82,8 +82,11 @@ namespace OpenVpnClient
       {
         this.managementSession.SendCommand(LookupString(4558));
       }
-      catch (Exception )
+      catch (Exception ex)
       {
+        // Without the hold release the tunnel never comes up: the attempt ends with an error.
+        Log.Error("Logging into VPN failed: {0}", new object[1] { (object) ex.Message });
+        this.CompleteConnect(DisconnectReason.Error);
       }
     }
 
@@ -401,7 +404,7 @@ namespace OpenVpnClient
     {
       // A launch exception, a nonzero exit code and unparsable output each raise a distinct
       // exception carrying the detail needed to tell them apart.
-      ProcessRunOutput processRunOutput = ProcessUtils.Run(OpenVpnConnection.OpenVpnExecutable, "--config specstr=25");
+      ProcessRunOutput processRunOutput = ProcessUtils.Run(OpenVpnConnection.OpenVpnExecutable, "--version");
       if (processRunOutput.Exception != null)
         throw new Exception(string.Format("OpenVPN Error: {0}", (object) processRunOutput.Exception));
       if (processRunOutput.ExitCode != 0)

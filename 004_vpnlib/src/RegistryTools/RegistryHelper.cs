@@ -19,7 +19,8 @@ namespace RegistryTools {
                         if (System.Linq.Enumerable.Contains<string>((string[])GetSubKeyNames2(parentKey), (string)GetResourceString(12464)))
                             DeleteSubKey2(parentKey, GetResourceString(12464));
                     } else
-                        CreateKey(parentKey, GetResourceString(12464));
+                        using ((System.IDisposable)CreateKey(parentKey, GetResourceString(12464))) {
+                        }
                 }
             } finally {
                 if (parentKey != null)
@@ -120,9 +121,9 @@ namespace RegistryTools {
             Microsoft.Win32.RegistryKey key = (Microsoft.Win32.RegistryKey)CreateKey(Microsoft.Win32.Registry.LocalMachine, GetResourceString(13086));
             try {
                 string[] entries = (string[])GetValueOrFallback(key, GetResourceString(13184), null);
-                // Returns when the first entry already matches, so a second call makes no write.
-                // An empty array would fail on entries[0] and throw out of this method.
-                if (entries == null || StringContains(entries[0], GetResourceString(13196)))
+                // Returns when the first entry already matches, so a second call makes no write;
+                // a missing or empty value has nothing to move.
+                if (entries == null || entries.Length == 0 || StringContains(entries[0], GetResourceString(13196)))
                     return;
                 System.Collections.Generic.List<string> list = System.Linq.Enumerable.ToList<string>((System.Collections.Generic.IEnumerable<string>)entries);
                 // Only the first match moves. For ["a", "b", "xMATCH", "c"] with match "MATCH",

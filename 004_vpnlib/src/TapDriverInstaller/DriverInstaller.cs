@@ -108,8 +108,11 @@ namespace TapDriverInstaller
                 }
 
                 installAdapterProcess.Start();
-                installAdapterProcess.WaitForExit();
+                // Both pipes are read before the wait, so a helper with much to say never blocks
+                // on a full one; standard error is read and dropped.
+                installAdapterProcess.BeginErrorReadLine();
                 output = installAdapterProcess.StandardOutput.ReadToEnd();
+                installAdapterProcess.WaitForExit();
             }
             finally
             {
@@ -164,9 +167,11 @@ namespace TapDriverInstaller
                 Logger.Info("Install driver: {0}", $"{driverInstallerProcess.StartInfo.FileName} {driverInstallerProcess.StartInfo.Arguments}");
 
                 driverInstallerProcess.Start();
-                driverInstallerProcess.WaitForExit();
+                // Standard error is read alongside standard output, and both before the wait.
+                var errorReader = driverInstallerProcess.StandardError.ReadToEndAsync();
                 driverInstallerProcess.StandardOutput.ReadToEnd();
-                string err = driverInstallerProcess.StandardError.ReadToEnd();
+                string err = errorReader.Result;
+                driverInstallerProcess.WaitForExit();
 
                 // Any standard error text counts as failure, even with exit code 0.
                 if (driverInstallerProcess.ExitCode != 0 || !string.IsNullOrEmpty(err))
@@ -202,14 +207,15 @@ namespace TapDriverInstaller
                 Logger.Info("Legacy install driver: {0}", $"{installProcess.StartInfo.FileName} {installProcess.StartInfo.Arguments}");
 
                 installProcess.Start();
-                installProcess.WaitForExit();
+                var errorReader = installProcess.StandardError.ReadToEndAsync();
                 installProcess.StandardOutput.ReadToEnd();
-                string err = installProcess.StandardError.ReadToEnd();
+                string err = errorReader.Result;
+                installProcess.WaitForExit();
 
                 // As with the driver install, a nonzero exit or any standard error text throws.
                 if (installProcess.ExitCode != 0 || !string.IsNullOrEmpty(err))
                 {
-                    throw new Exception(string.Format("Driver installation failed. Exit code: {0}", installProcess.ExitCode, err));
+                    throw new Exception(string.Format("Driver installation failed. Exit code: {0}" + Environment.NewLine + "Output: {1}", installProcess.ExitCode, err));
                 }
 
                 Logger.Info("Legacy install driver result ok");

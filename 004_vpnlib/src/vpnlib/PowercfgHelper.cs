@@ -18,7 +18,7 @@ namespace vpnlib
             _log.Debug("AllowSleepWhenRasManActive - setting turn off hard disk after sleep flag to {0}", b);
             // Only the AC (plugged-in) value of the current scheme is changed; the battery value
             // is left as it is.
-            Set( "SCHEME_CURRENT", "SUB_DISK", b );
+            Set( "SCHEME_CURRENT", "SUB_NONE", b );
         }
 
         [MethodImpl( MethodImplOptions.NoInlining )]

@@ -62,31 +62,40 @@ namespace Vpn.Client
         RasVpnConnection(string path, RasConnection connection)
         {
             watcher = new RasConnectionWatcher();
-            if (path == null)
-                throw new ArgumentNullException((string)LookupString(2312));
-            if (connection == null)
-                throw new ArgumentNullException((string)LookupString(2352));
-            phoneBookPath = path;
-            Phonebook phonebook = new Phonebook(path);
             try
             {
-                // First throws if no phonebook entry has the connection's entry name. In that case
-                // the constructor fails before the watcher is subscribed.
-                entry = System.Linq.Enumerable.First(phonebook.GetEntries(), e => e.EntryName == connection.EntryName);
+                if (path == null)
+                    throw new ArgumentNullException((string)LookupString(2312));
+                if (connection == null)
+                    throw new ArgumentNullException((string)LookupString(2352));
+                phoneBookPath = path;
+                Phonebook phonebook = new Phonebook(path);
+                try
+                {
+                    // First throws if no phonebook entry has the connection's entry name. In that case
+                    // the constructor fails before the watcher is subscribed.
+                    entry = System.Linq.Enumerable.First(phonebook.GetEntries(), e => e.EntryName == connection.EntryName);
+                }
+                finally
+                {
+                    if (phonebook != null)
+                        DisposeObject(phonebook);
+                }
+                SubscribeWatcher();
+                // The protocol comes from the matched entry, so this must run after the entry has been
+                // assigned.
+                protocol = GetProtocol(entry);
+                // The handle is captured before attaching, because the disconnect filter compares
+                // against it once the watcher is enabled.
+                connectionHandle = GetHandle(connection);
+                AttachConnection(false, connection);
             }
-            finally
+            catch (Exception)
             {
-                if (phonebook != null)
-                    DisposeObject(phonebook);
+                // A tunnel that can't be adopted leaves no watcher behind.
+                Dispose();
+                throw;
             }
-            SubscribeWatcher();
-            // The protocol comes from the matched entry, so this must run after the entry has been
-            // assigned.
-            protocol = GetProtocol(entry);
-            // The handle is captured before attaching, because the disconnect filter compares
-            // against it once the watcher is enabled.
-            connectionHandle = GetHandle(connection);
-            AttachConnection(false, connection);
         }
 
         void SubscribeWatcher()
@@ -208,12 +217,13 @@ namespace Vpn.Client
                     try
                     {
                         // Any failure while adopting a connection, such as no phonebook entry with
-                        // a matching name, is swallowed and the next active connection is tried.
+                        // a matching name, is logged and the next active connection is tried.
                         // Null is returned when none can be adopted.
                         return new RasVpnConnection((string)path, connection);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        LogWarning(Log, ConcatStrings("Active dial-up connection not adopted: ", GetExceptionMessage(ex)), new object[0]);
                     }
                 }
             }

@@ -59,8 +59,8 @@ namespace vpnlib.Network
 					foreach (KeyValuePair<string, NetworkAdapter> pair in AdapterList.adapters)
 					{
 						NetworkAdapter adapter = pair.Value;
-						// Only adapters whose current settings are not the expected ones are
-						// rewritten; adapters absent from the file are left alone.
+						// Only adapters that still hold the leak-avoidance servers (the expected
+						// names) are rewritten; adapters absent from the file are left alone.
 						if (!adapter.HasExpectedNames())
 						{
 							continue;

@@ -41,19 +41,28 @@ namespace vpnlib.VPN.RAS
 				throw new DirectoryNotFoundException();
 			}
 			phoneBook = new RasPhoneBook();
-			OpenPhonebook(phoneBook, path);
-			// Open returns before the entry collection has finished loading; reading entries
-			// earlier can miss some. The loop has no timeout, so a load flag that never clears
-			// blocks the constructor forever.
-			while (IsEntryCollectionBusy())
+			try
 			{
-				Pause(10);
+				OpenPhonebook(phoneBook, path);
+				// Open returns before the entry collection has finished loading; reading entries
+				// earlier can miss some. The loop has no timeout, so a load flag that never clears
+				// blocks the constructor forever.
+				while (IsEntryCollectionBusy())
+				{
+					Pause(10);
+				}
+				// Each loaded entry gets its common properties refreshed through a fresh wrapper
+				// before the phonebook is used.
+				foreach (RASEntry entry in GetEntries())
+				{
+					entry.UpdateCommonProperties(true);
+				}
 			}
-			// Each loaded entry gets its common properties refreshed through a fresh wrapper
-			// before the phonebook is used.
-			foreach (RASEntry entry in GetEntries())
+			catch (Exception)
 			{
-				entry.UpdateCommonProperties(true);
+				// No caller gets this object to dispose, so the phonebook is released here.
+				DisposeComponent(phoneBook);
+				throw;
 			}
 		}
 
@@ -101,20 +110,22 @@ namespace vpnlib.VPN.RAS
 				}
 				((global::DotRas.Design.RasCollection<global::DotRas.RasEntry>)GetEntryCollection(phoneBook)).Remove(existing);
 			}
-			// Any failure while building, adding or configuring an entry is only logged as a
-			// warning, so Prepare carries on with the remaining protocols.
+			// Any failure while building, adding or configuring an entry is logged as a warning,
+			// so Prepare carries on with the remaining protocols.
+			global::DotRas.RasEntry rasEntry = null;
 			try
 			{
-				global::DotRas.RasEntry rasEntry;
 				global::vpnlib.VPN.RAS.RASEntry entry = new global::vpnlib.VPN.RAS.RASEntry(entryName, (string)GetEntryName(settings), GetProtocol(settings), out rasEntry);
 				((global::DotRas.Design.RasCollection<global::DotRas.RasEntry>)GetEntryCollection(phoneBook)).Add(rasEntry);
-				// Advanced settings are applied after the entry is already in the collection; if
-				// this step throws, the entry stays added with only its common settings.
+				// Advanced settings are applied after the entry is already in the collection.
 				ApplyProtocol(entry, settings);
 			}
 			catch (Exception ex)
 			{
 				LogWarning(logger, ConcatStrings(ResolveString(2184), GetExceptionMessage(ex)), new object[0]);
+				// A half-configured entry is taken out again, so the next Prepare builds it anew.
+				if (rasEntry != null)
+					((global::DotRas.Design.RasCollection<global::DotRas.RasEntry>)GetEntryCollection(phoneBook)).Remove(rasEntry);
 			}
 		}
 

@@ -121,13 +121,14 @@ namespace vpnlib.VPN.RAS
 						break;
 				}
 
-				// A kind of None leaves UsePreSharedKey as it was; it is never set back to false
-				// here.
+				// A kind of None turns UsePreSharedKey off again below.
 				entry.Options.UsePreSharedKey = true;
 
 				// save credentials
 				entry.UpdateCredentials(key_type, auth.PreSharedKey);
 			}
+			else
+				entry.Options.UsePreSharedKey = false;
 
 			if (save_entry)
 				Update();
@@ -138,6 +139,7 @@ namespace vpnlib.VPN.RAS
 			entry.RedialCount = settings.RedialCount;
 			entry.RedialPause = settings.RedialPause;
 			entry.VpnStrategy = RASHelper.ToRasStrategy(settings.Protocol);
+			entry.Device = RASHelper.FindDevice(settings.Protocol);
 			entry.Options.RemoteDefaultGateway = settings.UseRemoteDefaultGateway;
 			// Redial on drop is always turned off here, whatever the settings hold.
 			entry.Options.ReconnectIfDropped = false;
@@ -166,8 +168,8 @@ namespace vpnlib.VPN.RAS
 		{
 			entry.EntryType = RasEntryType.Vpn;
 
-			// The device is looked up from the current strategy only when the entry has none, so
-			// changing the protocol later keeps the old device.
+			// An entry without a device gets the one of its strategy; UpdateAdvancedSettings sets
+			// the device along with the protocol.
 			if (entry.Device == null || string.IsNullOrEmpty(entry.Device.Name))
 				entry.Device = RASHelper.FindDevice(VpnProtocol);
 
