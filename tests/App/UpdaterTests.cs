@@ -3,8 +3,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 using App.Security;
-using FhQevcVrwhdl8WYfsG;
-using M6rGMZXBNmvuQqZ649;
+using App.Update;
+using App.Startup;
 using Xunit;
 
 namespace Tests.App
@@ -23,20 +23,20 @@ namespace Tests.App
         public void CommandLineIsRebuiltForTheRelaunchWithTheTempSwitch()
         {
             const string client = @"C:\Program Files\VPN Client\client.exe";
-            CommandLineArgs args = CommandLineArgs.VASMVSqRk(new[] { "/Lang", "de", "/client", client, "/unknown", "/url", "http://127.0.0.1:8080/list" });
-            Assert.False(args.KVFFMHwcL());
-            Assert.Equal(client, args.a0iQjYm3U());
-            Assert.Equal("de", args.MJAR6sDWx());
-            Assert.Equal("http://127.0.0.1:8080/list", args.eH2mqCJTj());
+            CommandLineArgs args = CommandLineArgs.Parse(new[] { "/Lang", "de", "/client", client, "/unknown", "/url", "http://127.0.0.1:8080/list" });
+            Assert.False(args.IsRunFromTemp());
+            Assert.Equal(client, args.GetClientPath());
+            Assert.Equal("de", args.GetLanguage());
+            Assert.Equal("http://127.0.0.1:8080/list", args.GetUpdateUrl());
 
-            args.R7Q6dCa2v(true);
+            args.SetRunFromTemp(true);
             string line = "/temp /client \"" + client + "\" /lang de /url http://127.0.0.1:8080/list";
-            Assert.Equal(line, args.vqG97ufjm());
+            Assert.Equal(line, args.ToCommandLine());
             // The same line as Windows splits it for the relaunched copy.
-            CommandLineArgs relaunched = CommandLineArgs.VASMVSqRk(new[] { "/temp", "/client", client, "/lang", "de", "/url", "http://127.0.0.1:8080/list" });
-            Assert.True(relaunched.KVFFMHwcL());
-            Assert.Equal(line, relaunched.vqG97ufjm());
-            Assert.Null(CommandLineArgs.VASMVSqRk(new string[0]).a0iQjYm3U());
+            CommandLineArgs relaunched = CommandLineArgs.Parse(new[] { "/temp", "/client", client, "/lang", "de", "/url", "http://127.0.0.1:8080/list" });
+            Assert.True(relaunched.IsRunFromTemp());
+            Assert.Equal(line, relaunched.ToCommandLine());
+            Assert.Null(CommandLineArgs.Parse(new string[0]).GetClientPath());
         }
 
         [Fact]
@@ -48,11 +48,11 @@ namespace Tests.App
                 writer.Write("content");
             string target = Directory.CreateDirectory(Path.Combine(folder, "unpacked")).FullName;
 
-            Assert.True(VersionComparer.DvGYUAweg(archive, target));
+            Assert.True(VersionComparer.UnpackArchive(archive, target));
             Assert.Equal("content", File.ReadAllText(Path.Combine(target, "sub", "file.txt")));
 
             File.WriteAllText(archive, "not a zip archive");
-            Assert.False(VersionComparer.DvGYUAweg(archive, Path.Combine(folder, "other")));
+            Assert.False(VersionComparer.UnpackArchive(archive, Path.Combine(folder, "other")));
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace App.Security
         }
 
         /// <summary>Records the version as the installed one in the client's Uninstall entry.</summary>
-        public static void i5XpgQuak(Version version)
+        public static void SetInstalledVersion(Version version)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey, true))
             {

@@ -1,6 +1,6 @@
 namespace App.Startup
 {
-   using PRBoLtbUCrXBMmNwmn;
+   using App.Update;
    using System;
    using System.Windows;
 

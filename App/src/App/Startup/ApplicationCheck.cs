@@ -1,6 +1,5 @@
-namespace o2O5BPA86ZDmtO613N
+namespace App.Startup
 {
-   using App.Startup;
    using System.Windows;
 
    internal static class ApplicationCheck

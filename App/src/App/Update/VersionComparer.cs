@@ -1,12 +1,12 @@
 using System;
 using System.IO.Compression;
 
-namespace FhQevcVrwhdl8WYfsG
+namespace App.Update
 {
     static class VersionComparer
     {
         /// <summary>Unpacks the downloaded update (a zip archive) into the folder; false when it can't.</summary>
-        public static bool DvGYUAweg(string archive, string folder)
+        public static bool UnpackArchive(string archive, string folder)
         {
             try
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace M6rGMZXBNmvuQqZ649
+namespace App.Startup
 {
     /// <summary>
     /// The updater's command line: /client &lt;path of the client program&gt;, /url &lt;update address&gt;,
@@ -16,7 +16,7 @@ namespace M6rGMZXBNmvuQqZ649
         private string updateUrl;
 
         /// <summary>Parses the arguments (without the program name); an unknown argument is skipped.</summary>
-        public static CommandLineArgs VASMVSqRk(string[] args)
+        public static CommandLineArgs Parse(string[] args)
         {
             CommandLineArgs result = new CommandLineArgs();
             for (int i = 0; i < args.Length; i++)
@@ -37,41 +37,41 @@ namespace M6rGMZXBNmvuQqZ649
         }
 
         /// <summary>True when the updater already runs from its copy in the temp folder.</summary>
-        public bool KVFFMHwcL()
+        public bool IsRunFromTemp()
         {
             return runFromTemp;
         }
 
-        public void R7Q6dCa2v(bool value)
+        public void SetRunFromTemp(bool value)
         {
             runFromTemp = value;
         }
 
         /// <summary>The client program's path, or null.</summary>
-        public string a0iQjYm3U()
+        public string GetClientPath()
         {
             return clientPath;
         }
 
-        public void va3qOlUCi(string value)
+        public void SetClientPath(string value)
         {
             clientPath = value;
         }
 
         /// <summary>The language, or null.</summary>
-        public string MJAR6sDWx()
+        public string GetLanguage()
         {
             return language;
         }
 
         /// <summary>The address of the update's file list, or null.</summary>
-        public string eH2mqCJTj()
+        public string GetUpdateUrl()
         {
             return updateUrl;
         }
 
         /// <summary>The command line again, quoted so that it parses back to these values.</summary>
-        public string vqG97ufjm()
+        public string ToCommandLine()
         {
             List<string> parts = new List<string>();
             if (runFromTemp)

@@ -21,11 +21,10 @@ using System.Text;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 using App.Security;
-using M6rGMZXBNmvuQqZ649;
-using FhQevcVrwhdl8WYfsG;
+using App.Startup;
 using wLo7QdjuCa2vw8WJAJc;
 
-namespace PRBoLtbUCrXBMmNwmn
+namespace App.Update
 {
     class Updater : INotifyPropertyChanged
     {
@@ -76,13 +75,13 @@ namespace PRBoLtbUCrXBMmNwmn
 
         public Updater()
         {
-            if (o2O5BPA86ZDmtO613N.ApplicationCheck.IsNotMainApplication())
+            if (ApplicationCheck.IsNotMainApplication())
                 return;
 
-            CommandLineArgs args = (CommandLineArgs)CommandLineArgs.VASMVSqRk(Environment.GetCommandLineArgs().Skip(1).ToArray());
+            CommandLineArgs args = (CommandLineArgs)CommandLineArgs.Parse(Environment.GetCommandLineArgs().Skip(1).ToArray());
             arguments = args;
 
-            if (!args.KVFFMHwcL())
+            if (!args.IsRunFromTemp())
             {
                 string tempPath = Path.Combine(Path.GetTempPath(), LookupString(222));
                 if (Directory.Exists(tempPath))
@@ -95,17 +94,17 @@ namespace PRBoLtbUCrXBMmNwmn
                     File.Copy(Path.Combine(app_path, copy_file), Path.Combine(tempPath, copy_file));
                 }
 
-                args.R7Q6dCa2v(true);
-                if (args.a0iQjYm3U() == null)
-                    args.va3qOlUCi(Path.Combine(app_path, LookupString(254)));
+                args.SetRunFromTemp(true);
+                if (args.GetClientPath() == null)
+                    args.SetClientPath(Path.Combine(app_path, LookupString(254)));
 
-                Process.Start(new ProcessStartInfo(Path.Combine(tempPath, LookupString(280)), (string)args.vqG97ufjm()));
+                Process.Start(new ProcessStartInfo(Path.Combine(tempPath, LookupString(280)), (string)args.ToCommandLine()));
                 Environment.Exit(0);
             }
 
-            XamlLocalization.Set(string.IsNullOrWhiteSpace((string)arguments.MJAR6sDWx())
+            XamlLocalization.Set(string.IsNullOrWhiteSpace((string)arguments.GetLanguage())
                 ? CultureInfo.CurrentCulture.TwoLetterISOLanguageName
-                : (string)arguments.MJAR6sDWx());
+                : (string)arguments.GetLanguage());
         }
 
         public void BeginRun(Window window)
@@ -128,7 +127,7 @@ namespace PRBoLtbUCrXBMmNwmn
                 try
                 {
                     log.Debug(LookupString(2974));
-                    ShClMsg((string)XamlLocalization.Dynamic[LookupString(3018)], 70);
+                    SetStatus((string)XamlLocalization.Dynamic[LookupString(3018)], 70);
 
                     string tempFile = Path.GetTempFileName();
                     string savePath = Path.ChangeExtension(tempFile, LookupString(3094));
@@ -140,7 +139,7 @@ namespace PRBoLtbUCrXBMmNwmn
                     {
                         client.DownloadProgressChanged += delegate (object sender, DownloadProgressChangedEventArgs args)
                         {
-                            ShClMsg((string)XamlLocalization.Dynamic[LookupString(3018)], 70 + (int)(args.ProgressPercentage * 0.3));
+                            SetStatus((string)XamlLocalization.Dynamic[LookupString(3018)], 70 + (int)(args.ProgressPercentage * 0.3));
                         };
                         client.DownloadFileCompleted += delegate (object sender, AsyncCompletedEventArgs args)
                         {
@@ -183,16 +182,16 @@ namespace PRBoLtbUCrXBMmNwmn
         {
             log.Debug(LookupString(356) + string.Join(LookupString(390), Environment.GetCommandLineArgs()));
 
-            string clientPath = (string)arguments.a0iQjYm3U();
+            string clientPath = (string)arguments.GetClientPath();
             if (!File.Exists(clientPath))
                 clientPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LookupString(254));
             if (!File.Exists(clientPath))
                 throw new UpdateException(LookupString(396));
 
             log.Debug(LookupString(436));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(472)], 5);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(472)], 5);
 
-            string updateUrl = string.IsNullOrWhiteSpace((string)arguments.eH2mqCJTj()) ? LookupString(538) : (string)arguments.eH2mqCJTj();
+            string updateUrl = string.IsNullOrWhiteSpace((string)arguments.GetUpdateUrl()) ? LookupString(538) : (string)arguments.GetUpdateUrl();
             log.Debug(LookupString(616) + updateUrl);
 
             FileVersionInfo clientVersionInfo = FileVersionInfo.GetVersionInfo(clientPath);
@@ -221,7 +220,7 @@ namespace PRBoLtbUCrXBMmNwmn
             if (clientVersion.CompareTo(serverVersion) >= 0)
             {
                 log.Debug(LookupString(744));
-                ShClMsg((string)XamlLocalization.Dynamic[LookupString(792)], 100);
+                SetStatus((string)XamlLocalization.Dynamic[LookupString(792)], 100);
                 mainWindow.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     MessageBox.Show(mainWindow, (string)XamlLocalization.Dynamic[LookupString(3416)], (string)XamlLocalization.Dynamic[LookupString(3346)], MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -230,7 +229,7 @@ namespace PRBoLtbUCrXBMmNwmn
             }
 
             log.Debug(LookupString(844));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(884)], 20);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(884)], 20);
 
             string platform;
             if (OSVersionHelper.IsWindows7OrGreater)
@@ -275,7 +274,7 @@ namespace PRBoLtbUCrXBMmNwmn
             {
                 client.DownloadProgressChanged += delegate (object sender, DownloadProgressChangedEventArgs args)
                 {
-                    ShClMsg((string)XamlLocalization.Dynamic[LookupString(884)], 20 + (int)(args.ProgressPercentage * 0.2));
+                    SetStatus((string)XamlLocalization.Dynamic[LookupString(884)], 20 + (int)(args.ProgressPercentage * 0.2));
                 };
                 client.DownloadFileCompleted += delegate (object sender, AsyncCompletedEventArgs args)
                 {
@@ -289,11 +288,11 @@ namespace PRBoLtbUCrXBMmNwmn
             if (error != null)
                 throw new UpdateException(LookupString(1278) + error);
 
-            if (!VersionComparer.DvGYUAweg(savePath, path))
+            if (!VersionComparer.UnpackArchive(savePath, path))
                 throw new UpdateException(LookupString(1360));
 
             log.Debug(LookupString(1394));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(1432)], 40);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(1432)], 40);
 
             try
             {
@@ -307,7 +306,7 @@ namespace PRBoLtbUCrXBMmNwmn
             }
 
             log.Debug(LookupString(1584));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(1620)], 45);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(1620)], 45);
 
             try
             {
@@ -329,7 +328,7 @@ namespace PRBoLtbUCrXBMmNwmn
             }
 
             log.Debug(LookupString(1732));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(1764)], 50);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(1764)], 50);
 
             var filesToUpdate = new List<Tuple<string, string>>();
             string clientDirectory = Path.GetDirectoryName(clientPath);
@@ -361,7 +360,7 @@ namespace PRBoLtbUCrXBMmNwmn
             }
 
             log.Debug(LookupString(1912));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(1942)], 60);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(1942)], 60);
 
             var backupFiles = new List<string>(filesToUpdate.Count);
             bool failed = false;
@@ -406,7 +405,7 @@ namespace PRBoLtbUCrXBMmNwmn
             if (failed)
             {
                 log.Debug(LookupString(2224));
-                ShClMsg((string)XamlLocalization.Dynamic[LookupString(2268)], 65);
+                SetStatus((string)XamlLocalization.Dynamic[LookupString(2268)], 65);
                 foreach (string backupFile in backupFiles)
                 {
                     try
@@ -429,11 +428,11 @@ namespace PRBoLtbUCrXBMmNwmn
             if (failed)
                 throw new UpdateException(LookupString(2340));
 
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(2360)], 80);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(2360)], 80);
 
             try
             {
-                CodeSignatureChecker.i5XpgQuak(serverVersion);
+                CodeSignatureChecker.SetInstalledVersion(serverVersion);
             }
             catch (Exception ex)
             {
@@ -444,7 +443,7 @@ namespace PRBoLtbUCrXBMmNwmn
                 throw new UpdateException(LookupString(2524));
 
             log.Debug(LookupString(2574));
-            ShClMsg((string)XamlLocalization.Dynamic[LookupString(792)], 100);
+            SetStatus((string)XamlLocalization.Dynamic[LookupString(792)], 100);
             mainWindow.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
                 MessageBox.Show(mainWindow, (string)XamlLocalization.Dynamic[LookupString(3482)], (string)XamlLocalization.Dynamic[LookupString(3346)], MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -479,7 +478,7 @@ namespace PRBoLtbUCrXBMmNwmn
             return text.Substring(0, index) + replacement + text.Substring(index + search.Length);
         }
 
-        private void ShClMsg(string message, int progress)
+        private void SetStatus(string message, int progress)
         {
             Progress = progress;
             Status = message;
