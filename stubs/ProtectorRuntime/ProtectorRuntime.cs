@@ -1,5 +1,5 @@
 // Stand-in for the code protector's runtime: its string tables (ResourceHost.ResourceStrings, which vpnlib calls,
-// and wLo7QdjuCa2vw8WJAJc.ResourceLookup, which the updater calls) and its start-up calls. The product's tables are
+// and ResourceHost.ResourceLookup, which the updater calls) and its start-up calls. The product's tables are
 // not in the source: each table is read from a plain file beside this assembly (ResourceStrings.txt,
 // ResourceLookup.txt), one entry a line: the id, '=', the rest of the line as the text. An id that is not in the
 // table throws.
@@ -68,16 +68,13 @@ namespace ResourceHost
             }
         }
     }
-}
 
-namespace wLo7QdjuCa2vw8WJAJc
-{
     public static class ResourceLookup
     {
-        static readonly ResourceHost.StringTable table = new ResourceHost.StringTable("ResourceLookup.txt");
+        static readonly StringTable table = new StringTable("ResourceLookup.txt");
 
         /// <summary>The text stored under <paramref name="id"/>; throws when the table has no such id.</summary>
-        public static string Jgcjrkhjup(int id)
+        public static string GetString(int id)
         {
             return table.Get(id);
         }
@@ -89,7 +86,7 @@ namespace BootstrapHost
     public static class Bootstrapper
     {
         /// <summary>The protector's start-up: loads the string table.</summary>
-        public static void kLjw4iIsCLsZtxc4lksN0j()
+        public static void Initialize()
         {
             ResourceHost.ResourceStrings.Load();
         }
@@ -101,7 +98,7 @@ namespace Bootstrap
     public static class BootstrapRunner
     {
         /// <summary>The protector's second start-up call: the stand-in has nothing to do here.</summary>
-        public static void A9aIJmrzASucf()
+        public static void Run()
         {
         }
     }

@@ -28,13 +28,13 @@ namespace IpForwardingInterop
 		{
 			// The bootstrap runs before any extern in this class can be called, because the static
 			// constructor runs first.
-			InitializeNativeBindings();
+			InitializeCore();
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void InitializeNativeBindings()
+		internal static void InitializeCore()
 		{
-			BootstrapHost.Bootstrapper.kLjw4iIsCLsZtxc4lksN0j();
+			BootstrapHost.Bootstrapper.Initialize();
 		}
 
 		/// <summary>

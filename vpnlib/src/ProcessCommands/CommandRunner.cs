@@ -85,13 +85,13 @@ namespace ProcessCommands
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void InitializeCore()
 		{
-			BootstrapHost.Bootstrapper.kLjw4iIsCLsZtxc4lksN0j();
+			BootstrapHost.Bootstrapper.Initialize();
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void InitializeRuntime()
 		{
-			Bootstrap.BootstrapRunner.A9aIJmrzASucf();
+			Bootstrap.BootstrapRunner.Run();
 		}
 	}
 }

@@ -221,8 +221,8 @@ namespace RegistryTools {
         /// reach ApplyRegistryEntry; its lock would see a null RegistryLock and throw.
         /// </summary>
         static RegistryHelper() {
-            RunPrimaryTask();
-            RunSecondaryTask();
+            InitializeCore();
+            InitializeRuntime();
             RegistryLock = new object();
         }
         internal static bool IsVistaOrGreater() {
@@ -300,11 +300,11 @@ namespace RegistryTools {
         internal static bool IsNotEqual(object first, object second) {
             return (string)first != (string)second;
         }
-        internal static void RunPrimaryTask() {
-            BootstrapHost.Bootstrapper.kLjw4iIsCLsZtxc4lksN0j();
+        internal static void InitializeCore() {
+            BootstrapHost.Bootstrapper.Initialize();
         }
-        internal static void RunSecondaryTask() {
-            Bootstrap.BootstrapRunner.A9aIJmrzASucf();
+        internal static void InitializeRuntime() {
+            Bootstrap.BootstrapRunner.Run();
         }
     }
 }

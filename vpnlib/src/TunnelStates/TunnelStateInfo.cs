@@ -61,7 +61,7 @@ namespace TunnelStates
 			InitializeRuntime();
 			// This runs after InitializeRuntime, so the instance is built only once the runtime
 			// bootstrap has completed.
-			do6JTLG1Ps8cpB6y1Gn(this);
+			InitializeInstance(this);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -89,21 +89,21 @@ namespace TunnelStates
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void InitializeRuntime()
 		{
-			Bootstrap.BootstrapRunner.A9aIJmrzASucf();
+			Bootstrap.BootstrapRunner.Run();
 		}
 
 		/// <summary>
 		/// The code protector's per-instance hook: nothing to do outside the protected build.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void do6JTLG1Ps8cpB6y1Gn(object instance)
+		internal static void InitializeInstance(object instance)
 		{
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void InitializeCore()
 		{
-			BootstrapHost.Bootstrapper.kLjw4iIsCLsZtxc4lksN0j();
+			BootstrapHost.Bootstrapper.Initialize();
 		}
 	}
 }

@@ -22,7 +22,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 using App.Security;
 using App.Startup;
-using wLo7QdjuCa2vw8WJAJc;
+using ResourceHost;
 
 namespace App.Update
 {
@@ -486,7 +486,7 @@ namespace App.Update
 
         private static string LookupString(int id)
         {
-            return (string)ResourceLookup.Jgcjrkhjup(id);
+            return (string)ResourceLookup.GetString(id);
         }
 
         private class UpdateException : Exception

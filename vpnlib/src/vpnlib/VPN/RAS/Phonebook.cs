@@ -182,15 +182,15 @@ namespace vpnlib.VPN.RAS
 		{
 			// Static setup runs before the logger is created, since the logger's arguments come
 			// from ResolveString.
-			InitializeStatics();
-			EnsureInitialized();
+			InitializeCore();
+			InitializeRuntime();
 			logger = new global::Calmedor.Common.Logger((string)ResolveString(2290), (string)ResolveString(98));
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void EnsureInitialized()
+		internal static void InitializeRuntime()
 		{
-			Bootstrap.BootstrapRunner.A9aIJmrzASucf();
+			Bootstrap.BootstrapRunner.Run();
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -308,9 +308,9 @@ namespace vpnlib.VPN.RAS
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void InitializeStatics()
+		internal static void InitializeCore()
 		{
-			global::BootstrapHost.Bootstrapper.kLjw4iIsCLsZtxc4lksN0j();
+			global::BootstrapHost.Bootstrapper.Initialize();
 		}
 	}
 }
