@@ -78,7 +78,7 @@ namespace App.Update
             if (ApplicationCheck.IsNotMainApplication())
                 return;
 
-            CommandLineArgs args = (CommandLineArgs)CommandLineArgs.Parse(Environment.GetCommandLineArgs().Skip(1).ToArray());
+            CommandLineArgs args = CommandLineArgs.Parse(Environment.GetCommandLineArgs().Skip(1).ToArray());
             arguments = args;
 
             if (!args.IsRunFromTemp())
@@ -98,13 +98,13 @@ namespace App.Update
                 if (args.GetClientPath() == null)
                     args.SetClientPath(Path.Combine(app_path, LookupString(254)));
 
-                Process.Start(new ProcessStartInfo(Path.Combine(tempPath, LookupString(280)), (string)args.ToCommandLine()));
+                Process.Start(new ProcessStartInfo(Path.Combine(tempPath, LookupString(280)), args.ToCommandLine()));
                 Environment.Exit(0);
             }
 
-            XamlLocalization.Set(string.IsNullOrWhiteSpace((string)arguments.GetLanguage())
+            XamlLocalization.Set(string.IsNullOrWhiteSpace(arguments.GetLanguage())
                 ? CultureInfo.CurrentCulture.TwoLetterISOLanguageName
-                : (string)arguments.GetLanguage());
+                : arguments.GetLanguage());
         }
 
         public void BeginRun(Window window)
@@ -182,7 +182,7 @@ namespace App.Update
         {
             log.Debug(LookupString(356) + string.Join(LookupString(390), Environment.GetCommandLineArgs()));
 
-            string clientPath = (string)arguments.GetClientPath();
+            string clientPath = arguments.GetClientPath();
             if (!File.Exists(clientPath))
                 clientPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LookupString(254));
             if (!File.Exists(clientPath))
@@ -191,7 +191,7 @@ namespace App.Update
             log.Debug(LookupString(436));
             SetStatus((string)XamlLocalization.Dynamic[LookupString(472)], 5);
 
-            string updateUrl = string.IsNullOrWhiteSpace((string)arguments.GetUpdateUrl()) ? LookupString(538) : (string)arguments.GetUpdateUrl();
+            string updateUrl = string.IsNullOrWhiteSpace(arguments.GetUpdateUrl()) ? LookupString(538) : arguments.GetUpdateUrl();
             log.Debug(LookupString(616) + updateUrl);
 
             FileVersionInfo clientVersionInfo = FileVersionInfo.GetVersionInfo(clientPath);
@@ -486,7 +486,7 @@ namespace App.Update
 
         private static string LookupString(int id)
         {
-            return (string)ResourceLookup.GetString(id);
+            return ResourceLookup.GetString(id);
         }
 
         private class UpdateException : Exception
