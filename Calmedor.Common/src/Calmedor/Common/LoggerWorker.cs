@@ -14,7 +14,7 @@ namespace Calmedor.Common
     {
         private LoggerWorker(string logfile, LogLevel level)
         {
-            WorkerStopEvent = new ManualResetEventSlim();
+            EntryQueuedEvent = new ManualResetEventSlim();
 
             if (!Path.IsPathRooted(logfile))
                 throw new ArgumentException("logfile must be full path", "logfile");
@@ -87,13 +87,12 @@ namespace Calmedor.Common
         #region Worker
         void WorkerRoutine()
         {
-            var _this = this;
             var buffer = new List<LogEntry>();
             Action flush = () =>
                 {
                     try
                     {
-                        _this.SourceWriter.Flush();
+                        SourceWriter.Flush();
                     }
                     catch(Exception)
                     {
@@ -107,9 +106,9 @@ namespace Calmedor.Common
                 {
                     // The event is reset before the emptiness check, so a Set from a producer
                     // arriving after the check still wakes the wait.
-                    WorkerStopEvent.Reset();
+                    EntryQueuedEvent.Reset();
                     if (WorkerQueue.IsEmpty)
-                        WorkerStopEvent.Wait(WorkerCancellationTokenSource.Token);
+                        EntryQueuedEvent.Wait(WorkerCancellationTokenSource.Token);
                 }
                 catch (Exception ex)
                 {
@@ -170,7 +169,7 @@ namespace Calmedor.Common
         private void InternalWriteLog(LogEntry entry)
         {
             WorkerQueue.Enqueue(entry);
-            WorkerStopEvent.Set();
+            EntryQueuedEvent.Set();
         }
 
         public static void LogMessage(LogEntry entry)
@@ -182,7 +181,7 @@ namespace Calmedor.Common
                     return;
 
                 // Entries whose level is below the configured minimum are dropped before queueing.
-                if (globalLogger.isDisposed || (int)globalLogger.finalLogLevel > (int)entry.Level)
+                if (globalLogger.isDisposed || globalLogger.finalLogLevel > entry.Level)
                     return;
 
                 globalLogger.InternalWriteLog(entry);
@@ -223,7 +222,7 @@ namespace Calmedor.Common
 
                 SourceWriter.Dispose();
 
-                WorkerStopEvent.Dispose();
+                EntryQueuedEvent.Dispose();
 
                 WorkerCancellationTokenSource.Dispose();
             }
@@ -237,7 +236,7 @@ namespace Calmedor.Common
         readonly StreamWriter SourceWriter;
 
         readonly ConcurrentQueue<LogEntry> WorkerQueue;
-        readonly ManualResetEventSlim WorkerStopEvent;
+        readonly ManualResetEventSlim EntryQueuedEvent;
         readonly CancellationTokenSource WorkerCancellationTokenSource;
         readonly Task WorkerTask;
 

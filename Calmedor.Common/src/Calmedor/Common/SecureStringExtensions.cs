@@ -15,10 +15,6 @@ namespace Calmedor.Common
             {
                 throw new ArgumentNullException("str");
             }
-            else
-            {
-                ptr = IntPtr.Zero;
-            }
 
             try
             {

@@ -108,26 +108,26 @@ namespace Calmedor.Common
             };
             // Each file is deserialized back into a packet; unreadable or null content is deleted
             // rather than retried forever.
-            foreach (string failedLogFolder in Directory.EnumerateFiles(this.backupFolder))
+            foreach (string backupFile in Directory.EnumerateFiles(this.backupFolder))
             {
                 SentryPacket item;
                 try
                 {
-                    JsonPacket jsonPacket = JsonHelpers.DeserializeFromFile<JsonPacket>(failedLogFolder, converters);
+                    JsonPacket jsonPacket = JsonHelpers.DeserializeFromFile<JsonPacket>(backupFile, converters);
                     if (jsonPacket == null)
                     {
-                        IOTools.SafeDelete(failedLogFolder);
+                        IOTools.SafeDelete(backupFile);
                         continue;
                     }
                     item = new SentryPacket
                     {
                         Packet = jsonPacket,
-                        FailedLogFolder = failedLogFolder
+                        BackupFile = backupFile
                     };
                 }
                 catch (Exception)
                 {
-                    IOTools.SafeDelete(failedLogFolder);
+                    IOTools.SafeDelete(backupFile);
                     continue;
                 }
                 // The file path is kept on the packet so a later successful send removes the file.
@@ -157,12 +157,12 @@ namespace Calmedor.Common
             sentryPacketQueue = new ConcurrentQueue<SentryPacket>();
             cancellationTokenSource = new CancellationTokenSource();
             // Due time 0 runs the first retry at once, then every 30 seconds.
-            requeueTimer = new Timer(RequeueThread, null, 0, 30000);
+            requeueTimer = new Timer(ResendFailedPackets, null, 0, 30000);
             // One long-running loop owns first-attempt sending; the token lets Dispose stop it.
-            Task.Factory.StartNew(SortLogs, cancellationTokenSource.Token);
+            Task.Factory.StartNew(SendQueuedPackets, cancellationTokenSource.Token);
         }
 
-        private void SortLogs()
+        private void SendQueuedPackets()
         {
             while (true)
             {
@@ -190,7 +190,7 @@ namespace Calmedor.Common
                 IsEmpty = false;
                 // Failures are collected and moved only after the queue is drained, so a failing
                 // packet is not retried in the same pass.
-                List<SentryPacket> queueToSkip = new List<SentryPacket>();
+                List<SentryPacket> failedPackets = new List<SentryPacket>();
                 while (!sentryPacketQueue.IsEmpty)
                 {
                     if (!sentryPacketQueue.TryDequeue(out SentryPacket item))
@@ -200,12 +200,12 @@ namespace Calmedor.Common
                     // A null event id means the send failed; the backup file stays on disk.
                     if (SendMessage(item) == null)
                     {
-                        queueToSkip.Add(item);
+                        failedPackets.Add(item);
                     }
                 }
-                foreach (SentryPacket item3 in queueToSkip)
+                foreach (SentryPacket item in failedPackets)
                 {
-                    requeueQueue.Enqueue(item3);
+                    requeueQueue.Enqueue(item);
                 }
             }
         }
@@ -323,8 +323,8 @@ namespace Calmedor.Common
             // succeeds; before InitBackupFolder nothing is persisted.
             if (backupFolder != null)
             {
-                item.FailedLogFolder = Path.Combine(backupFolder, Guid.NewGuid().ToString("N"));
-                JsonHelpers.SerializeToFile(item.Packet, item.FailedLogFolder);
+                item.BackupFile = Path.Combine(backupFolder, Guid.NewGuid().ToString("N"));
+                JsonHelpers.SerializeToFile(item.Packet, item.BackupFile);
             }
             sentryPacketQueue.Enqueue(item);
             hasItemsOrDisposed.Set();
@@ -372,7 +372,7 @@ namespace Calmedor.Common
             }
         }
 
-        private void RequeueThread(object e)
+        private void ResendFailedPackets(object e)
         {
             // Skips a tick while the previous retry pass is still running.
             if (timerIsWorking)
@@ -382,7 +382,7 @@ namespace Calmedor.Common
             timerIsWorking = true;
             try
             {
-                RequeueThread();
+                ResendFailedPackets();
             }
             finally
             {
@@ -390,7 +390,7 @@ namespace Calmedor.Common
             }
         }
 
-        private void RequeueThread()
+        private void ResendFailedPackets()
         {
             while (!requeueQueue.IsEmpty)
             {
@@ -437,7 +437,7 @@ namespace Calmedor.Common
             {
                 // Deletes the backup only after success; packets queued without a backup folder
                 // have a null path here.
-                IOTools.SafeDelete(record.FailedLogFolder);
+                IOTools.SafeDelete(record.BackupFile);
             }
             return text;
         }

@@ -12,7 +12,7 @@ namespace Calmedor.Common
         {
             private JsonPacket packet;
 
-            private string failedLogFolder;
+            private string backupFile;
 
             /// <summary>
             /// Null for packets reloaded from disk, since only the packet JSON is saved.
@@ -32,17 +32,17 @@ namespace Calmedor.Common
             }
 
             /// <summary>
-            /// Despite its name, holds a file path; null when no backup folder was set.
+            /// The packet's backup file; null when no backup folder was set.
             /// </summary>
-            public string FailedLogFolder
+            public string BackupFile
             {
                 get
                 {
-                    return failedLogFolder;
+                    return backupFile;
                 }
                 set
                 {
-                    failedLogFolder = value;
+                    backupFile = value;
                 }
             }
 
