@@ -16,8 +16,8 @@ namespace RegistryTools {
                     if (remove) {
                         // Checks that the subkey exists before deleting it, because DeleteSubKey
                         // with a single argument throws when the subkey is missing.
-                        if (System.Linq.Enumerable.Contains<string>((string[])GetSubKeyNames2(parentKey), (string)GetResourceString(12464)))
-                            DeleteSubKey2(parentKey, GetResourceString(12464));
+                        if (System.Linq.Enumerable.Contains<string>((string[])GetSubKeyNames(parentKey), (string)GetResourceString(12464)))
+                            DeleteSubKey(parentKey, GetResourceString(12464));
                     } else
                         using ((System.IDisposable)CreateKey(parentKey, GetResourceString(12464))) {
                         }
@@ -44,7 +44,7 @@ namespace RegistryTools {
         public static string[] ReadStringList(object name) {
             Microsoft.Win32.RegistryKey key;
             string text;
-            key = (Microsoft.Win32.RegistryKey)OpenSubKey2(Microsoft.Win32.Registry.LocalMachine, ConcatStrings(GetResourceString(12506), name));
+            key = (Microsoft.Win32.RegistryKey)OpenSubKey(Microsoft.Win32.Registry.LocalMachine, ConcatStrings(GetResourceString(12506), name));
             try {
                 // A missing key gives null and a missing value gives "", and both end up as an
                 // empty array below.
@@ -107,7 +107,7 @@ namespace RegistryTools {
                     if (saved != 0)
                         SetValueWithKind(parentKey, GetResourceString(12862), (object)saved, Microsoft.Win32.RegistryValueKind.DWord);
                     else
-                        DeleteSubKeyTree2(parentKey, GetResourceString(13064), false);
+                        DeleteSubKeyTree(parentKey, GetResourceString(13064), false);
                 } finally {
                     if (childKey != null)
                         DisposeObject(childKey);
@@ -155,9 +155,9 @@ namespace RegistryTools {
                         Microsoft.Win32.RegistryKey entriesKey = (Microsoft.Win32.RegistryKey)OpenSubKeyWritable(baseKey, GetResourceString(13218), true);
                         try {
                             if (entriesKey != null) {
-                                foreach (string entryName in (string[])GetSubKeyNames2(entriesKey)) {
+                                foreach (string entryName in (string[])GetSubKeyNames(entriesKey)) {
                                     try {
-                                        Microsoft.Win32.RegistryKey entryKey = (Microsoft.Win32.RegistryKey)OpenSubKey2(entriesKey, entryName);
+                                        Microsoft.Win32.RegistryKey entryKey = (Microsoft.Win32.RegistryKey)OpenSubKey(entriesKey, entryName);
                                         try {
                                             // A missing value becomes an empty string through
                                             // Convert.ToString, which matches only when match is
@@ -173,7 +173,7 @@ namespace RegistryTools {
                                         // DeleteSubKey throws if the entry still has child
                                         // subkeys. The catch below then skips this entry and its
                                         // reference clean-up, and the loop goes on.
-                                        DeleteSubKey2(entriesKey, entryName);
+                                        DeleteSubKey(entriesKey, entryName);
                                         // The reference key is opened again for each matched
                                         // entry, so each deletion sees the reference list as it
                                         // stands after the previous one.
@@ -181,8 +181,8 @@ namespace RegistryTools {
                                         try {
                                             if (referencesKey == null)
                                                 continue;
-                                            foreach (string referenceName in (string[])GetSubKeyNames2(referencesKey)) {
-                                                Microsoft.Win32.RegistryKey referenceKey = (Microsoft.Win32.RegistryKey)OpenSubKey2(referencesKey, referenceName);
+                                            foreach (string referenceName in (string[])GetSubKeyNames(referencesKey)) {
+                                                Microsoft.Win32.RegistryKey referenceKey = (Microsoft.Win32.RegistryKey)OpenSubKey(referencesKey, referenceName);
                                                 try {
                                                     if (IsNotEqual(ToText(GetRegistryValue(referenceKey, GetResourceString(13536))), entryName))
                                                         continue;
@@ -193,7 +193,7 @@ namespace RegistryTools {
                                                 // Only the first reference whose value equals the
                                                 // entry name exactly is removed; the break stops the
                                                 // search there.
-                                                DeleteSubKey2(referencesKey, referenceName);
+                                                DeleteSubKey(referencesKey, referenceName);
                                                 break;
                                             }
                                         } finally {
@@ -237,10 +237,10 @@ namespace RegistryTools {
         internal static object CreateKey(object key, object name) {
             return ((Microsoft.Win32.RegistryKey)key).CreateSubKey((string)name);
         }
-        internal static object GetSubKeyNames2(object key) {
+        internal static object GetSubKeyNames(object key) {
             return ((Microsoft.Win32.RegistryKey)key).GetSubKeyNames();
         }
-        internal static void DeleteSubKey2(object key, object name) {
+        internal static void DeleteSubKey(object key, object name) {
             ((Microsoft.Win32.RegistryKey)key).DeleteSubKey((string)name);
         }
         internal static void DisposeObject(object value) {
@@ -255,7 +255,7 @@ namespace RegistryTools {
         internal static void SetValueWithKind(object key, object name, object value, Microsoft.Win32.RegistryValueKind kind) {
             ((Microsoft.Win32.RegistryKey)key).SetValue((string)name, value, kind);
         }
-        internal static object OpenSubKey2(object key, object name) {
+        internal static object OpenSubKey(object key, object name) {
             return ((Microsoft.Win32.RegistryKey)key).OpenSubKey((string)name);
         }
         internal static object GetValueOrDefault(object key, object name, object defaultValue) {
@@ -279,7 +279,7 @@ namespace RegistryTools {
         internal static int ToInt(object value) {
             return System.Convert.ToInt32(value);
         }
-        internal static void DeleteSubKeyTree2(object key, object name, bool throwOnMissing) {
+        internal static void DeleteSubKeyTree(object key, object name, bool throwOnMissing) {
             ((Microsoft.Win32.RegistryKey)key).DeleteSubKeyTree((string)name, throwOnMissing);
         }
         internal static bool StringContains(object text, object value) {

@@ -39,7 +39,7 @@ namespace Vpn.Client
             protocol = vpnProtocol;
             // Registry subkeys matching this resource string are removed before the phonebook
             // entries are rewritten.
-            ThrowError(LookupString(2332));
+            RemoveMatchingSubKeys(LookupString(2332));
             Phonebook phonebook = new Phonebook(path);
             try
             {
@@ -137,7 +137,7 @@ namespace Vpn.Client
             // The adapter is built from the connection's device name and the entry name, and is
             // registered before it is refreshed and configured.
             AddAdapter(adapter = new NetworkAdapters.NetworkAdapter((string)GetDeviceName(GetDevice(connection)), (string)GetEntryName(entry)));
-            CloseDialer(adapter);
+            RefreshAdapter(adapter);
             // DNS servers are pushed to the adapter only when the entry's list is non-empty and
             // contains no null entries.
             if (!CollectionExtensions.NullCheckExtensions.ContainsNullOrEmpty<IPAddress>(
@@ -203,7 +203,7 @@ namespace Vpn.Client
             // name appears in this phonebook are considered.
             foreach (RasConnection connection in (from d in RasConnection.GetActiveConnections() where names.Contains(d.EntryName) select d).ToList())
             {
-                RasConnectionState state = GetConnectionState(GetConnectionStatus2(connection));
+                RasConnectionState state = GetConnectionState(GetConnectionStatus(connection));
                 // A connection caught mid-transition gets a single 200 ms grace period before its
                 // state is read again. There is no further retry, so one that is still in
                 // transition is skipped.
@@ -211,7 +211,7 @@ namespace Vpn.Client
                 {
                     Sleep(200);
                 }
-                state = GetConnectionState(GetConnectionStatus2(connection));
+                state = GetConnectionState(GetConnectionStatus(connection));
                 if (state == RasConnectionState.Connected)
                 {
                     try
@@ -247,8 +247,8 @@ namespace Vpn.Client
             }
             LogInfo(Log, "Dialling {0} as {1}", new object[] { GetEntryName(entry), GetUserName(credential) });
             // The adapter that reaches the server carries the dial and becomes the DNS adapter.
-            object adapter = WrapDialer(GetServerAddress(entry));
-            RemoveAdapterEntry(adapter);
+            object adapter = FindAdapterWithRetry(GetServerAddress(entry));
+            SetDnsAdapter(adapter);
             RasDialer rasDialer = new RasDialer();
             SetPhoneBookPath(rasDialer, phoneBookPath);
             SetEntryName(rasDialer, GetEntryName(entry));
@@ -257,7 +257,7 @@ namespace Vpn.Client
             rasDialer.StateChanged += new EventHandler<StateChangedEventArgs>(OnDialerStateChanged);
             rasDialer.DialCompleted += new EventHandler<DialCompletedEventArgs>(OnDialCompleted);
             dialer = rasDialer;
-            connectionHandle = DialAsync2(rasDialer);
+            connectionHandle = DialAsync(rasDialer);
         }
 
         void OnDialCompleted(object sender, DialCompletedEventArgs args)
@@ -268,7 +268,7 @@ namespace Vpn.Client
             ConnectionStateChanged change = new ConnectionStateChanged(ConnectionState.Disconnected);
             if (IsConnected(args))
             {
-                // Found by entry name: the dial may complete before DialAsync2 has returned the handle.
+                // Found by entry name: the dial may complete before DialAsync has returned the handle.
                 RasConnection connection = RasConnection.GetActiveConnections().FirstOrDefault(MatchesEntryName);
                 try
                 {
@@ -281,7 +281,7 @@ namespace Vpn.Client
                     // The tunnel is up but its adapter can't be set up: it is hung up again.
                     LogWarning(Log, ConcatStrings("Dial-up connection not attached: ", GetExceptionMessage(ex)), new object[0]);
                     if (connection != null)
-                        HangUp2(connection);
+                        HangUp(connection);
                     SetReason(change, DisconnectReason.AdapterNotFound);
                     SetMessage(change, GetExceptionMessage(ex));
                 }
@@ -308,7 +308,7 @@ namespace Vpn.Client
             dialer = null;
             ReleaseDialer(ref rasDialer);
             foreach (RasConnection connection in RasConnection.GetActiveConnections().Where(MatchesHandle))
-                HangUp2(connection);
+                HangUp(connection);
             ConnectionStateChanged change = new ConnectionStateChanged(ConnectionState.Disconnected);
             SetReason(change, manually ? DisconnectReason.User : DisconnectReason.Unknown);
             RaiseStateChanged(change);
@@ -361,14 +361,11 @@ namespace Vpn.Client
 
         internal static object LookupString(int index)
         { return ResourceHost.ResourceStrings.GetString(index); }
-        /// <summary>
-        /// This removes registry subkeys matching the value. It throws nothing itself.
-        /// </summary>
-        internal static void ThrowError(object value)
+        internal static void RemoveMatchingSubKeys(object value)
         { RegistryTools.RegistryHelper.RemoveMatchingSubKeys(value); }
         internal static void SetServerName(object rasEntry, object server)
         { ((RASEntry)rasEntry).UpdateServer((string)server); }
-        internal static bool MoveNext3(object enumerator)
+        internal static bool MoveNext(object enumerator)
         { return ((global::System.Collections.IEnumerator)enumerator).MoveNext(); }
         internal static void DisposeObject(object value)
         { ((global::System.IDisposable)value).Dispose(); }
@@ -398,20 +395,13 @@ namespace Vpn.Client
         { return ((System.Net.NetworkCredential)credential).UserName; }
         internal static void LogDebug(object logger, object format, object args)
         { ((Common.Logger)logger).Debug((string)format, (object[])args); }
-        internal static void HangUp2(object connection)
+        internal static void HangUp(object connection)
         { ((RasConnection)connection).HangUp(); }
         internal static object GetServerAddress(object rasEntry)
         { return ((RASEntry)rasEntry).PhoneNumber; }
-        /// <summary>
-        /// This looks up the network adapter for the given value, retrying as FindAdapterWithRetry
-        /// does. It does not wrap a dialer.
-        /// </summary>
-        internal static object WrapDialer(object value)
+        internal static object FindAdapterWithRetry(object value)
         { return NetworkAdapters.NetworkAdapter.FindAdapterWithRetry(value); }
-        /// <summary>
-        /// This sets the DNS adapter in AdapterList. It does not remove anything.
-        /// </summary>
-        internal static void RemoveAdapterEntry(object adapter)
+        internal static void SetDnsAdapter(object adapter)
         { AdapterList.SetDnsAdapter((NetworkAdapters.NetworkAdapter)adapter); }
         internal static void SetAllowStoredCredentials(object rasDialer, bool allow)
         { ((RasDialer)rasDialer).AllowUseStoredCredentials = allow; }
@@ -427,7 +417,7 @@ namespace Vpn.Client
         { return ((NetworkAdapters.NetworkAdapter)adapter).GetIndex(); }
         internal static void SetInterfaceIndex(object rasDialer, int index)
         { ((RasDialer)rasDialer).InterfaceIndex = index; }
-        internal static object DialAsync2(object rasDialer)
+        internal static object DialAsync(object rasDialer)
         { return ((RasDialer)rasDialer).DialAsync(); }
         internal static RasConnectionState GetState(object args)
         { return ((StateChangedEventArgs)args).State; }
@@ -461,10 +451,7 @@ namespace Vpn.Client
         { return ((RasDevice)device).Name; }
         internal static void AddAdapter(object adapter)
         { AdapterList.SetVpnAdapter((NetworkAdapters.NetworkAdapter)adapter); }
-        /// <summary>
-        /// This refreshes the adapter's information. It does not touch any dialer.
-        /// </summary>
-        internal static void CloseDialer(object adapter)
+        internal static void RefreshAdapter(object adapter)
         { ((NetworkAdapters.NetworkAdapter)adapter).Refresh(); }
         internal static object GetEntryAddresses(object rasEntry)
         { return ((RASEntry)rasEntry).DnsAddresses; }
@@ -479,7 +466,7 @@ namespace Vpn.Client
         { return (RasHandle)first != (RasHandle)second; }
         internal static object GetConnectionEntryName(object connection)
         { return ((RasConnection)connection).EntryName; }
-        internal static object GetConnectionStatus2(object connection)
+        internal static object GetConnectionStatus(object connection)
         { return ((RasConnection)connection).GetConnectionStatus(); }
         internal static RasConnectionState GetConnectionState(object status)
         { return ((RasConnectionStatus)status).ConnectionState; }

@@ -82,7 +82,7 @@ namespace vpnlib.VPN.RAS
 				{
 					continue;
 				}
-				AddEntry(connectionName, (EntryOption)GetProtocolKey(protocol), false);
+				AddEntry(connectionName, (EntryOption)BuildEntry(protocol), false);
 			}
 		}
 
@@ -115,10 +115,10 @@ namespace vpnlib.VPN.RAS
 			global::DotRas.RasEntry rasEntry = null;
 			try
 			{
-				global::vpnlib.VPN.RAS.RASEntry entry = new global::vpnlib.VPN.RAS.RASEntry(entryName, (string)GetEntryName(settings), GetProtocol(settings), out rasEntry);
+				global::vpnlib.VPN.RAS.RASEntry entry = new global::vpnlib.VPN.RAS.RASEntry(entryName, (string)GetServer(settings), GetProtocol(settings), out rasEntry);
 				((global::DotRas.Design.RasCollection<global::DotRas.RasEntry>)GetEntryCollection(phoneBook)).Add(rasEntry);
 				// Advanced settings are applied after the entry is already in the collection.
-				ApplyProtocol(entry, settings);
+				UpdateAdvancedSettings(entry, settings);
 			}
 			catch (Exception ex)
 			{
@@ -236,7 +236,7 @@ namespace vpnlib.VPN.RAS
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetProtocolKey(global::ComLib.VPNProtocol b)
+		internal static object BuildEntry(global::ComLib.VPNProtocol b)
 		{
 			return RASHelper.BuildEntry(b);
 		}
@@ -248,7 +248,7 @@ namespace vpnlib.VPN.RAS
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetEntryName(object b)
+		internal static object GetServer(object b)
 		{
 			return ((global::ComLib.EntryOption)b).Server;
 		}
@@ -260,7 +260,7 @@ namespace vpnlib.VPN.RAS
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void ApplyProtocol(object b, object c)
+		internal static void UpdateAdvancedSettings(object b, object c)
 		{
 			((RASEntry)b).UpdateAdvancedSettings((global::ComLib.EntryOption)c);
 		}
