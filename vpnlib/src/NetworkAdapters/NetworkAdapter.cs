@@ -22,7 +22,7 @@ namespace NetworkAdapters
 		private static readonly string[] _expectedNames;
 		private NetworkInterface _adapter;
 		private readonly Func<ManagementObject> _adapterfinder;
-		private string[] _DNS;
+		private string[] _savedNames;
 
 		public NetworkAdapter(int index)
 		{
@@ -30,7 +30,7 @@ namespace NetworkAdapters
 			if (_adapter == null)
 				throw new ArgumentException(GetResourceString(8494));
 
-			_adapterfinder = () => FindWinXPNicConfigurationByGUID(this);
+			_adapterfinder = () => FindNicConfiguration(this);
 		}
 
 		public NetworkAdapter(string id)
@@ -42,7 +42,7 @@ namespace NetworkAdapters
 			if (_adapter == null)
 				throw new ArgumentException(GetResourceString(8604));
 
-			_adapterfinder = () => FindWinXPNicConfigurationByGUID(this);
+			_adapterfinder = () => FindNicConfiguration(this);
 		}
 
 		public NetworkAdapter(string adaptername, string networkname)
@@ -90,7 +90,7 @@ namespace NetworkAdapters
 				throw new ArgumentException("Use NetworkAdapter.GetByTargetAddress.");
 
 			_adapter = adapter;
-			_adapterfinder = () => FindWinXPNicConfigurationByGUID(this);
+			_adapterfinder = () => FindNicConfiguration(this);
 		}
 
 		/// <summary>
@@ -142,12 +142,12 @@ namespace NetworkAdapters
 
 		public string[] GetSavedNames()
 		{
-			return _DNS;
+			return _savedNames;
 		}
 
 		public void SetSavedNames(string[] value)
 		{
-			_DNS = value;
+			_savedNames = value;
 		}
 
 		public static NetworkAdapter FindAdapterWithRetry(object ip)
@@ -241,7 +241,7 @@ namespace NetworkAdapters
 				// With DHCP enabled the servers are set through WMI; otherwise they are written to
 				// the registry under the adapter id.
 				if (Convert.ToBoolean(nicConfig.Properties["DHCPEnabled"].Value))
-					RestoreDNS(nicConfig, dns);
+					SetDnsServerSearchOrder(nicConfig, dns);
 				else
 					RegistryHelper.WriteStringListValue(GetIdString(), dns);
 			}
@@ -262,7 +262,7 @@ namespace NetworkAdapters
 		/// Sets the metric.
 		/// </summary>
 		/// <param name="metric">The metric.</param>
-		public void LogIndexChange(int metric)
+		public void SetMetric(int metric)
 		{
 			// The metric is only set on Vista and later; on older systems this does nothing.
 			if (!OSVersionHelper.IsWindowsVistaOrGreater)
@@ -285,15 +285,15 @@ namespace NetworkAdapters
 			return !dns.Where((t, i) => !t.Equals(_expectedNames[i])).Any();
 		}
 
-		public void RestoreNames()
+		public void ApplyExpectedNames()
 		{
-			// The current servers are saved before the expected ones are applied, so ClearNames
+			// The current servers are saved before the expected ones are applied, so RestoreSavedNames
 			// can put them back.
 			SetSavedNames(FindDNS());
 			ApplyNames(_expectedNames);
 		}
 
-		public void ClearNames()
+		public void RestoreSavedNames()
 		{
 			// Reapplies the saved servers, then drops them; calling this twice applies null the
 			// second time.
@@ -319,7 +319,7 @@ namespace NetworkAdapters
 			get { return _adapter.Name; }
 		}
 
-		public void ValidateIndex()
+		public void FlushARPCache()
 		{
 			uint iface;
 			uint result;
@@ -345,11 +345,11 @@ namespace NetworkAdapters
 		}
 
 		/// <summary>
-		/// restores dns.
+		/// Sets the DNS server search order through WMI.
 		/// </summary>
 		/// <param name="nicConfig">nic configuration.</param>
 		/// <param name="dns">dns.</param>
-		private void RestoreDNS(ManagementObject nicConfig, string[] dns)
+		private void SetDnsServerSearchOrder(ManagementObject nicConfig, string[] dns)
 		{
 			var inargs = nicConfig.GetMethodParameters("SetDNSServerSearchOrder");
 
@@ -391,7 +391,7 @@ namespace NetworkAdapters
 		/// </summary>
 		/// <param name="owner">The adapter.</param>
 		/// <returns></returns>
-		private static ManagementObject FindWinXPNicConfigurationByGUID(NetworkAdapter owner)
+		private static ManagementObject FindNicConfiguration(NetworkAdapter owner)
 		{
 			NetworkInterface adapter = owner._adapter;
 			if (OSVersionHelper.IsWindowsVistaOrGreater)
@@ -436,7 +436,7 @@ namespace NetworkAdapters
 			_logger = new Logger("AdapterWrapper", GetResourceString(98));
 			#endregion
 
-			// These two names are the values HasExpectedNames compares against and RestoreNames
+			// These two names are the values HasExpectedNames compares against and ApplyExpectedNames
 			// applies.
 			_expectedNames = new[] { GetResourceString(10002), GetResourceString(10034) };
 		}

@@ -233,12 +233,12 @@ namespace vpnlib.Network
 					}
 					if (!start)
 					{
-						adapterInfo.ClearNames();
+						adapterInfo.RestoreSavedNames();
 						continue;
 					}
-					// RestoreNames runs before GetSavedNames so each saved entry reflects the
+					// ApplyExpectedNames runs before GetSavedNames so each saved entry reflects the
 					// adapter's own servers; an empty list is written as null.
-					adapterInfo.RestoreNames();
+					adapterInfo.ApplyExpectedNames();
 					IEnumerable<string> savedNames = adapterInfo.GetSavedNames();
 					list.Add(new HostEntry
 					{

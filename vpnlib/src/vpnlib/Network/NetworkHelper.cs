@@ -36,7 +36,7 @@ namespace vpnlib.Network
             {
                 return;
             }
-            adapter.ValidateIndex();
+            adapter.FlushARPCache();
         }
 
         /// <summary>

@@ -307,7 +307,7 @@ namespace vpnlib.VPN
             NetworkAdapter adapter = (NetworkAdapter)AdapterList.GetVpnAdapter();
             if (Configuration.VPNAdapaterMTU.HasValue)
             {
-                adapter.LogIndexChange(Configuration.VPNAdapaterMTU.Value);
+                adapter.SetMetric(Configuration.VPNAdapaterMTU.Value);
             }
             if (IsDnsLeakAvoidanceRequired)
             {
