@@ -20,13 +20,13 @@ namespace OpenVpnClient
   {
     private sealed class ProcessLauncher
     {
-      public List<string> odic;
+      public List<string> configLines;
 
       public Process proc;
 
       public string configFile;
 
-      public int managmentPort;
+      public int managementPort;
 
       public NetworkCredential credential;
 
@@ -40,19 +40,19 @@ namespace OpenVpnClient
       /// </summary>
       internal void AddConfigLine(string key, string value)
       {
-        this.odic.RemoveAll(new Predicate<string>(new OpenVpnConnection.ConfigLineFilter() { key = key }.MatchesKey));
-        this.odic.Add((key + " " + value).Trim());
+        this.configLines.RemoveAll(new ConfigLineFilter { key = key }.MatchesKey);
+        this.configLines.Add((key + " " + value).Trim());
       }
 
       /// <summary>
       /// Handlers are detached before the process is disposed, so no late output reaches the owner
       /// after the disconnected state is raised.
       /// </summary>
-      internal void OnStarted(object sender, EventArgs e)
+      internal void OnExited(object sender, EventArgs e)
       {
-        this.proc.OutputDataReceived -= new DataReceivedEventHandler(this.Owner.OnOutputDataReceived);
-        this.proc.ErrorDataReceived -= new DataReceivedEventHandler(OpenVpnConnection.OnErrorDataReceived);
-        ((Component) this.proc).Dispose();
+        this.proc.OutputDataReceived -= this.Owner.OnOutputDataReceived;
+        this.proc.ErrorDataReceived -= OnErrorDataReceived;
+        this.proc.Dispose();
         // The config file is deleted here, once the process object has been disposed.
         IOTools.SafeDelete(this.configFile);
         TcpSession session = this.Owner.managementSession;
@@ -60,10 +60,7 @@ namespace OpenVpnClient
           session.Disconnect();
         // The Disconnected event carries whatever disconnectReason the owner set before the
         // process ended.
-        OpenVpnConnection owner = this.Owner;
-        ConnectionStateChanged connectionStateChanged = new ConnectionStateChanged(ConnectionState.Disconnected);
-        connectionStateChanged.Reason = this.Owner.disconnectReason;
-        owner.RaiseStateChanged(connectionStateChanged);
+        this.Owner.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected) { Reason = this.Owner.disconnectReason });
       }
     }
 
@@ -81,25 +78,13 @@ namespace OpenVpnClient
     {
       public NetworkAdapter adapter;
 
-      internal void ApplyAdapter() => new ProcessDiagnostics().RunDiagnosticCommands(this.adapter.GetIdString());
+      internal void RunDiagnostics() => new ProcessDiagnostics().RunDiagnosticCommands(this.adapter.GetIdString());
     }
 
     [Serializable]
     private sealed class EndpointFilters
     {
-      public static readonly OpenVpnConnection.EndpointFilters Instance = new OpenVpnConnection.EndpointFilters();
-
-      public static Func<string, string> TrimDelegate;
-
-      public static Func<string, bool> NotBlankDelegate;
-
-      public static Predicate<string> MatchPredicate;
-
-      public static Func<IPAddress, bool> NotAnyDelegate;
-
-      public static Func<IPAddress, string> AddressToStringDelegate;
-
-      public static Func<string, bool> StartsWithDelegate;
+      public static readonly EndpointFilters Instance = new EndpointFilters();
 
       internal string TrimValue(string value) => value.Trim();
 
@@ -108,9 +93,9 @@ namespace OpenVpnClient
       /// <summary>
       /// The prefix is compared ignoring case, so differently capitalised variants also match.
       /// </summary>
-      internal bool StartsWithIgnoreCase(string line) => line.StartsWith("show-net-up", StringComparison.OrdinalIgnoreCase);
+      internal bool IsShowNetUpLine(string line) => line.StartsWith("show-net-up", StringComparison.OrdinalIgnoreCase);
 
-      internal bool IsNotAny(IPAddress address) => !object.Equals((object) address, (object) IPAddress.Any);
+      internal bool IsNotAny(IPAddress address) => !object.Equals(address, IPAddress.Any);
 
       internal string AddressToString(IPAddress address) => address.ToString();
 
@@ -118,7 +103,7 @@ namespace OpenVpnClient
       /// This prefix test is case-sensitive, unlike the config-line match, and it decides which
       /// token ParseVersion reads.
       /// </summary>
-      internal bool HasPrefix(string token) => token.StartsWith("Version 2.");
+      internal bool IsVersionToken(string token) => token.StartsWith("Version 2.");
     }
 
     private sealed class PortMatcher

@@ -77,7 +77,7 @@ namespace OpenVpnClient
 
     void SendLogin()
     {
-      Log.Debug("Logging into VPN", new object[0]);
+      Log.Debug("Logging into VPN");
       try
       {
         this.managementSession.SendCommand(LookupString(4558));
@@ -85,7 +85,7 @@ namespace OpenVpnClient
       catch (Exception ex)
       {
         // Without the hold release the tunnel never comes up: the attempt ends with an error.
-        Log.Error("Logging into VPN failed: {0}", new object[1] { (object) ex.Message });
+        Log.Error("Logging into VPN failed: {0}", ex.Message);
         this.CompleteConnect(DisconnectReason.Error);
       }
     }
@@ -123,7 +123,7 @@ namespace OpenVpnClient
     /// </summary>
     public void Connect(OpenVPNConfiguration configuration, string server, NetworkCredential credential, IPAddress[] dnsAddresses)
     {
-      OpenVpnConnection.ProcessLauncher launcher = new OpenVpnConnection.ProcessLauncher();
+      ProcessLauncher launcher = new ProcessLauncher();
       launcher.Owner = this;
       launcher.credential = credential;
       launcher.dnsAddresses = dnsAddresses;
@@ -136,50 +136,50 @@ namespace OpenVpnClient
       }
       try
       {
-        OpenVpnConnection.Installer.Install();
+        Installer.Install();
       }
       catch (Exception ex)
       {
         Log.Exception(ex, "Virtual network adapter is missing", false);
-        throw new InstallationException(OpenVpnConnection.Installer.CreateInstallArgs());
+        throw new InstallationException(Installer.CreateInstallArgs());
       }
-      launcher.odic = configuration.Configuration.Split('\n').Select<string, string>(OpenVpnConnection.EndpointFilters.TrimDelegate ?? (OpenVpnConnection.EndpointFilters.TrimDelegate = new Func<string, string>(OpenVpnConnection.EndpointFilters.Instance.TrimValue))).Where<string>(OpenVpnConnection.EndpointFilters.NotBlankDelegate ?? (OpenVpnConnection.EndpointFilters.NotBlankDelegate = new Func<string, bool>(OpenVpnConnection.EndpointFilters.Instance.IsNotBlank))).ToList<string>();
+      launcher.configLines = configuration.Configuration.Split('\n').Select(EndpointFilters.Instance.TrimValue).Where(EndpointFilters.Instance.IsNotBlank).ToList();
       // show-net-up prints the routing table into the output that is parsed below.
-      launcher.odic.RemoveAll(OpenVpnConnection.EndpointFilters.MatchPredicate ?? (OpenVpnConnection.EndpointFilters.MatchPredicate = new Predicate<string>(OpenVpnConnection.EndpointFilters.Instance.StartsWithIgnoreCase)));
+      launcher.configLines.RemoveAll(EndpointFilters.Instance.IsShowNetUpLine);
       // A random port from the range, when asked for, picks one of the ports the server listens on.
       if (configuration.ChooseRandomPort && configuration.PortRange != null)
-        launcher.AddConfigLine("remote", server + " " + OpenVpnConnection.RandomGenerator.Next(configuration.PortRange.Item1, configuration.PortRange.Item2 + 1).ToString((IFormatProvider) CultureInfo.InvariantCulture));
+        launcher.AddConfigLine("remote", server + " " + RandomGenerator.Next(configuration.PortRange.Item1, configuration.PortRange.Item2 + 1).ToString(CultureInfo.InvariantCulture));
       else
         launcher.AddConfigLine("remote", server);
       if (dnsAddresses != null && dnsAddresses.Length != 0)
       {
-        launcher.odic.RemoveAll(new Predicate<string>(new OpenVpnConnection.ConfigLineFilter() { key = "dhcp-option DNS" }.MatchesKey));
-        foreach (string address in dnsAddresses.Where<IPAddress>(OpenVpnConnection.EndpointFilters.NotAnyDelegate ?? (OpenVpnConnection.EndpointFilters.NotAnyDelegate = new Func<IPAddress, bool>(OpenVpnConnection.EndpointFilters.Instance.IsNotAny))).Select<IPAddress, string>(OpenVpnConnection.EndpointFilters.AddressToStringDelegate ?? (OpenVpnConnection.EndpointFilters.AddressToStringDelegate = new Func<IPAddress, string>(OpenVpnConnection.EndpointFilters.Instance.AddressToString))))
-          launcher.odic.Add("dhcp-option DNS " + address);
+        launcher.configLines.RemoveAll(new ConfigLineFilter { key = "dhcp-option DNS" }.MatchesKey);
+        foreach (string address in dnsAddresses.Where(EndpointFilters.Instance.IsNotAny).Select(EndpointFilters.Instance.AddressToString))
+          launcher.configLines.Add("dhcp-option DNS " + address);
       }
       // The credentials go inline into the config file, which is deleted when the process ends.
       if (credential != null && !string.IsNullOrEmpty(credential.UserName))
-        launcher.odic.Add("<auth-user-pass>\n" + credential.UserName + "\n" + credential.Password + "\n</auth-user-pass>");
+        launcher.configLines.Add("<auth-user-pass>\n" + credential.UserName + "\n" + credential.Password + "\n</auth-user-pass>");
       do
       {
-        launcher.managmentPort = OpenVpnConnection.RandomGenerator.Next(10000, 60000);
+        launcher.managementPort = RandomGenerator.Next(10000, 60000);
       }
-      while (OpenVpnConnection.IsPortInUse(launcher.managmentPort));
+      while (IsPortInUse(launcher.managementPort));
       // "management" is set first: as a prefix it would also remove the management-hold line.
-      launcher.AddConfigLine("management", "127.0.0.1 " + launcher.managmentPort.ToString((IFormatProvider) CultureInfo.InvariantCulture));
+      launcher.AddConfigLine("management", "127.0.0.1 " + launcher.managementPort.ToString(CultureInfo.InvariantCulture));
       launcher.AddConfigLine("management-hold", string.Empty);
       launcher.configFile = Path.GetTempFileName();
-      File.WriteAllLines(launcher.configFile, (IEnumerable<string>) launcher.odic);
+      File.WriteAllLines(launcher.configFile, launcher.configLines);
       launcher.proc = new Process();
-      launcher.proc.StartInfo = new ProcessStartInfo(OpenVpnConnection.OpenVpnExecutable, "--config \"" + launcher.configFile + "\"");
-      launcher.proc.StartInfo.WorkingDirectory = Path.GetDirectoryName(OpenVpnConnection.OpenVpnExecutable);
+      launcher.proc.StartInfo = new ProcessStartInfo(OpenVpnExecutable, "--config \"" + launcher.configFile + "\"");
+      launcher.proc.StartInfo.WorkingDirectory = Path.GetDirectoryName(OpenVpnExecutable);
       launcher.proc.StartInfo.UseShellExecute = false;
       launcher.proc.StartInfo.CreateNoWindow = true;
       launcher.proc.StartInfo.RedirectStandardOutput = true;
       launcher.proc.StartInfo.RedirectStandardError = true;
-      launcher.proc.OutputDataReceived += new DataReceivedEventHandler(this.OnOutputDataReceived);
-      launcher.proc.ErrorDataReceived += new DataReceivedEventHandler(OpenVpnConnection.OnErrorDataReceived);
-      launcher.proc.Exited += new EventHandler(launcher.OnStarted);
+      launcher.proc.OutputDataReceived += this.OnOutputDataReceived;
+      launcher.proc.ErrorDataReceived += OnErrorDataReceived;
+      launcher.proc.Exited += launcher.OnExited;
       try
       {
         launcher.proc.Start();
@@ -189,7 +189,7 @@ namespace OpenVpnClient
         IOTools.SafeDelete(launcher.configFile);
         throw;
       }
-      this.connectionInfo = (object) launcher;
+      this.connectionInfo = launcher;
       launcher.proc.BeginOutputReadLine();
       launcher.proc.BeginErrorReadLine();
       // OpenVPN opens its management port early and waits there for the hold release.
@@ -200,22 +200,19 @@ namespace OpenVpnClient
           // It ended before the session could be opened, e.g. on a configuration it refuses.
           if (this.disconnectReason == DisconnectReason.None)
             this.disconnectReason = DisconnectReason.Error;
-          launcher.OnStarted((object) launcher.proc, EventArgs.Empty);
+          launcher.OnExited(launcher.proc, EventArgs.Empty);
           return;
         }
         try
         {
-          this.managementSession = new TcpSession("127.0.0.1", launcher.managmentPort);
+          this.managementSession = new TcpSession("127.0.0.1", launcher.managementPort);
         }
         catch (SocketException)
         {
           Thread.Sleep(100);
         }
       }
-      Log.Debug("Management: {0}", new object[1]
-      {
-        (object) this.managementSession.ReadResponse()
-      });
+      Log.Debug("Management: {0}", this.managementSession.ReadResponse());
       this.SendLogin();
       // From here on the exit handler reports the end; it runs at once if the process has ended.
       launcher.proc.EnableRaisingEvents = true;
@@ -240,7 +237,7 @@ namespace OpenVpnClient
     void DisconnectCore(bool graceful)
     {
       this.disconnecting = true;
-      OpenVpnConnection.ProcessLauncher launcher = Interlocked.Exchange<object>(ref this.connectionInfo, (object) null) as OpenVpnConnection.ProcessLauncher;
+      ProcessLauncher launcher = Interlocked.Exchange(ref this.connectionInfo, null) as ProcessLauncher;
       if (launcher == null)
         return;
       try
@@ -257,10 +254,7 @@ namespace OpenVpnClient
       catch (Exception ex)
       {
         // The process has ended already.
-        Log.Debug("Stopping OpenVPN: {0}", new object[1]
-        {
-          (object) ex.Message
-        });
+        Log.Debug("Stopping OpenVPN: {0}", ex.Message);
       }
     }
 
@@ -289,17 +283,13 @@ namespace OpenVpnClient
         }
         catch (ArgumentException ex)
         {
-          Log.Error("VPN adapter {0} not found: {1}", new object[2]
-          {
-            (object) this.assignedAddress,
-            (object) ex.Message
-          });
+          Log.Error("VPN adapter {0} not found: {1}", this.assignedAddress, ex.Message);
           this.CompleteConnect(DisconnectReason.AdapterNotFound);
           return;
         }
-        this.adapter = (object) vpnAdapter;
+        this.adapter = vpnAdapter;
         AdapterList.SetVpnAdapter(vpnAdapter);
-        Task.Factory.StartNew(new Action(new OpenVpnConnection.AdapterHandler() { adapter = vpnAdapter }.ApplyAdapter));
+        Task.Factory.StartNew(new AdapterHandler { adapter = vpnAdapter }.RunDiagnostics);
       }
       this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Connected));
     }
@@ -308,27 +298,27 @@ namespace OpenVpnClient
     {
       EventHandlerT<ConnectionStateChanged> handler = this.StateChanged;
       if (handler != null)
-        handler((object) this, new EventArgs<ConnectionStateChanged>(change));
+        handler(this, new EventArgs<ConnectionStateChanged>(change));
     }
 
     static bool IsPortInUse(int port)
     {
-      OpenVpnConnection.PortMatcher matcher = new OpenVpnConnection.PortMatcher();
+      PortMatcher matcher = new PortMatcher();
       matcher.port = port;
-      return System.Linq.Enumerable.Any<System.Net.IPEndPoint>((System.Collections.Generic.IEnumerable<System.Net.IPEndPoint>) IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners(), new Func<System.Net.IPEndPoint, bool>(matcher.MatchesPort));
+      return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(matcher.MatchesPort);
     }
 
     static void OnErrorDataReceived(object sender, DataReceivedEventArgs e)
     {
       if (!string.IsNullOrWhiteSpace(e.Data))
-        Log.Error(OpenVpnConnection.StripTimestamp(e.Data), new object[0]);
+        Log.Error(StripTimestamp(e.Data));
     }
 
     void OnOutputDataReceived(object sender, DataReceivedEventArgs e)
     {
       if (string.IsNullOrWhiteSpace(e.Data))
         return;
-      string line = OpenVpnConnection.StripTimestamp(e.Data);
+      string line = StripTimestamp(e.Data);
       if (line.StartsWith("SUCCESS: "))
         return;
       // The failure text is matched against the raw line, timestamp included, and wins over the
@@ -346,22 +336,16 @@ namespace OpenVpnClient
         if (end > start)
         {
           this.assignedAddress = line.Substring(start, end - start + 1);
-          Log.Debug("VPN is connected", new object[1]
-          {
-            (object) this.assignedAddress
-          });
+          Log.Debug("VPN is connected", this.assignedAddress);
         }
       }
       else if (line.Contains(LookupString(4834)))
       {
         // Completion runs on a pool task because FinishConnecting sleeps for several seconds while
         // holding syncRoot, and the output reader must not block.
-        Task.Factory.StartNew(new Action(this.FinishConnecting));
+        Task.Factory.StartNew(this.FinishConnecting);
       }
-      Log.Debug(LookupString(4868), new object[1]
-      {
-        (object) line
-      });
+      Log.Debug(LookupString(4868), line);
     }
 
     void FinishConnecting()
@@ -376,10 +360,7 @@ namespace OpenVpnClient
           delay = 4000;
         else if (currentProtocol == OpenVPNProto.TCP)
           delay = 7000;
-        Log.Debug(LookupString(5426), new object[1]
-        {
-          (object) delay
-        });
+        Log.Debug(LookupString(5426), delay);
         Thread.Sleep(delay);
         this.CompleteConnect(DisconnectReason.None);
       }
@@ -395,41 +376,37 @@ namespace OpenVpnClient
       if (parts.Length < 5)
         return line;
       DateTime timestamp;
-      if (!DateTime.TryParseExact(string.Join(" ", Enumerable.Take<string>((IEnumerable<string>) parts, 5)), "ddd MMM dd HH:mm:ss yyyy", (IFormatProvider) CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp))
+      if (!DateTime.TryParseExact(string.Join(" ", parts.Take(5)), "ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp))
         return line;
-      return string.Join(" ", Enumerable.Skip<string>((IEnumerable<string>) parts, 5));
+      return string.Join(" ", parts.Skip(5));
     }
 
     static int? GetOpenVpnVersion()
     {
       // A launch exception, a nonzero exit code and unparsable output each raise a distinct
       // exception carrying the detail needed to tell them apart.
-      ProcessRunOutput processRunOutput = ProcessUtils.Run(OpenVpnConnection.OpenVpnExecutable, "--version");
+      ProcessRunOutput processRunOutput = ProcessUtils.Run(OpenVpnExecutable, "--version");
       if (processRunOutput.Exception != null)
-        throw new Exception(string.Format("OpenVPN Error: {0}", (object) processRunOutput.Exception));
+        throw new Exception(string.Format("OpenVPN Error: {0}", processRunOutput.Exception));
       if (processRunOutput.ExitCode != 0)
-        throw new Exception(string.Format("Could not read openvpn version: exit code {0}", (object) processRunOutput.ExitCode));
+        throw new Exception(string.Format("Could not read openvpn version: exit code {0}", processRunOutput.ExitCode));
       try
       {
-        return OpenVpnConnection.ParseVersion(processRunOutput.Output);
+        return ParseVersion(processRunOutput.Output);
       }
       catch (Exception )
       {
-        throw new Exception(string.Format("Failed to parse output of --version: {0}", (object) processRunOutput.Output));
+        throw new Exception(string.Format("Failed to parse output of --version: {0}", processRunOutput.Output));
       }
     }
 
     internal static int? ParseVersion(string output)
     {
-      // The first whitespace-separated token starting with "Version 2." is taken, and the static
-      // delegate is created on first use and then reused.
-      string versionToken = ((IEnumerable<string>) output.Split(new char[1]
-      {
-        ' '
-      }, StringSplitOptions.RemoveEmptyEntries)).FirstOrDefault<string>(new Func<string, bool>(OpenVpnConnection.EndpointFilters.StartsWithDelegate ?? (OpenVpnConnection.EndpointFilters.StartsWithDelegate = new Func<string, bool>(OpenVpnConnection.EndpointFilters.Instance.HasPrefix))));
+      // The first whitespace-separated token starting with "Version 2." is taken.
+      string versionToken = output.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(EndpointFilters.Instance.IsVersionToken);
       if (versionToken != null)
-        return new int?(Convert.ToInt32(versionToken.Replace("Version 2.", (string) null)));
-      return new int?();
+        return Convert.ToInt32(versionToken.Replace("Version 2.", null));
+      return null;
     }
   }
 }
