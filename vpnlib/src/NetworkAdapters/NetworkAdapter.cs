@@ -26,7 +26,7 @@ namespace NetworkAdapters
 
 		public NetworkAdapter(int index)
 		{
-			_adapter = GetNetworkInterfaces().FirstOrDefault(n => (long)n.GetInterfaceIndex() == index);
+			_adapter = GetNetworkInterfaces().FirstOrDefault(n => n.GetInterfaceIndex() == index);
 			if (_adapter == null)
 				throw new ArgumentException(GetResourceString(8494));
 
@@ -76,7 +76,7 @@ namespace NetworkAdapters
 
 		private static NetworkInterface[] GetNetworkInterfaces()
 		{
-			return (NetworkInterface[])NetworkProbe.GetAllNetworkInterfaces();
+			return NetworkProbe.GetAllNetworkInterfaces();
 		}
 
 		public NetworkAdapter(NetworkInterface adapter)
@@ -255,7 +255,7 @@ namespace NetworkAdapters
 
 		private string[] FindDNS()
 		{
-			return (string[])RegistryHelper.ReadStringList(GetIdString());
+			return RegistryHelper.ReadStringList(GetIdString());
 		}
 
 		/// <summary>
@@ -426,7 +426,7 @@ namespace NetworkAdapters
 
 		private static string GetResourceString(int id)
 		{
-			return (string)ResourceStrings.GetString(id);
+			return ResourceStrings.GetString(id);
 		}
 
 		static NetworkAdapter()

@@ -27,7 +27,7 @@ namespace NetworkInterop
 
         internal static string GetResourceString(int id)
         {
-            return (string)ResourceStrings.GetString(id);
+            return ResourceStrings.GetString(id);
         }
     }
 }

@@ -13,14 +13,14 @@ namespace ProcessCommands
 		{
 			// The program to run is looked up by resource id. The caller provides only its
 			// argument string.
-			ProcessRunOutput result = (ProcessRunOutput)RunProcess((string)ResolveString(8370), arguments);
+			ProcessRunOutput result = (ProcessRunOutput)RunProcess(ResolveString(8370), arguments);
 
 			// A non-zero exit code is only logged, and the output is still returned to the caller.
 			if (GetExitCode(result) != 0)
 			{
 				// The warning format takes three arguments: the exit code, the arguments and the
 				// captured output.
-				LogWarning(Log, (string)ResolveString(8384),
+				LogWarning(Log, ResolveString(8384),
 					new object[] { GetExitCode(result), arguments, GetOutput(result) });
 			}
 
@@ -43,11 +43,11 @@ namespace ProcessCommands
 
 			// The logger is built last because ResolveString needs the bootstrap calls above to
 			// have run first.
-			Log = new Logger((string)ResolveString(8468), (string)ResolveString(98));
+			Log = new Logger(ResolveString(8468), ResolveString(98));
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object ResolveString(int id)
+		internal static string ResolveString(int id)
 		{
 			return ResourceHost.ResourceStrings.GetString(id);
 		}

@@ -9,14 +9,14 @@ namespace RegistryTools {
             parentKey = (Microsoft.Win32.RegistryKey)OpenSubKeyWritable(Microsoft.Win32.Registry.LocalMachine, GetResourceString(12282), true);
             try {
                 if (parentKey == null)
-                    throw new System.Exception((string)GetResourceString(12366));
+                    throw new System.Exception(GetResourceString(12366));
                 // The lock serialises the check-then-delete and create steps across threads within
                 // this process only.
                 lock (RegistryLock) {
                     if (remove) {
                         // Checks that the subkey exists before deleting it, because DeleteSubKey
                         // with a single argument throws when the subkey is missing.
-                        if (System.Linq.Enumerable.Contains<string>((string[])GetSubKeyNames(parentKey), (string)GetResourceString(12464)))
+                        if (System.Linq.Enumerable.Contains<string>((string[])GetSubKeyNames(parentKey), GetResourceString(12464)))
                             DeleteSubKey(parentKey, GetResourceString(12464));
                     } else
                         using ((System.IDisposable)CreateKey(parentKey, GetResourceString(12464))) {
@@ -60,7 +60,7 @@ namespace RegistryTools {
         public static void WriteDwordValue(object name, int value) {
             Microsoft.Win32.RegistryKey key = (Microsoft.Win32.RegistryKey)CreateKey(Microsoft.Win32.Registry.LocalMachine, ConcatStrings(GetResourceString(12506), name));
             try {
-                SetValueWithKind(key, GetResourceString(12658), (object)value, Microsoft.Win32.RegistryValueKind.DWord);
+                SetValueWithKind(key, GetResourceString(12658), value, Microsoft.Win32.RegistryValueKind.DWord);
             } finally {
                 if (key != null)
                     DisposeObject(key);
@@ -72,20 +72,20 @@ namespace RegistryTools {
             try {
                 // These two values are overwritten unconditionally on every call; only the value
                 // at the next step gets a backup.
-                SetValueWithKind(key, GetResourceString(12800), (object)2048, Microsoft.Win32.RegistryValueKind.DWord);
-                SetValueWithKind(key, GetResourceString(12828), (object)33, Microsoft.Win32.RegistryValueKind.DWord);
+                SetValueWithKind(key, GetResourceString(12800), 2048, Microsoft.Win32.RegistryValueKind.DWord);
+                SetValueWithKind(key, GetResourceString(12828), 33, Microsoft.Win32.RegistryValueKind.DWord);
                 // Backs up the current value only when no backup exists, so repeated calls keep
                 // the first value seen rather than overwriting it with this method's own earlier
                 // write. When there is no current value, a backup of 0 is stored, which
                 // UpdateOrRemoveKey reads as "nothing to restore".
                 previous = GetRegistryValue(key, GetResourceString(12862));
                 if (previous == null)
-                    SetDefaultValue(key, GetResourceString(12888), (object)0);
+                    SetDefaultValue(key, GetResourceString(12888), 0);
                 else if (GetRegistryValue(key, GetResourceString(12888)) == null)
                     SetValueWithKind(key, GetResourceString(12888), previous, Microsoft.Win32.RegistryValueKind.DWord);
                 // Must come after the backup step above; writing first would make the backup copy
                 // the new value instead of the original one.
-                SetValueWithKind(key, GetResourceString(12862), (object)value, Microsoft.Win32.RegistryValueKind.DWord);
+                SetValueWithKind(key, GetResourceString(12862), value, Microsoft.Win32.RegistryValueKind.DWord);
             } finally {
                 if (key != null)
                     DisposeObject(key);
@@ -103,9 +103,9 @@ namespace RegistryTools {
                         return;
                     // A missing backup value reads as 0, the same as a stored 0, so both lead to
                     // deleting the subkey tree instead of restoring.
-                    int saved = ToInt(GetValueOrFallback(childKey, GetResourceString(12888), (object)0));
+                    int saved = ToInt(GetValueOrFallback(childKey, GetResourceString(12888), 0));
                     if (saved != 0)
-                        SetValueWithKind(parentKey, GetResourceString(12862), (object)saved, Microsoft.Win32.RegistryValueKind.DWord);
+                        SetValueWithKind(parentKey, GetResourceString(12862), saved, Microsoft.Win32.RegistryValueKind.DWord);
                     else
                         DeleteSubKeyTree(parentKey, GetResourceString(13064), false);
                 } finally {
@@ -228,7 +228,7 @@ namespace RegistryTools {
         internal static bool IsVistaOrGreater() {
             return Calmedor.Common.OSVersionHelper.IsWindowsVistaOrGreater;
         }
-        internal static object GetResourceString(int id) {
+        internal static string GetResourceString(int id) {
             return ResourceHost.ResourceStrings.GetString(id);
         }
         internal static object OpenSubKeyWritable(object key, object name, bool writable) {

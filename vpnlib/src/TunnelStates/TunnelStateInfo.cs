@@ -51,7 +51,7 @@ namespace TunnelStates
 		{
 			// The format string is looked up by resource id at call time, so it must take exactly
 			// three placeholders, in the order Teredo, 6to4, ISATAP.
-			return (string)FormatString((string)ResolveString
+			return (string)FormatString(ResolveString
 				(8296), TeredoType, SixToFourServiceState, IsatapState);
 		}
 
@@ -73,7 +73,7 @@ namespace TunnelStates
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object ResolveString(int id)
+		internal static string ResolveString(int id)
 		{
 			return ResourceHost.ResourceStrings.GetString(id);
 		}

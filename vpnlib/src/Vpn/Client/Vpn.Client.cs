@@ -34,7 +34,7 @@ namespace Vpn.Client
             // The path is checked only after the watcher has been created, so a null path still
             // constructs a watcher before throwing.
             if (path == null)
-                throw new ArgumentNullException((string)LookupString(2312));
+                throw new ArgumentNullException(LookupString(2312));
             phoneBookPath = path;
             protocol = vpnProtocol;
             // Registry subkeys matching this resource string are removed before the phonebook
@@ -65,9 +65,9 @@ namespace Vpn.Client
             try
             {
                 if (path == null)
-                    throw new ArgumentNullException((string)LookupString(2312));
+                    throw new ArgumentNullException(LookupString(2312));
                 if (connection == null)
-                    throw new ArgumentNullException((string)LookupString(2352));
+                    throw new ArgumentNullException(LookupString(2352));
                 phoneBookPath = path;
                 Phonebook phonebook = new Phonebook(path);
                 try
@@ -117,7 +117,7 @@ namespace Vpn.Client
 
         void OnDialerStateChanged(object sender, StateChangedEventArgs args)
         {
-            LogDebug(Log, Concatenate(LookupString(2620), (object)GetState(args)), new object[0]);
+            LogDebug(Log, Concatenate(LookupString(2620), GetState(args)), new object[0]);
             // An error code of 0 is an ordinary progress step and is only logged. Any non-zero
             // code is reported as a Disconnected change.
             if (GetErrorCode(args) == 0)
@@ -344,7 +344,7 @@ namespace Vpn.Client
         /// </summary>
         static RasVpnConnection()
         {
-            Log = new Common.Logger((string)LookupString(3068), (string)LookupString(98));
+            Log = new Common.Logger(LookupString(3068), LookupString(98));
         }
 
         bool MatchesEntryName(RasConnection connection)
@@ -359,7 +359,7 @@ namespace Vpn.Client
             return HandlesEqual(GetHandle(connection), connectionHandle);
         }
 
-        internal static object LookupString(int index)
+        internal static string LookupString(int index)
         { return ResourceHost.ResourceStrings.GetString(index); }
         internal static void RemoveMatchingSubKeys(object value)
         { RegistryTools.RegistryHelper.RemoveMatchingSubKeys(value); }

@@ -35,7 +35,7 @@ namespace vpnlib.Network
 			{
 				return;
 			}
-			AdapterList.logger.Info(AdapterList.GetResourceString(6886), new object[0]);
+			AdapterList.logger.Info(AdapterList.GetResourceString(6886));
 			try
 			{
 				List<HostEntry> list = null;
@@ -43,7 +43,7 @@ namespace vpnlib.Network
 				{
 					// An unreadable or empty file is treated as nothing to restore; the finally
 					// block still deletes it so it is not retried forever.
-					list = JsonHelpers.DeserializeFromFile<List<HostEntry>>(path, (JsonConverterCollection)null);
+					list = JsonHelpers.DeserializeFromFile<List<HostEntry>>(path);
 					if (list == null)
 					{
 						return;
@@ -127,15 +127,10 @@ namespace vpnlib.Network
 			AdapterList.curActAdapter = (value != null) ? value.GetIdString() : "";
 			if (value == null)
 			{
-				AdapterList.logger.Debug(AdapterList.GetResourceString(7042), new object[0]);
+				AdapterList.logger.Debug(AdapterList.GetResourceString(7042));
 				return;
 			}
-			AdapterList.logger.Debug("Resetting adapter DNS {0} (DbgAdapt {1}) (curActAdapter={2})", new object[]
-			{
-				value.GetIndex(),
-				value,
-				AdapterList.curActAdapter
-			});
+			AdapterList.logger.Debug("Resetting adapter DNS {0} (DbgAdapt {1}) (curActAdapter={2})", value.GetIndex(), value, AdapterList.curActAdapter);
 			AdapterList.AddAdapter(value);
 		}
 
@@ -213,7 +208,7 @@ namespace vpnlib.Network
 			// so this run puts them back. Start and Stop are therefore only correct when called
 			// alternately.
 			bool start = !AdapterList.isDirty;
-			AdapterList.logger.Debug(AdapterList.GetResourceString(7132) + start.ToString(), new object[0]);
+			AdapterList.logger.Debug(AdapterList.GetResourceString(7132) + start.ToString());
 			if (start)
 			{
 				// Adapters are collected only on start; the stop pass works on the same dictionary
@@ -252,10 +247,7 @@ namespace vpnlib.Network
 			if (start)
 			{
 				AdapterList.isDirty = true;
-				AdapterList.logger.Debug("Collected DNS settings of {0} adapters", new object[]
-				{
-					list.Count
-				});
+				AdapterList.logger.Debug("Collected DNS settings of {0} adapters", list.Count);
 				// The file is written after isDirty is set, so a crash between here and stop
 				// leaves it for RestoreSavedDNS on the next start.
 				JsonHelpers.SerializeToFile(list, path);
@@ -265,7 +257,7 @@ namespace vpnlib.Network
 				AdapterList.isDirty = false;
 				IOTools.SafeDelete(path);
 			}
-			AdapterList.logger.Debug(AdapterList.GetResourceString(7338), new object[0]);
+			AdapterList.logger.Debug(AdapterList.GetResourceString(7338));
 		}
 
 		private static void AddAdapter(NetworkAdapter value)

@@ -164,7 +164,7 @@ namespace vpnlib.Network
 			{
 				var teredo = Task.Factory.StartNew(() =>
 				{
-					var commandm1 = (string)CommandRunner.RunAndCollectOutput(GetResourceString(14252));
+					var commandm1 = CommandRunner.RunAndCollectOutput(GetResourceString(14252));
 					output.TeredoType = ParseConfigLines(commandm1, teredo_values);
 
 					if (output.TeredoType == null)
@@ -185,7 +185,7 @@ namespace vpnlib.Network
 
 				var _6to4 = Task.Factory.StartNew(() =>
 				{
-					var commandm3 = (string)CommandRunner.RunAndCollectOutput(GetResourceString(14378));
+					var commandm3 = CommandRunner.RunAndCollectOutput(GetResourceString(14378));
 					output.SixToFourServiceState = ParseConfigLines(commandm3, six_to_four_values);
 
 					if (output.SixToFourServiceState == null)
@@ -206,7 +206,7 @@ namespace vpnlib.Network
 
 				var isatap = Task.Factory.StartNew(() =>
 				{
-					var commandm = (string)CommandRunner.RunAndCollectOutput(GetResourceString(14526));
+					var commandm = CommandRunner.RunAndCollectOutput(GetResourceString(14526));
 					output.IsatapState = ParseConfigLines(commandm, isatap_values);
 
 					if (output.IsatapState == null)
@@ -283,7 +283,7 @@ namespace vpnlib.Network
 
 		private static string GetResourceString(int id)
 		{
-			return (string)ResourceHost.ResourceStrings.GetString(id);
+			return ResourceHost.ResourceStrings.GetString(id);
 		}
 	}
 }

@@ -31,7 +31,7 @@ namespace vpnlib.Network
         public static void FlushARPCache()
         {
             // Without a DNS adapter nothing is done and no error is raised.
-            var adapter = (NetworkAdapter)AdapterList.GetDnsAdapter();
+            var adapter = AdapterList.GetDnsAdapter();
             if (adapter == null)
             {
                 return;
@@ -86,7 +86,7 @@ namespace vpnlib.Network
             // The resolver cache is flushed after every hosts-file change so the new mapping takes
             // effect right away rather than after cached lookups expire.
             IpHelperNative.DnsFlushResolverCache();
-            Logger.Debug(GetResourceString(10234), new object[] { hostname, ip });
+            Logger.Debug(GetResourceString(10234), hostname, ip);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace vpnlib.Network
             // name matches that entry too.
             var removed = store.RemoveEntriesContaining(hostname);
             IpHelperNative.DnsFlushResolverCache();
-            Logger.Debug(GetResourceString(10286), new object[] { hostname, removed });
+            Logger.Debug(GetResourceString(10286), hostname, removed);
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace vpnlib.Network
             var store = new HostsFileStore();
             var removed = store.RemoveEntriesEndingWith();
             IpHelperNative.DnsFlushResolverCache();
-            Logger.Debug(GetResourceString(10370), new object[] { removed });
+            Logger.Debug(GetResourceString(10370), removed);
         }
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace vpnlib.Network
         /// <returns>The local MAC address.</returns>
         public static string GetMACAddress()
         {
-            var dnsAdapter = (NetworkAdapter)AdapterList.GetDnsAdapter();
+            var dnsAdapter = AdapterList.GetDnsAdapter();
             if (dnsAdapter != null)
             {
                 return dnsAdapter.MACAddress;
@@ -141,7 +141,7 @@ namespace vpnlib.Network
                 // names.
                 try
                 {
-                    var adapter = (NetworkAdapter)NetworkAdapter.FindAdapterWithRetry(adapterName);
+                    var adapter = NetworkAdapter.FindAdapterWithRetry(adapterName);
                     if (adapter != null)
                     {
                         return adapter.MACAddress;
@@ -168,7 +168,7 @@ namespace vpnlib.Network
 
         private static string GetResourceString(int id)
         {
-            return (string)ResourceStrings.GetString(id);
+            return ResourceStrings.GetString(id);
         }
     }
 }

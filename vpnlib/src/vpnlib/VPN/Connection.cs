@@ -284,7 +284,7 @@ namespace vpnlib.VPN
             // Start throws, so it is still stopped on disconnect.
             if (VPNConnection.Protocol == VPNProtocol.PPTP)
             {
-                NetworkAdapter dnsAdapter = (NetworkAdapter)AdapterList.GetDnsAdapter();
+                NetworkAdapter dnsAdapter = AdapterList.GetDnsAdapter();
                 if (dnsAdapter != null)
                 {
                     NetworkChangeWatcher watcher = new NetworkChangeWatcher(dnsAdapter);
@@ -304,7 +304,7 @@ namespace vpnlib.VPN
 
             // Cast without a null check; the VPN adapter is assumed to exist once Connected is
             // reported.
-            NetworkAdapter adapter = (NetworkAdapter)AdapterList.GetVpnAdapter();
+            NetworkAdapter adapter = AdapterList.GetVpnAdapter();
             if (Configuration.VPNAdapaterMTU.HasValue)
             {
                 adapter.SetMetric(Configuration.VPNAdapaterMTU.Value);
@@ -393,7 +393,7 @@ namespace vpnlib.VPN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateDNS(IPAddress[] dnsAddresses)
         {
-            NetworkAdapter adapter = (NetworkAdapter)AdapterList.GetVpnAdapter();
+            NetworkAdapter adapter = AdapterList.GetVpnAdapter();
             if (adapter == null)
             {
                 return;
@@ -419,7 +419,7 @@ namespace vpnlib.VPN
             {
                 return true;
             }
-            rasConnection = (RasVpnConnection)RasVpnConnection.FindActiveConnection(entryName);
+            rasConnection = RasVpnConnection.FindActiveConnection(entryName);
             if (rasConnection != null)
             {
                 VPNConnection = rasConnection;

@@ -25,13 +25,13 @@ namespace vpnlib.VPN.RAS
 		{
 			if (path == null)
 			{
-				throw new ArgumentNullException((string)ResolveString(2108));
+				throw new ArgumentNullException(ResolveString(2108));
 			}
 			// A relative path is rejected, so the phonebook location never depends on the working
 			// directory.
 			if (!IsRooted(path))
 			{
-				throw new ArgumentException((string)ResolveString(2120), (string)ResolveString(2108));
+				throw new ArgumentException(ResolveString(2120), ResolveString(2108));
 			}
 			string directory = (string)GetDirectory(path);
 			// GetDirectoryName returns null for a root such as "C:\", so a path with no parent
@@ -149,7 +149,7 @@ namespace vpnlib.VPN.RAS
 			// Reads a non-public instance field two base types above the entry collection's
 			// runtime type. This depends on DotRas internals: if the hierarchy or field name
 			// changes, GetField returns null and GetValue throws.
-			return (bool)GetFieldValue(GetEntryCollection(phoneBook).GetType().BaseType.BaseType.GetField((string)ResolveString(2260), BindingFlags.Instance | BindingFlags.NonPublic), GetEntryCollection(phoneBook));
+			return (bool)GetFieldValue(GetEntryCollection(phoneBook).GetType().BaseType.BaseType.GetField(ResolveString(2260), BindingFlags.Instance | BindingFlags.NonPublic), GetEntryCollection(phoneBook));
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -184,7 +184,7 @@ namespace vpnlib.VPN.RAS
 			// from ResolveString.
 			InitializeCore();
 			InitializeRuntime();
-			logger = new global::Calmedor.Common.Logger((string)ResolveString(2290), (string)ResolveString(98));
+			logger = new global::Calmedor.Common.Logger(ResolveString(2290), ResolveString(98));
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -194,7 +194,7 @@ namespace vpnlib.VPN.RAS
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object ResolveString(int id)
+		internal static string ResolveString(int id)
 		{
 			return ResourceHost.ResourceStrings.GetString(id);
 		}

@@ -174,11 +174,11 @@ namespace vpnlib.VPN.RAS
         }
 
         /// <summary>
-        /// Looks up a string from the shared resource table by id and casts it to string.
+        /// Looks up a string from the shared resource table by id.
         /// </summary>
         internal static string GetResourceValue(int id)
         {
-            return (string)ResourceHost.ResourceStrings.GetString(id);
+            return ResourceHost.ResourceStrings.GetString(id);
         }
     }
 }
