@@ -1,81 +1,64 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Calmedor.Common;
 
 namespace vpnlib.VPN
 {
     public partial class Connection
     {
-        private partial class AdapterWatcher
+        private partial class AdapterWatcher : IDisposable
         {
             /// <summary>
-            /// The pause before each attempt.
+            /// Created and replaced by the start/stop logic; Dispose tolerates it being null
+            /// through Safe.Execute.
             /// </summary>
-            private const int RetryDelay = 3000;
-
+            private CancellationTokenSource cancellationTokenSource;
+            private readonly object syncRoot;
             /// <summary>
-            /// Starts the reconnect loop once; a second Start while it runs does nothing.
+            /// Set by Signal when a drop arrives while the watcher runs, so the loop can act on it.
             /// </summary>
+            private readonly ManualResetEventSlim readyEvent;
+            private readonly Connection connection;
+
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void Start()
+            public AdapterWatcher(Connection connection)
             {
-                lock (syncRoot)
-                {
-                    if (Started)
-                    {
-                        return;
-                    }
-                    Safe.Execute(() => cancellationTokenSource.Dispose());
-                    cancellationTokenSource = new CancellationTokenSource();
-                    readyEvent.Reset();
-                    Started = true;
-                    RunWatcher();
-                }
+                syncRoot = new object();
+                readyEvent = new ManualResetEventSlim();
+                this.connection = connection;
             }
 
-            /// <summary>
-            /// Ends the loop: called on Connected, on Disconnect and on Dispose.
-            /// </summary>
+            public bool Started { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void Stop()
+            public void Signal()
             {
-                lock (syncRoot)
-                {
-                    Started = false;
-                    cancellationTokenSource.CancelSafe();
-                }
+                readyEvent.Set();
             }
 
-            /// <summary>
-            /// After a pause, runs the stored connection action again, until an attempt connects
-            /// (OnConnected stops the loop). A failed attempt, thrown or reported as a drop
-            /// through Signal, is followed by the next one. The pause also lets the drop that
-            /// started the loop be reported before the first attempt's Connecting.
-            /// </summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private void WatchLoop(CancellationToken cancellationToken)
+            public void Dispose()
             {
-                while (!cancellationToken.WaitHandle.WaitOne(RetryDelay))
-                {
-                    readyEvent.Reset();
-                    try
-                    {
-                        connection.RunConnectionAction();
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Warn("Reconnect attempt failed: " + ex.Message);
-                    }
-                    try
-                    {
-                        readyEvent.Wait(cancellationToken);
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        return;
-                    }
-                }
+                // Stop runs first so the loop ends before its token source and event are disposed.
+                Stop();
+                Safe.Execute(() => cancellationTokenSource.Dispose());
+                Safe.Execute(() => readyEvent.Dispose());
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private void RunInternal(CancellationToken cancellationToken)
+            {
+                // Passing the token to StartNew also skips the loop entirely if cancellation
+                // happened before it was scheduled.
+                Task.Factory.StartNew(() => WatchLoop(cancellationToken), cancellationToken);
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private void RunWatcher()
+            {
+                RunInternal(cancellationTokenSource.Token);
             }
         }
     }
