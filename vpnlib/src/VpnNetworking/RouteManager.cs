@@ -21,23 +21,23 @@ namespace VpnNetworking
 
 		private static object monitorForOpenVPNConfigFile;
 		private static object monitorForDeletingOVPNCAInMacStore;
-		private static readonly object InstalledChainedAddressesLock;
+		private static readonly object RemovedRoutesLock;
 
-		private static readonly List<IpHelperNative.IpForwardRow> installedChainedAddresses;
+		private static readonly List<IpHelperNative.IpForwardRow> removedRoutes;
 
-		private static bool disableChainedAdresses;
+		private static bool bound;
 		#endregion fields and consts
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public static bool GetCancelled()
+		public static bool IsBound()
 		{
-			return disableChainedAdresses;
+			return bound;
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-		private static void SetCancelled(bool value)
+		private static void SetBound(bool value)
 		{
-			disableChainedAdresses = value;
+			bound = value;
 		}
 
         /// <summary>
@@ -48,10 +48,10 @@ namespace VpnNetworking
         [MethodImpl(MethodImplOptions.NoInlining)]
 		public static void BindToInterface(uint vpnAdapterIndex)
 		{
-			lock (InstalledChainedAddressesLock)
+			lock (RemovedRoutesLock)
 			{
-				SetCancelled(true);
-				UpdateInstalledChainedIPAddressesCollection(vpnAdapterIndex);
+				SetBound(true);
+				RemoveDefaultRoutes(vpnAdapterIndex);
 			}
 		}
 
@@ -62,10 +62,10 @@ namespace VpnNetworking
         [MethodImpl(MethodImplOptions.NoInlining)]
 		public static void ClearRoutes()
 		{
-			lock (InstalledChainedAddressesLock)
+			lock (RemovedRoutesLock)
 			{
-				string path = GetOpenVPNConfigFilePath();
-				List<IpHelperNative.IpForwardRow> routes = installedChainedAddresses.Any() ? installedChainedAddresses.ToList() : ReadRoutesFromFile(path).ToList();
+				string path = GetSavedRoutesFilePath();
+				List<IpHelperNative.IpForwardRow> routes = removedRoutes.Any() ? removedRoutes.ToList() : ReadRoutesFromFile(path).ToList();
 				foreach (IpHelperNative.IpForwardRow route in routes)
 				{
 					IpHelperNative.IpForwardRow row = route;
@@ -76,9 +76,9 @@ namespace VpnNetworking
 						logger.Warn("Could not restore route on interface {0}: Win32 error code {1}", row.InterfaceIndex, errorCode);
 					}
 				}
-				installedChainedAddresses.Clear();
+				removedRoutes.Clear();
 				IOTools.SafeDelete(path);
-				SetCancelled(false);
+				SetBound(false);
 			}
 		}
 
@@ -90,15 +90,15 @@ namespace VpnNetworking
 		public static bool HasRoutes()
 		{
 			bool ret;
-			lock (InstalledChainedAddressesLock)
+			lock (RemovedRoutesLock)
 			{
-				if (installedChainedAddresses.Any())
+				if (removedRoutes.Any())
 				{
 					ret = true;
 				}
 				else
 				{
-					ret = ReadRoutesFromFile(GetOpenVPNConfigFilePath()).Any();
+					ret = ReadRoutesFromFile(GetSavedRoutesFilePath()).Any();
 				}
 			}
 			return ret;
@@ -116,16 +116,16 @@ namespace VpnNetworking
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-		private static string GetOpenVPNConfigFilePath()
+		private static string GetSavedRoutesFilePath()
 		{
 			return Path.Combine(Configuration.AppDataFolder, "vpn.ovpn");
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-		private static void UpdateInstalledChainedIPAddressesCollection(uint vpnAdapterIndex)
+		private static void RemoveDefaultRoutes(uint vpnAdapterIndex)
 		{
-			// This does nothing unless the flag set through SetCancelled is true.
-			if (!GetCancelled())
+			// This does nothing unless the flag set through SetBound is true.
+			if (!IsBound())
 			{
 				return;
 			}
@@ -162,7 +162,7 @@ namespace VpnNetworking
 						}
 						logger.Debug("Win32 error code {0} (VPN adapter index {1})", forwardRow.InterfaceIndex, vpnAdapterIndex);
 						routesChanged = true;
-						installedChainedAddresses.Add(forwardRow);
+						removedRoutes.Add(forwardRow);
 					}
 					forwardRowIntPtr = new IntPtr(forwardRowIntPtr.ToInt64() + Marshal.SizeOf(forwardRow));
 				}
@@ -177,7 +177,7 @@ namespace VpnNetworking
 				// row throws.
 				if (routesChanged)
 				{
-					JsonHelpers.SerializeToFile(installedChainedAddresses, GetOpenVPNConfigFilePath());
+					JsonHelpers.SerializeToFile(removedRoutes, GetSavedRoutesFilePath());
 				}
 			}
 		}
@@ -202,8 +202,8 @@ namespace VpnNetworking
 		static RouteManager()
 		{
 			logger = new Logger("NativeVPNService", "Windows");
-			InstalledChainedAddressesLock = new object();
-			installedChainedAddresses = new List<IpHelperNative.IpForwardRow>();
+			RemovedRoutesLock = new object();
+			removedRoutes = new List<IpHelperNative.IpForwardRow>();
 		}
 	}
 }

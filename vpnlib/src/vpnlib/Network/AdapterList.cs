@@ -102,14 +102,14 @@ namespace vpnlib.Network
 		///<returns><value>null</value> if no VPN adapter is set</returns>
 		internal static NetworkAdapter GetVpnAdapter()
 		{
-			if (AdapterList.curActAdapter == null)
+			if (AdapterList.vpnAdapterId == null)
 			{
 				return null;
 			}
 			lock (AdapterList.Lck)
 			{
 				NetworkAdapter adapterInfo;
-				if (AdapterList.adapters.TryGetValue(AdapterList.curActAdapter, out adapterInfo))
+				if (AdapterList.adapters.TryGetValue(AdapterList.vpnAdapterId, out adapterInfo))
 				{
 					return adapterInfo;
 				}
@@ -124,13 +124,13 @@ namespace vpnlib.Network
 		{
 			// A null adapter stores "" rather than null, so the later lookup runs and simply finds
 			// no entry.
-			AdapterList.curActAdapter = (value != null) ? value.GetIdString() : "";
+			AdapterList.vpnAdapterId = (value != null) ? value.GetIdString() : "";
 			if (value == null)
 			{
 				AdapterList.logger.Debug(AdapterList.GetResourceString(7042));
 				return;
 			}
-			AdapterList.logger.Debug("Resetting adapter DNS {0} (DbgAdapt {1}) (curActAdapter={2})", value.GetIndex(), value, AdapterList.curActAdapter);
+			AdapterList.logger.Debug("Resetting adapter DNS {0} (DbgAdapt {1}) (vpnAdapterId={2})", value.GetIndex(), value, AdapterList.vpnAdapterId);
 			AdapterList.AddAdapter(value);
 		}
 
@@ -140,14 +140,14 @@ namespace vpnlib.Network
 		///<returns><value>null</value> if no DNS adapter is set</returns>
 		internal static NetworkAdapter GetDnsAdapter()
 		{
-			if (AdapterList.actAdapter == null)
+			if (AdapterList.dnsAdapterId == null)
 			{
 				return null;
 			}
 			lock (AdapterList.Lck)
 			{
 				NetworkAdapter result;
-				if (AdapterList.adapters.TryGetValue(AdapterList.actAdapter, out result))
+				if (AdapterList.adapters.TryGetValue(AdapterList.dnsAdapterId, out result))
 				{
 					return result;
 				}
@@ -160,7 +160,7 @@ namespace vpnlib.Network
 		///</summary>
 		internal static void SetDnsAdapter(NetworkAdapter value)
 		{
-			AdapterList.actAdapter = (value != null) ? value.GetIdString() : "";
+			AdapterList.dnsAdapterId = (value != null) ? value.GetIdString() : "";
 			if (value != null)
 			{
 				AdapterList.AddAdapter(value);
@@ -290,12 +290,12 @@ namespace vpnlib.Network
 		///<summary>
 		///Id of the VPN adapter
 		///</summary>
-		private static string curActAdapter;
+		private static string vpnAdapterId;
 
 		///<summary>
 		///Id of the DNS adapter
 		///</summary>
-		private static string actAdapter;
+		private static string dnsAdapterId;
 
 		private static readonly object Lck;
 

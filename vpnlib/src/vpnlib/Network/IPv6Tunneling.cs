@@ -71,7 +71,7 @@ namespace vpnlib.Network
 				}
 
 				logger.Info(GetResourceString(7778));
-				WindowsTransferValues(config_base);
+				ApplyConfig(config_base);
 			}
 		}
 
@@ -101,7 +101,7 @@ namespace vpnlib.Network
 				if (config_current != null)
 				{
 					logger.Info(GetResourceString(7810) + config_current);
-					WindowsTransferValues(config_current);
+					ApplyConfig(config_current);
 					// Cleared before the file is deleted so a second call restores nothing, and
 					// the saved state is applied only once.
 					config_current = null;
@@ -111,7 +111,7 @@ namespace vpnlib.Network
 			}
 		}
 
-		private static void WindowsTransferValues(TunnelStateInfo config)
+		private static void ApplyConfig(TunnelStateInfo config)
 		{
 			if (config == null)
 			{
@@ -128,7 +128,7 @@ namespace vpnlib.Network
 					CommandRunner.RunAndCollectOutput(string.Format(GetResourceString(14046), config.TeredoType));
 			});
 
-			Task _6to4 = Task.Factory.StartNew(() =>
+			Task sixToFour = Task.Factory.StartNew(() =>
 			{
 				if (six_to_four_values.Contains(config.SixToFourServiceState))
 					CommandRunner.RunAndCollectOutput(string.Format(GetResourceString(14108), config.SixToFourServiceState));
@@ -142,7 +142,7 @@ namespace vpnlib.Network
 
 			try
 			{
-				Task.WaitAll(teredo, _6to4, isatap);
+				Task.WaitAll(teredo, sixToFour, isatap);
 			}
 			catch (AggregateException ex)
 			{
@@ -164,15 +164,15 @@ namespace vpnlib.Network
 			{
 				var teredo = Task.Factory.StartNew(() =>
 				{
-					var commandm1 = CommandRunner.RunAndCollectOutput(GetResourceString(14252));
-					output.TeredoType = ParseConfigLines(commandm1, teredo_values);
+					var teredoOutput = CommandRunner.RunAndCollectOutput(GetResourceString(14252));
+					output.TeredoType = ParseConfigLines(teredoOutput, teredo_values);
 
 					if (output.TeredoType == null)
 					{
 						issues = true;
-						if (!string.IsNullOrWhiteSpace(commandm1))
+						if (!string.IsNullOrWhiteSpace(teredoOutput))
 						{
-							var log = GetResourceString(14308) + commandm1;
+							var log = GetResourceString(14308) + teredoOutput;
 							logger.Error(log);
 							SentryLogger.Me.EnqueueLogEntry(new ComLib.LogEntry
 							{
@@ -183,17 +183,17 @@ namespace vpnlib.Network
 					}
 				});
 
-				var _6to4 = Task.Factory.StartNew(() =>
+				var sixToFour = Task.Factory.StartNew(() =>
 				{
-					var commandm3 = CommandRunner.RunAndCollectOutput(GetResourceString(14378));
-					output.SixToFourServiceState = ParseConfigLines(commandm3, six_to_four_values);
+					var sixToFourOutput = CommandRunner.RunAndCollectOutput(GetResourceString(14378));
+					output.SixToFourServiceState = ParseConfigLines(sixToFourOutput, six_to_four_values);
 
 					if (output.SixToFourServiceState == null)
 					{
 						issues = true;
-						if (!string.IsNullOrWhiteSpace(commandm3))
+						if (!string.IsNullOrWhiteSpace(sixToFourOutput))
 						{
-							var log = GetResourceString(14442) + commandm3;
+							var log = GetResourceString(14442) + sixToFourOutput;
 							logger.Error(log);
 							SentryLogger.Me.EnqueueLogEntry(new ComLib.LogEntry
 							{
@@ -206,15 +206,15 @@ namespace vpnlib.Network
 
 				var isatap = Task.Factory.StartNew(() =>
 				{
-					var commandm = CommandRunner.RunAndCollectOutput(GetResourceString(14526));
-					output.IsatapState = ParseConfigLines(commandm, isatap_values);
+					var isatapOutput = CommandRunner.RunAndCollectOutput(GetResourceString(14526));
+					output.IsatapState = ParseConfigLines(isatapOutput, isatap_values);
 
 					if (output.IsatapState == null)
 					{
 						issues = true;
-						if (!string.IsNullOrWhiteSpace(commandm))
+						if (!string.IsNullOrWhiteSpace(isatapOutput))
 						{
-							var log = GetResourceString(14594) + commandm;
+							var log = GetResourceString(14594) + isatapOutput;
 							logger.Error(log);
 							SentryLogger.Me.EnqueueLogEntry(new ComLib.LogEntry
 							{
@@ -227,7 +227,7 @@ namespace vpnlib.Network
 
 				try
 				{
-					Task.WaitAll(teredo, _6to4, isatap);
+					Task.WaitAll(teredo, sixToFour, isatap);
 				}
 				catch (AggregateException ex)
 				{

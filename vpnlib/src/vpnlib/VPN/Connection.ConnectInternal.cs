@@ -16,11 +16,11 @@ namespace vpnlib.VPN
     public partial class Connection
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Connect(ConnectOptions connectOptions, string vpnEntryName)
+        public void Connect(ConnectOptions connectOptions, string phonebookPath)
         {
-            // A pending route cancellation or any state other than Disconnected makes this call do
+            // Routes bound to the VPN adapter or any state other than Disconnected make this call do
             // nothing, so a second Connect cannot replace a live tunnel.
-            if (RouteManager.GetCancelled())
+            if (RouteManager.IsBound())
             {
                 return;
             }
@@ -70,7 +70,7 @@ namespace vpnlib.VPN
             else
             {
                 RasVpnConnection connection = new RasVpnConnection(
-                    vpnEntryName,
+                    phonebookPath,
                     connectOptions.Protocol,
                     connectOptions.Server,
                     connectOptions.DnsAddresses

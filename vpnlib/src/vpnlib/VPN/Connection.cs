@@ -28,8 +28,8 @@ namespace vpnlib.VPN
         private TrafficMonitor networkMonitor;
         private Action connectionAction;
         private NetworkChangeWatcher networkWatcher;
-        private volatile bool _WasTaskCancelled;
-        private readonly AdapterWatcher _listenerWatcher;
+        private volatile bool _networkChangeHandled;
+        private readonly AdapterWatcher _adapterWatcher;
 
         public ConnectionState State { get; private set; }
         public bool ExternAdapterWatcherRunning { get; set; }
@@ -43,7 +43,7 @@ namespace vpnlib.VPN
         public Connection()
         {
             State = ConnectionState.Disconnected;
-            _listenerWatcher = new AdapterWatcher(this);
+            _adapterWatcher = new AdapterWatcher(this);
         }
 
         /// <summary>
@@ -118,10 +118,10 @@ namespace vpnlib.VPN
             // While the reconnect watcher runs, a drop is reported as Connecting instead of
             // Disconnected and the watcher is woken, so teardown in OnDisconnected is skipped and
             // the session is kept.
-            if (e.NewState == ConnectionState.Disconnected && _listenerWatcher.Started)
+            if (e.NewState == ConnectionState.Disconnected && _adapterWatcher.Started)
             {
                 e.NewState = ConnectionState.Connecting;
-                _listenerWatcher.Signal();
+                _adapterWatcher.Signal();
             }
             else
             {
@@ -242,7 +242,7 @@ namespace vpnlib.VPN
             // released and disposed.
             if (reconnect)
             {
-                _listenerWatcher.Start();
+                _adapterWatcher.Start();
             }
             else
             {
@@ -272,8 +272,8 @@ namespace vpnlib.VPN
         {
             // A successful connect ends any reconnect loop and re-arms the one-shot network-change
             // handler.
-            _listenerWatcher.Stop();
-            _WasTaskCancelled = false;
+            _adapterWatcher.Stop();
+            _networkChangeHandled = false;
             Task.Factory.StartNew(IPv6Tunneling.LoadDefaultConfig);
             if (!OSVersionHelper.IsWindowsVistaOrGreater)
             {
@@ -294,9 +294,9 @@ namespace vpnlib.VPN
                         watcher.Start();
                         ExternAdapterWatcherRunning = true;
                     }
-                    catch (Exception aaye)
+                    catch (Exception ex)
                     {
-                        Log.Exception(aaye, "ERROR: ListenerWatcher.RunSniffer():", false);
+                        Log.Exception(ex, "ERROR: ListenerWatcher.RunSniffer():", false);
                     }
                     networkWatcher = watcher;
                 }
@@ -344,11 +344,11 @@ namespace vpnlib.VPN
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void NetworkWatcherOnNetworkChanged(object sender, EventArgs e)
         {
-            if (_WasTaskCancelled)
+            if (_networkChangeHandled)
             {
                 return;
             }
-            _WasTaskCancelled = true;
+            _networkChangeHandled = true;
             IVpnConnection connection = VPNConnection;
             if (connection != null)
             {
@@ -370,7 +370,7 @@ namespace vpnlib.VPN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Disconnect(bool manually)
         {
-            _listenerWatcher.Stop();
+            _adapterWatcher.Stop();
             // With no tunnel object, State is set directly and StateChanged is not raised. Invalid
             // and Disconnected are left untouched. Disconnecting keeps the tunnel's Disconnected
             // from being taken for a drop.
@@ -412,14 +412,14 @@ namespace vpnlib.VPN
         /// connection reports Connected asynchronously, marked as external.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CheckforExistingRASConnection(string entryName)
+        public bool CheckforExistingRASConnection(string phonebookPath)
         {
             RasVpnConnection rasConnection;
             if (VPNConnection != null)
             {
                 return true;
             }
-            rasConnection = RasVpnConnection.FindActiveConnection(entryName);
+            rasConnection = RasVpnConnection.FindActiveConnection(phonebookPath);
             if (rasConnection != null)
             {
                 VPNConnection = rasConnection;
@@ -444,7 +444,7 @@ namespace vpnlib.VPN
                 TrafficMonitor = null;
                 VPNConnection = null;
                 StopNetworkWatcher(networkWatcher);
-                _listenerWatcher.Dispose();
+                _adapterWatcher.Dispose();
             }
         }
 
