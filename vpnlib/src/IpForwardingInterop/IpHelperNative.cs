@@ -11,7 +11,7 @@ namespace IpForwardingInterop
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "CreateIpForwardEntry")]
 		public static extern int CreateIpForwardEntry(ref IpForwardRow route);
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "DeleteIpForwardEntry")]
-		public static extern int DeleteIpForwardEntry(ref IpHelperNative.IpForwardRow route);
+		public static extern int DeleteIpForwardEntry(ref IpForwardRow route);
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "GetIpForwardTable")]
 		public static extern int GetIpForwardTable(System.IntPtr table, ref int size, bool order);
 		[System.Runtime.InteropServices.DllImport("Iphlpapi.dll", EntryPoint = "GetBestInterface")]

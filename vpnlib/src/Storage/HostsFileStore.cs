@@ -24,13 +24,7 @@ namespace Storage
             {
                 // The newline goes first so the new entry never joins the file's last line when
                 // that line has no trailing newline.
-                streamWriter.Write("{0}{1} {2}{3}", new object[]
-                {
-                    Environment.NewLine,
-                    address,
-                    hostName,
-                    GetResourceString(7500)
-                });
+                streamWriter.Write("{0}{1} {2}{3}", Environment.NewLine, address, hostName, GetResourceString(7500));
             }
         }
 

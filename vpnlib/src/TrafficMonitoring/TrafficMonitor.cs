@@ -28,9 +28,7 @@ namespace TrafficMonitoring
             logger = new Logger("TrafficMonitor", "");
             cancellationTokenSource = new CancellationTokenSource();
             adapter = driver;
-            var info = new TrafficInfo();
-            info.CurrentTrafficIn = parameters.CurrentTrafficIn;
-            trafficInfo = info;
+            trafficInfo = new TrafficInfo { CurrentTrafficIn = parameters.CurrentTrafficIn };
             interval = parameters.Interval;
         }
 
@@ -39,28 +37,28 @@ namespace TrafficMonitoring
         {
             // Lock-free add: the combined delegate is stored only if no other thread changed the
             // field since it was read, otherwise the loop retries.
-            var eventHandlerT = trafficUpdated;
-            EventHandlerT<TrafficInfo> eventHandlerT2;
+            var current = trafficUpdated;
+            EventHandlerT<TrafficInfo> original;
             do
             {
-                eventHandlerT2 = eventHandlerT;
-                EventHandlerT<TrafficInfo> value2 = (EventHandlerT<TrafficInfo>)Delegate.Combine(eventHandlerT2, handler);
-                eventHandlerT = Interlocked.CompareExchange(ref trafficUpdated, value2, eventHandlerT2);
-            } while ((object)eventHandlerT != eventHandlerT2);
+                original = current;
+                EventHandlerT<TrafficInfo> updated = (EventHandlerT<TrafficInfo>)Delegate.Combine(original, handler);
+                current = Interlocked.CompareExchange(ref trafficUpdated, updated, original);
+            } while ((object)current != original);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RemoveTrafficUpdated(EventHandlerT<TrafficInfo> handler)
         {
             // Lock-free remove, using the same compare-and-retry pattern as the add.
-            var eventHandlerT = trafficUpdated;
-            EventHandlerT<TrafficInfo> eventHandlerT2;
+            var current = trafficUpdated;
+            EventHandlerT<TrafficInfo> original;
             do
             {
-                eventHandlerT2 = eventHandlerT;
-                EventHandlerT<TrafficInfo> value2 = (EventHandlerT<TrafficInfo>)Delegate.Remove(eventHandlerT2, handler);
-                eventHandlerT = Interlocked.CompareExchange(ref trafficUpdated, value2, eventHandlerT2);
-            } while ((object)eventHandlerT != eventHandlerT2);
+                original = current;
+                EventHandlerT<TrafficInfo> updated = (EventHandlerT<TrafficInfo>)Delegate.Remove(original, handler);
+                current = Interlocked.CompareExchange(ref trafficUpdated, updated, original);
+            } while ((object)current != original);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -102,7 +102,7 @@ namespace vpnlib.VPN.RAS
 			// Matching ignores case under the current culture, so an entry differing only in case
 			// counts as present and is not added again.
 			RasEntry existing = GetRasEntries().FirstOrDefault((RasEntry e) => string.Equals(e.Name, entryName, StringComparison.CurrentCultureIgnoreCase));
-			if ((object)existing != null)
+			if (existing != null)
 			{
 				if (!replace)
 				{

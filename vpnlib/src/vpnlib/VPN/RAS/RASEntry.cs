@@ -60,14 +60,14 @@ namespace vpnlib.VPN.RAS
 		/// <param name="restart_vpn">Save the entry to apply changes</param>
 		public void UpdateDNS(IPAddress[] dnses, bool restart_vpn = true)
 		{
-			var x = new DnsSettings
+			var settings = new DnsSettings
 			{
 				DnsServers = dnses,
 				RegisterWithDns = true
 			};
 
 			// no settings
-			if (NullCheckExtensions.ContainsNullOrEmpty<IPAddress>(x.DnsServers))
+			if (NullCheckExtensions.ContainsNullOrEmpty<IPAddress>(settings.DnsServers))
 			{
 				entry.DnsAddress = null;
 				entry.DnsAddressAlt = null;
@@ -75,19 +75,19 @@ namespace vpnlib.VPN.RAS
 			// use a static dns server
 			else
 			{
-				NetworkHelper.ValidateNoLocalAddresses(x.DnsServers);
+				NetworkHelper.ValidateNoLocalAddresses(settings.DnsServers);
 
-				entry.DnsAddress = x.DnsServers[0];
+				entry.DnsAddress = settings.DnsServers[0];
 				// With one server the alternate is cleared to null, so an old second server is
 				// never kept.
-				entry.DnsAddressAlt = x.DnsServers.Length >= 2 ? x.DnsServers[1] : null;
+				entry.DnsAddressAlt = settings.DnsServers.Length >= 2 ? settings.DnsServers[1] : null;
 			}
 
-			entry.Options.RegisterIPWithDns = x.RegisterWithDns;
+			entry.Options.RegisterIPWithDns = settings.RegisterWithDns;
 			// UseSuffix and DnsSuffix are never set on this DnsSettings, so every call writes
 			// false and a null suffix to the entry, clearing any earlier suffix.
-			entry.Options.UseDnsSuffixForRegistration = x.UseSuffix;
-			entry.DnsSuffix = x.DnsSuffix;
+			entry.Options.UseDnsSuffixForRegistration = settings.UseSuffix;
+			entry.DnsSuffix = settings.DnsSuffix;
 
 			if (restart_vpn)
 				Update();
