@@ -200,111 +200,111 @@ namespace vpnlib.VPN.RAS
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static bool IsRooted(object b)
+		internal static bool IsRooted(object path)
 		{
-			return Path.IsPathRooted((string)b);
+			return Path.IsPathRooted((string)path);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetDirectory(object b)
+		internal static object GetDirectory(object path)
 		{
-			return Path.GetDirectoryName((string)b);
+			return Path.GetDirectoryName((string)path);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static bool DirectoryExists(object b)
+		internal static bool DirectoryExists(object path)
 		{
-			return Directory.Exists((string)b);
+			return Directory.Exists((string)path);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void OpenPhonebook(object b, object c)
+		internal static void OpenPhonebook(object phoneBook, object path)
 		{
-			((global::DotRas.RasPhoneBook)b).Open((string)c);
+			((global::DotRas.RasPhoneBook)phoneBook).Open((string)path);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void Pause(int b)
+		internal static void Pause(int milliseconds)
 		{
-			Thread.Sleep(b);
+			Thread.Sleep(milliseconds);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetProtocolName(global::ComLib.VPNProtocol b)
+		internal static object GetProtocolName(global::ComLib.VPNProtocol protocol)
 		{
-			return RASHelper.GetProtocolName(b);
+			return RASHelper.GetProtocolName(protocol);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object BuildEntry(global::ComLib.VPNProtocol b)
+		internal static object BuildEntry(global::ComLib.VPNProtocol protocol)
 		{
-			return RASHelper.BuildEntry(b);
+			return RASHelper.BuildEntry(protocol);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetEntryCollection(object b)
+		internal static object GetEntryCollection(object phoneBook)
 		{
-			return ((DotRas.RasPhoneBook)b).Entries;
+			return ((DotRas.RasPhoneBook)phoneBook).Entries;
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetServer(object b)
+		internal static object GetServer(object settings)
 		{
-			return ((global::ComLib.EntryOption)b).Server;
+			return ((global::ComLib.EntryOption)settings).Server;
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static global::ComLib.VPNProtocol GetProtocol(object b)
+		internal static global::ComLib.VPNProtocol GetProtocol(object settings)
 		{
-			return ((global::ComLib.EntryOption)b).Protocol;
+			return ((global::ComLib.EntryOption)settings).Protocol;
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void UpdateAdvancedSettings(object b, object c)
+		internal static void UpdateAdvancedSettings(object entry, object settings)
 		{
-			((RASEntry)b).UpdateAdvancedSettings((global::ComLib.EntryOption)c);
+			((RASEntry)entry).UpdateAdvancedSettings((global::ComLib.EntryOption)settings);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetExceptionMessage(object b)
+		internal static object GetExceptionMessage(object exception)
 		{
-			return ((System.Exception)b).Message;
+			return ((System.Exception)exception).Message;
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object ConcatStrings(object b, object c)
+		internal static object ConcatStrings(object first, object second)
 		{
-			return string.Concat((string)b, (string)c);
+			return string.Concat((string)first, (string)second);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void LogWarning(object b, object c, object d)
+		internal static void LogWarning(object logger, object format, object args)
 		{
-			((global::Calmedor.Common.Logger)b).Warn((string)c, (object[])d);
+			((global::Calmedor.Common.Logger)logger).Warn((string)format, (object[])args);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object GetFieldValue(object b, object c)
+		internal static object GetFieldValue(object field, object target)
 		{
-			return ((global::System.Reflection.FieldInfo)b).GetValue(c);
+			return ((global::System.Reflection.FieldInfo)field).GetValue(target);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static global::DotRas.RasVpnStrategy GetVpnStrategy(global::ComLib.VPNProtocol b)
+		internal static global::DotRas.RasVpnStrategy GetVpnStrategy(global::ComLib.VPNProtocol protocol)
 		{
-			return RASHelper.ToRasStrategy(b);
+			return RASHelper.ToRasStrategy(protocol);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void DisposeInstance(object b, bool c)
+		internal static void DisposeInstance(object phonebook, bool disposing)
 		{
-			((global::vpnlib.VPN.RAS.Phonebook)b).Dispose(c);
+			((global::vpnlib.VPN.RAS.Phonebook)phonebook).Dispose(disposing);
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void DisposeComponent(object b)
+		internal static void DisposeComponent(object component)
 		{
-			((System.ComponentModel.Component)b).Dispose();
+			((System.ComponentModel.Component)component).Dispose();
 		}
 
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
