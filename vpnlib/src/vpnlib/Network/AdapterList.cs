@@ -17,7 +17,7 @@ namespace vpnlib.Network
 		static AdapterList()
 		{
 			AdapterList.logger = new Logger("AdapterList", "VPN");
-			AdapterList.Lck = new object();
+			AdapterList.SyncRoot = new object();
 			AdapterList.adapters = new Dictionary<string, NetworkAdapter>();
 		}
 
@@ -54,7 +54,7 @@ namespace vpnlib.Network
 					return;
 				}
 				AdapterList.CollectAdapters();
-				lock (AdapterList.Lck)
+				lock (AdapterList.SyncRoot)
 				{
 					foreach (KeyValuePair<string, NetworkAdapter> pair in AdapterList.adapters)
 					{
@@ -106,7 +106,7 @@ namespace vpnlib.Network
 			{
 				return null;
 			}
-			lock (AdapterList.Lck)
+			lock (AdapterList.SyncRoot)
 			{
 				NetworkAdapter adapterInfo;
 				if (AdapterList.adapters.TryGetValue(AdapterList.vpnAdapterId, out adapterInfo))
@@ -144,7 +144,7 @@ namespace vpnlib.Network
 			{
 				return null;
 			}
-			lock (AdapterList.Lck)
+			lock (AdapterList.SyncRoot)
 			{
 				NetworkAdapter result;
 				if (AdapterList.adapters.TryGetValue(AdapterList.dnsAdapterId, out result))
@@ -216,7 +216,7 @@ namespace vpnlib.Network
 				AdapterList.CollectAdapters();
 			}
 			List<HostEntry> list = new List<HostEntry>();
-			lock (AdapterList.Lck)
+			lock (AdapterList.SyncRoot)
 			{
 				foreach (NetworkAdapter adapterInfo in AdapterList.adapters.Values)
 				{
@@ -262,7 +262,7 @@ namespace vpnlib.Network
 
 		private static void AddAdapter(NetworkAdapter value)
 		{
-			lock (AdapterList.Lck)
+			lock (AdapterList.SyncRoot)
 			{
 				NetworkAdapter adapterInfo = null;
 				if (AdapterList.adapters.TryGetValue(value.GetIdString(), out adapterInfo))
@@ -297,7 +297,7 @@ namespace vpnlib.Network
 		///</summary>
 		private static string dnsAdapterId;
 
-		private static readonly object Lck;
+		private static readonly object SyncRoot;
 
 		private static readonly Dictionary<string, NetworkAdapter> adapters;
 
