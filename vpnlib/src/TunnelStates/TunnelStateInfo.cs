@@ -51,8 +51,7 @@ namespace TunnelStates
 		{
 			// The format string is looked up by resource id at call time, so it must take exactly
 			// three placeholders, in the order Teredo, 6to4, ISATAP.
-			return (string)FormatString(ResolveString
-				(8296), TeredoType, SixToFourServiceState, IsatapState);
+			return (string)FormatString(ResolveString(8296), TeredoType, SixToFourServiceState, IsatapState);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
