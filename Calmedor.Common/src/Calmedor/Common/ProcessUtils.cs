@@ -2,6 +2,7 @@ namespace Calmedor.Common
 {
     using System;
     using System.Diagnostics;
+    using System.Threading.Tasks;
 
     public static class ProcessUtils
     {
@@ -41,9 +42,9 @@ namespace Calmedor.Common
                     ps.Start();
 
                     // Joins stdout, a newline, then stderr and trims the result, so two empty
-                    // streams give an empty string. Stderr is read alongside, so neither pipe can
-                    // fill up while the other is read.
-                    var error = ps.StandardError.ReadToEndAsync();
+                    // streams give an empty string. Stderr is read alongside on a thread of its own
+                    // (not a pool thread), so neither pipe can fill up while the other is read.
+                    var error = Task.Factory.StartNew(() => ps.StandardError.ReadToEnd(), TaskCreationOptions.LongRunning);
                     pro.Output = (ps.StandardOutput.ReadToEnd() + Environment.NewLine + error.Result).Trim();
 
                     // ExitCode can only be read after the process has exited.
